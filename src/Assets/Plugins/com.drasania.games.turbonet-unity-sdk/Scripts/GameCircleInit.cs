@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public static class GameCircleInit
+{
+	public static void Init()
+	{
+	}
+}

@@ -1,0 +1,69 @@
+using UnityEngine;
+
+public class RandomController : MonoBehaviour {
+
+    private static RandomController mInstance = null;
+
+    public static RandomController GetInstance()
+    {
+        if (mInstance == null)
+        {
+            mInstance = new GameObject("RandomController").AddComponent<RandomController>();
+        }
+        return mInstance;
+    }
+	
+    public int GetRanking(float[] area)
+    {
+        return Get(area);
+    }
+
+    static System.Random rnd = new System.Random(); //乱数生成インスタンス
+
+    private int Get(float[] prob)
+    {
+        int index = 0;                                     //（１）当選した配列の添字を格納する変数
+        int sum = (int)(ArraySum(prob) * 1000);    //（２）配列の合計 x 1000
+        float r = rnd.Next(0, sum) / 1000f;                //（３）配列の合計の値よりも少さい範囲から乱数を生成　生成する乱数を 1000 で除算して少数化する
+
+        for (int i = 0; i < prob.Length; i++)
+        {
+            //（５）0 から所定の番号の値までをカウント 例 prave[0]=0 prave[1]=0+prave[0] prave[2]=0+prave[0]+prave[1] prave[3]~以下略
+            float pb1 = TakeSum(i, prob);
+            float pb2 = TakeSum(i + 1, prob);
+
+            if (r >= pb1 && r < pb2)
+            {
+                index = i;
+                break;
+            }
+        }
+
+        return index;
+    }
+
+    private float ArraySum(float[] prob)
+    {
+        float totalSum = 0f;
+
+        for (int i = 0; i < prob.Length; i++)
+        {
+            totalSum += prob[i];
+        }
+
+        return totalSum;
+    }
+    /*****************************
+　* 配列の先頭から指定した場所までの合計値を求める
+　*****************************/
+    private float TakeSum(int num, float[] prob)
+    {
+        float s = 0f;
+        for (int i = 0; i < num; i++)
+        {
+            s += prob[i];
+        }
+        return s;
+    }
+
+}

@@ -1,0 +1,38 @@
+using UnityEngine;
+
+public class TranlationStr : MonoBehaviour
+{
+	public static string m_SelfName = "你";
+	public static string m_YouSelf = "自己";
+	public static string m_Ace = "游戏能手";
+	public static string m_YouFasterTime = "最快记录";
+	public static string m_BuyCar = "或者现在购买";
+	public static string m_lap = "圈";
+	public static string m_LeadName = "牛摩王";
+	public static string m_Yuan = "元";
+
+	public static string m_DownLoadFaildInfo = "下载地图失败.\n请检查你的网络后重试.";
+
+	public static string m_Level = "等级";
+	public static string m_Forever = "永恒";
+	public static string m_fat = "精挑细选";
+	public static string m_mx = "冒险";
+	public static string m_blackHourse = "黑马";
+
+	public static string m_DongKu = "无名洞窟";
+
+	public static string m_Help = @" 帮助
+1.“加”键启动,“刹”键刹车。	
+2.方向键控制方向。          
+3.火箭为加速道具。          
+
+关于
+版本: 1.3.2
+发行商:Example Games Ltd.
+邮箱:support@publisher.example                  
+客服电话: 010-5550-1234                       
+
+
+
+";
+}

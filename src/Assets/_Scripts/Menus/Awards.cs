@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public class Awards : Menu
+{
+	public Awards()
+	{
+	}
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public class MaintainSize : MonoBehaviour {
+	
+	// Use this for initialization
+	void Start () {
+	}
+}

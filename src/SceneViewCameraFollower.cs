@@ -1,0 +1,9 @@
+using UnityEngine;
+
+/// <summary>
+/// Scene View Camera Follower
+/// </summary>
+[ExecuteInEditMode]
+public class SceneViewCameraFollower : MonoBehaviour
+{
+}

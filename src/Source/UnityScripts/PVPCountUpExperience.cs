@@ -1,0 +1,11 @@
+using UnityEngine;
+
+public class PVPCountUpExperience : MonoBehaviour
+{
+    public PVPCollect pvpCollectPopup;
+
+    public void StartCounting()
+    {
+        pvpCollectPopup.GainExperience();
+    }
+}

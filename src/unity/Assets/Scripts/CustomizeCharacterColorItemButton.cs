@@ -1,0 +1,17 @@
+using UnityEngine;
+
+public class CustomizeCharacterColorItemButton : MonoBehaviour {
+	[SerializeField] private UISprite background;
+
+	public void Init(Color32 primary, Color32 secondary, string purchaseId, string packName)
+	{
+		background.color = primary;
+
+		MenuButton menuButton = GetComponent<MenuButton>();
+		
+		menuButton.SetArgument(0, ColorUtil.ColorToHex(primary));
+		menuButton.SetArgument(1, ColorUtil.ColorToHex(secondary));
+		menuButton.SetArgument(2, purchaseId);
+		menuButton.SetArgument(3, packName);
+	}
+}
