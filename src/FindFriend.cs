@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using Drasania.Net;
-using Drasania.Net.Client;
+using static Drasania.Net.Client;
 using UnityEngine;
 
 public class FindFriend : Popup

@@ -28,7 +28,7 @@ namespace Drasania.Net
 		}
 
 		public Highscore(String userId, String facebookId, String twitterId, String twitterHandle,
-			String name, String username, long score, long? secondaryScore)
+			String name, String username, long score, long? secondaryScore = null)
 		{
 			this.userId = userId;
 			this.facebookId = facebookId;

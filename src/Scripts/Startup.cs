@@ -4,7 +4,6 @@ using Prime31;
 using System;
 using UnityEngine;
 using Drasania.Net;
-using Drasania.Net.Downloading;
 
 public class Startup : MonoBehaviour
 {

@@ -3,8 +3,6 @@ using Drasania;
 using System.Collections.Generic;
 
 using UnityEngine;
-using Drasania.GeoplanetOpenSource;
-using Drasania.Com.TurboCloud;
 using Achievements;
 
 public class DebugSettings : MonoBehaviour

@@ -214,22 +214,22 @@ public class ReplayBikeNode : BikeNode
 		ReplayBikeSprite rearWheel		= bikeSprites[(int)BikePart.RearWheel];
 		ReplayBikeSprite frontWheel		= bikeSprites[(int)BikePart.FrontWheel];
 		
-		ReplayBikeSprite rearRim		= bikeSprites[(int)BikePart.RearRim];
-		ReplayBikeSprite frontRim		= bikeSprites[(int)BikePart.FrontRim];
-		ReplayBikeSprite forks			= bikeSprites[(int)BikePart.Forks];
+		ReplayBikeSprite rearRim		= bikeSprites[(int)BikePart.RearSuspension];
+		ReplayBikeSprite frontRim		= bikeSprites[(int)BikePart.FrontSuspensionCover];
+		ReplayBikeSprite forks			= bikeSprites[(int)BikePart.FrontSuspension];
 		
 		ReplayBikeSprite head			= bikeSprites[(int)BikePart.Head];
-		ReplayBikeSprite torso			= bikeSprites[(int)BikePart.Torso];
+		ReplayBikeSprite torso			= bikeSprites[(int)BikePart.Body];
 		
-		ReplayBikeSprite rightUpperArm	= bikeSprites[(int)BikePart.RightUpperArm];
-		ReplayBikeSprite rightLowerArm	= bikeSprites[(int)BikePart.RightLowerArm];
-		ReplayBikeSprite rightThigh		= bikeSprites[(int)BikePart.RightThigh];
-		ReplayBikeSprite rightCalf		= bikeSprites[(int)BikePart.RightCalf];
+		ReplayBikeSprite rightUpperArm	= bikeSprites[(int)BikePart.RightShoulder];
+		ReplayBikeSprite rightLowerArm	= bikeSprites[(int)BikePart.RightHand];
+		ReplayBikeSprite rightThigh		= bikeSprites[(int)BikePart.RightLeg];
+		ReplayBikeSprite rightCalf		= bikeSprites[(int)BikePart.RightFoot];
 		
-		ReplayBikeSprite leftUpperArm	= bikeSprites[(int)BikePart.LeftUpperArm];
-		ReplayBikeSprite leftLowerArm	= bikeSprites[(int)BikePart.LeftLowerArm];
-		ReplayBikeSprite leftThigh		= bikeSprites[(int)BikePart.LeftThigh];
-		ReplayBikeSprite leftCalf		= bikeSprites[(int)BikePart.LeftCalf];
+		ReplayBikeSprite leftUpperArm	= bikeSprites[(int)BikePart.LeftShoulder];
+		ReplayBikeSprite leftLowerArm	= bikeSprites[(int)BikePart.LeftHand];
+		ReplayBikeSprite leftThigh		= bikeSprites[(int)BikePart.LeftLeg];
+		ReplayBikeSprite leftCalf		= bikeSprites[(int)BikePart.LeftFoot];
 
 		if (hasRider)
 		{

@@ -30,7 +30,7 @@ public static class SecurityUtil
             buf[d] ^= 0xA5;
     }
 
-    public static void FastEncrypt(string path)
+    public static void FastEncrypt(this string path)
 	{
         byte[] rBuf = new byte[4096];
 
@@ -47,7 +47,7 @@ public static class SecurityUtil
 
 
 
-    public static void FastEncrypt(Stream inStream, Stream outStream, int? length = null)
+    public static void FastEncrypt(this Stream inStream, Stream outStream, int? length = null)
 	{
 
         byte[] h = Encoding.ASCII.GetBytes(goodMusicGenre);
@@ -65,7 +65,7 @@ public static class SecurityUtil
 		outStream.Flush();
 	}
 
-	public static void FastDecrypt(string path)
+	public static void FastDecrypt(this string path)
 	{
 		byte[] rBuf = new byte[4096];
 
@@ -78,7 +78,7 @@ public static class SecurityUtil
 				StreamUtils.Copy(input, output, rBuf);
 		}
 	}
-	public static void FastDecrypt(Stream inStream, Stream outStream, int? length = null)
+	public static void FastDecrypt(this Stream inStream, Stream outStream, int? length = null)
 	{
         byte[] buffer = new byte[4096];
 

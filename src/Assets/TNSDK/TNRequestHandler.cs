@@ -10,7 +10,7 @@ namespace Drasania.Net
         public delegate void TNResponseDelegate(IDictionary<string, object> responseData, bool success, ResponseStatus status);
 		public delegate void TNResponseHTTPDelegate(IWWW www, bool success);
 
-        public static string turbonetUrl = "http://debug1.gameserver.example/";
+        public static string turbonetUrl = Environment.GetEnvironmentVariable("GAME_SERVER_URL") ?? "http://127.0.0.1:1/"; // the game server stand-in (stubs/Server); unset: a closed local port
         private readonly JSONRequestHandler jsonRequestHandler;
         private readonly HTTPRequestHandler httpRequestHandler;
 		// Turbonet request container

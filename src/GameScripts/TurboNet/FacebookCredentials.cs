@@ -2,7 +2,7 @@ using UnityEngine;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Rest;
+using Drasania.Net;
 
 namespace Drasania.Net {
     public class FacebookCredentials : Credentials {

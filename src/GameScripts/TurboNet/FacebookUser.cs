@@ -1,5 +1,5 @@
 using UnityEngine;
-using Rest;
+using Drasania.Net;
 
 namespace Drasania.Net {
     public class FacebookUser : User {

@@ -1,4 +1,4 @@
-using Controls;
+using static Controls;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

@@ -4,7 +4,7 @@ using System.Collections;
 using Drasania;
 
 using UnityEngine;
-using Drasania.ICSharpCode.SharpZipLib.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 
 public class InstallAssets : MonoBehaviour
 {

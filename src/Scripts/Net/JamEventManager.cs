@@ -7,7 +7,7 @@ using UnityEngine;
 namespace Drasania.Net
 {
 
-public partial class JamEventManager : global::Pollable
+public partial class JamEventManager : Pollable
 {
 	private const float retryDownloadAfterSeconds = 10f;
 

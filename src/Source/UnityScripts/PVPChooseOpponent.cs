@@ -1,7 +1,7 @@
 using System;
 using Drasania;
 using Drasania.Net;
-using Drasania.Net.Challenge;
+using User = Drasania.Net.Challenge.User;
 using UnityEngine;
 
 public class PVPChooseOpponent : Menu

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Drasania;
 using Drasania.Net;
-using Drasania.Net.Challenge;
+using static Drasania.Net.Challenge;
 using UnityEngine;
 
 public class PVPEndRace : Menu

@@ -1,5 +1,5 @@
 using Drasania.Net;
-using Drasania.Net.Challenge;
+using static Drasania.Net.Challenge;
 using UnityEngine;
 
 public class PVPMegaShowdown : Menu

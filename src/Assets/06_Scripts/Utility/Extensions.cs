@@ -83,7 +83,7 @@ public static class Extensions
     public static T GetValue<T>(this IDictionary<string, object> dict, string key)
     {
         object value = dict[ key ];
-        value = Convert.ChangeType(value, typeof(T));
+        value = value == null ? null : Convert.ChangeType(value, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
         return (T)value;
     }
 }

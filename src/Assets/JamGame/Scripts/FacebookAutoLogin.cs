@@ -1,11 +1,11 @@
 using System;
 using UnityEngine;
 
-using FacebookCredentials = Drasania.P31.FacebookCredentials;
-using FacebookLogin = Drasania.P31.FacebookLogin;
-using FBGraphRequestHandler = Drasania.P31.FBGraphRequestHandler;
-using ResponseStatus = Drasania.P31.ResponseStatus;
-using User = Drasania.P31.User;
+using FacebookCredentials = Drasania.Net.FacebookCredentials;
+using FacebookLogin = Drasania.Net.FacebookLogin;
+using FBGraphRequestHandler = Drasania.Net.FBGraphRequestHandler;
+using ResponseStatus = Drasania.Net.ResponseStatus;
+using User = Drasania.Net.User;
 
 namespace Drasania.Net
 {

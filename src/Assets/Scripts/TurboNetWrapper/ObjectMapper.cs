@@ -15,7 +15,7 @@ public sealed class IgnoreField : Attribute
 /// <summary>
 /// Field isn't necessary when mapping, this means it can be null. Otherwise, an exception will occur
 /// </summary>
-public sealed class OptionalField : Attribute
+public sealed class OptionalFieldAttribute : Attribute
 {
 }
 
@@ -80,7 +80,7 @@ public static class ObjectMapper
             object fieldData;
             if (!dict.TryGetValue(field.Name, out fieldData))
             {
-                if ( field.GetCustomAttributes(typeof(OptionalField), true).Length == 0)
+                if ( field.GetCustomAttributes(typeof(OptionalFieldAttribute), true).Length == 0)
                 {
                     throw new Exception("Failed to fetch '" + field.Name + "' (" + fieldType.Name + ") from dictionary");
                 }

@@ -4,7 +4,7 @@ using System.Security;
 using System.Security.Cryptography;
 using ModestTree;
 using Drasania.Net;
-using Drasania.Collections;
+using static Extensions;
 using UnityEngine;
 
 namespace Drasania.Net

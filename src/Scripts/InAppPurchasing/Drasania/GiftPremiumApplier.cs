@@ -1,5 +1,5 @@
 using UnityEngine;
-using Drasania.Net.PremiumJam;
+using static Drasania.Net.PremiumJam;
 
 internal class GiftPremiumApplier : MonoBehaviour
 {

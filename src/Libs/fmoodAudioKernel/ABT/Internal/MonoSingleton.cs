@@ -3,7 +3,7 @@ using UnityEngine;
 namespace FMOOD {
     namespace Internal {
         public abstract class MonoSingleton<T> : MonoBehaviour where T : MonoSingleton<T> {
-            private static T m_instance = null;
+            protected static T m_instance = null;
 
             public static T instance {
                 get {

@@ -1,3 +1,4 @@
+global using AchievementSystem = Achievements.AchievementSystem;
 using UnityEngine;
 using System.Collections.Generic;
 using System;
@@ -8,6 +9,7 @@ using System.Diagnostics;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Runtime.InteropServices;
 
+namespace Achievements {
 public class AchievementSystem : MonoSingleton<AchievementSystem>, Synchronizable {
 
 	public string pathProgressDirectory { get; private set; }
@@ -591,4 +593,5 @@ public class AchievementSystem : MonoSingleton<AchievementSystem>, Synchronizabl
 
 		LoadAchievements();
 	}
+}
 }

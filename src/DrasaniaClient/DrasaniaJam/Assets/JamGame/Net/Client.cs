@@ -4,12 +4,12 @@ using System.Collections.Generic;
 using UnityEngine;
 
 using Drasania;
-using Drasania.P31;
+using Drasania.Net;
 
-using GameCenterCredentials = Drasania.P31.GameCenterCredentials;
+using GameCenterCredentials = Drasania.Net.GameCenterCredentials;
 
-using AchievementProgress = Drasania.P31.AchievementProgress;
-using ScoreProgress = Drasania.P31.ScoreProgress;
+// using AchievementProgress = Drasania.P31.AchievementProgress; (no such class: unused)
+// using ScoreProgress = Drasania.P31.ScoreProgress; (no such class: unused)
 
 namespace Drasania.Net
 {

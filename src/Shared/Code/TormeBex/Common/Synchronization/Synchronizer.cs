@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 using Drasania.Net;
-using Drasania.Net.Client;
+using static Drasania.Net.Client;
 using TN = Drasania.Net;
 
 public class Synchronizer : MonoSingleton<Synchronizer> {

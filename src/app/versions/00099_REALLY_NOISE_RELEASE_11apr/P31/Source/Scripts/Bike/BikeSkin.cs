@@ -38,7 +38,7 @@ public class BikeSkin
 		this.partOverrideGroups = other.partOverrideGroups;
 	}
 
-	public BikeSkin(MutableDictionary composite, int? bikeId, int? riderId)
+	public BikeSkin(MutableDictionary composite, int? bikeId = null, int? riderId = null)
 	{
 		bikeId = ((bikeId == null) ? (int?)composite["bikeId"] : bikeId);
 		if (bikeId != null)
@@ -53,7 +53,7 @@ public class BikeSkin
 		this.SetupSkin(composite, bikeId.Value, riderId.Value);
 	}
 
-	public BikeSkin(int? bikeId, int? riderId, Dictionary<int, Dictionary<int, int>> partOverrideGroups, string numberPlateText = null)
+	public BikeSkin(int? bikeId, int? riderId = null, Dictionary<int, Dictionary<int, int>> partOverrideGroups = null, string numberPlateText = null)
 	{
 		this.numberPlateText = numberPlateText;
 		Action<MutableDictionary, MutableDictionary> action = delegate(MutableDictionary from, MutableDictionary to)

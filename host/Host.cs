@@ -1,0 +1,49 @@
+using System;
+using System.Reflection;
+using UnityEngine;
+
+// Does Unity's part for the game's first scene: builds its objects (Startup and its loading screen),
+// runs the frame loop for a number of frames (argument, default 600) or until the game quits or bails out, then quits.
+// The log goes to stdout; the exit code is 1 when the start-up bailed out.
+public static class Host
+{
+	public static int Main(string[] args)
+	{
+		int frames = args.Length > 0 ? int.Parse(args[0]) : 600;
+
+		GameObject loading = new GameObject("LoadingScreen");
+		loading.tag = "LoadingScreen";
+		loading.SetActive(false);
+		LoadingScreen loadingScreen = loading.AddComponent<LoadingScreen>();
+		SetField(loadingScreen, "loadingLabel", AddChild<UILabel>(loading, "Label"));
+		SetField(loadingScreen, "bikeSprite", AddChild<UISprite>(loading, "Bike"));
+		SetField(loadingScreen, "eventBackground", AddChild<UITexture>(loading, "Background"));
+
+		GameObject scene = new GameObject("Startup");
+		scene.SetActive(false);
+		SetField(scene.AddComponent<Startup>(), "loadingScreen", loadingScreen);
+		scene.SetActive(true);
+
+		for (int i = 0; i < frames && !Application.quitRequested && Bailout.exception == null; i++)
+			FrameLoop.RunFrame();
+
+		// Quitting, as a player does: scripts hear OnApplicationQuit, then PlayerPrefs are written.
+		FrameLoop.SendToAll("OnApplicationQuit");
+		PlayerPrefs.Save();
+
+		return Bailout.exception == null ? 0 : 1;
+	}
+
+	static T AddChild<T>(GameObject parent, string name) where T : Component
+	{
+		GameObject child = new GameObject(name);
+		child.transform.parent = parent.transform;
+		return child.AddComponent<T>();
+	}
+
+	// What Unity's scene loading does for a serialized field.
+	static void SetField(object target, string name, object value)
+	{
+		target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
+	}
+}

@@ -1,0 +1,14 @@
+namespace Drasania.Net
+{
+    public class GameCircleCredentials : IdProviderCredentials
+    {
+        public GameCircleCredentials(string playerId, string alias) : base(playerId, alias)
+        {
+        }
+
+        public override string providerName
+        {
+            get { return "GameCircle"; }
+        }
+    }
+}

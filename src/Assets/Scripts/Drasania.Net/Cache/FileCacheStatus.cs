@@ -1,0 +1,14 @@
+namespace Drasania.Net
+{
+    /// <summary>
+    /// How a FileCached refresh ended: Retrying means it failed but the cache still has its earlier item
+    /// to show and will try again.
+    /// </summary>
+    public enum FileCacheStatus
+    {
+        Success,
+        Retrying,
+        ConnectionFailed,
+        Failed
+    }
+}

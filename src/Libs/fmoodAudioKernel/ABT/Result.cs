@@ -1,0 +1,5 @@
+namespace FMOOD {
+    public enum Result {
+        OK
+    }
+}

@@ -1,0 +1,121 @@
+// Stand-in for UnityEngine.Animation, AnimationState and AnimationClip (Unity engine, not available here):
+// clips have a length and no curves; a playing state advances its time each frame by speed and stops at the
+// clip's end (or its start when played backwards).
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class AnimationClip : Object
+    {
+        public float length { get; set; }
+    }
+
+    public class AnimationState
+    {
+        internal AnimationState(AnimationClip clip, string name)
+        {
+            this.clip = clip;
+            this.name = name;
+        }
+
+        public AnimationClip clip { get; private set; }
+        public string name { get; set; }
+        public bool enabled { get; set; }
+        public float weight { get; set; }
+        public float speed { get; set; } = 1f;
+        public float time { get; set; }
+        public float length { get { return clip.length; } }
+        public float normalizedTime
+        {
+            get { return length > 0f ? time / length : 1f; }
+            set { time = value * length; }
+        }
+    }
+
+    public class Animation : Behaviour
+    {
+        readonly List<AnimationState> states = new List<AnimationState>();
+
+        public AnimationClip clip { get; set; }
+        public bool playAutomatically { get; set; } = true;
+
+        public AnimationState this[string name] { get { return states.Find(s => s.name == name); } }
+
+        public bool isPlaying { get { return states.Exists(s => s.enabled); } }
+
+        public bool IsPlaying(string name)
+        {
+            AnimationState s = this[name];
+            return s != null && s.enabled;
+        }
+
+        public void AddClip(AnimationClip clip, string newName)
+        {
+            states.RemoveAll(s => s.name == newName);
+            states.Add(new AnimationState(clip, newName));
+        }
+
+        public AnimationClip GetClip(string name)
+        {
+            AnimationState s = this[name];
+            return s != null ? s.clip : null;
+        }
+
+        public bool Play()
+        {
+            return clip != null && Play(clip.name);
+        }
+
+        public bool Play(string animation)
+        {
+            if (this[animation] == null && clip != null && clip.name == animation) AddClip(clip, animation);
+            AnimationState state = this[animation];
+            if (state == null || !isActiveAndEnabled) return false;
+            foreach (AnimationState s in states)
+                if (s != state) Halt(s);
+            state.enabled = true;
+            state.weight = 1f;
+            return true;
+        }
+
+        public void Stop()
+        {
+            foreach (AnimationState s in states) Halt(s);
+        }
+
+        static void Halt(AnimationState s)
+        {
+            s.enabled = false;
+            s.weight = 0f;
+            s.time = 0f;
+        }
+
+        void OnEnable()
+        {
+            if (playAutomatically) Play();
+        }
+
+        void Update()
+        {
+            foreach (AnimationState s in states.ToArray())
+            {
+                if (!s.enabled) continue;
+                s.time += Time.deltaTime * s.speed;
+                if ((s.speed > 0f && s.time >= s.length) || (s.speed < 0f && s.time <= 0f)) Halt(s);
+            }
+        }
+    }
+
+    public class Animator : Behaviour
+    {
+        readonly Dictionary<string, bool> bools = new Dictionary<string, bool>();
+
+        public bool GetBool(string name)
+        {
+            bool value;
+            return bools.TryGetValue(name, out value) && value;
+        }
+
+        public void SetBool(string name, bool value) { bools[name] = value; }
+    }
+}

@@ -1,0 +1,74 @@
+// Stand-in for UnityEngine.Renderer, MeshRenderer and MeshFilter (Unity engine, not available here): they keep
+// their material and mesh; nothing is drawn. Reading renderer.material gives this renderer its own copy, as in
+// Unity; isVisible says whether an enabled camera has the object in view.
+namespace UnityEngine
+{
+    public class Renderer : Component
+    {
+        Material m_shared;
+        bool instanced;
+
+        public bool enabled { get; set; } = true;
+        public bool castShadows { get; set; } = true;
+        public bool receiveShadows { get; set; } = true;
+
+        public Material sharedMaterial
+        {
+            get { return m_shared; }
+            set
+            {
+                m_shared = value;
+                instanced = false;
+            }
+        }
+
+        public Material material
+        {
+            get
+            {
+                if (!instanced && m_shared != null)
+                {
+                    m_shared = new Material(m_shared) { name = m_shared.name + " (Instance)" };
+                    instanced = true;
+                }
+                return m_shared;
+            }
+            set
+            {
+                m_shared = value;
+                instanced = true;
+            }
+        }
+
+        public bool isVisible
+        {
+            get
+            {
+                if (!enabled || !gameObject.activeInHierarchy) return false;
+                MeshFilter filter = GetComponent<MeshFilter>();
+                Vector3 center = filter != null ? transform.TransformPoint(filter.mesh.bounds.center) : transform.position;
+                foreach (Camera cam in FindObjectsOfType<Camera>())
+                {
+                    Vector3 v = cam.WorldToViewportPoint(center);
+                    if (v.x >= 0f && v.x <= 1f && v.y >= 0f && v.y <= 1f && v.z >= cam.nearClipPlane && v.z <= cam.farClipPlane) return true;
+                }
+                return false;
+            }
+        }
+    }
+
+    public class MeshRenderer : Renderer
+    {
+    }
+
+    public class MeshFilter : Component
+    {
+        Mesh m_mesh;
+
+        public Mesh mesh
+        {
+            get { return m_mesh ?? (m_mesh = new Mesh()); }
+            set { m_mesh = value; }
+        }
+    }
+}
