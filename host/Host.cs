@@ -1,8 +1,11 @@
 using System;
 using System.Reflection;
+using Drasania.Net;
+using GameServer;
 using UnityEngine;
 
-// Does Unity's part for the game's first scene: builds its objects (Startup and its loading screen),
+// Does Unity's part for the game's first scene: builds its objects (Startup and its loading screen), with the game
+// server's stand-in started and the game pointed at it,
 // runs the frame loop for a number of frames (argument, default 600) or until the game quits or bails out, then quits.
 // The log goes to stdout; the exit code is 1 when the start-up bailed out.
 public static class Host
@@ -10,6 +13,10 @@ public static class Host
 	public static int Main(string[] args)
 	{
 		int frames = args.Length > 0 ? int.Parse(args[0]) : 600;
+
+		GameServerStandIn server = new GameServerStandIn();
+		server.Start();
+		TNRequestHandler.turbonetUrl = server.Url;
 
 		GameObject loading = new GameObject("LoadingScreen");
 		loading.tag = "LoadingScreen";
@@ -30,6 +37,7 @@ public static class Host
 		// Quitting, as a player does: scripts hear OnApplicationQuit, then PlayerPrefs are written.
 		FrameLoop.SendToAll("OnApplicationQuit");
 		PlayerPrefs.Save();
+		server.Stop();
 
 		return Bailout.exception == null ? 0 : 1;
 	}

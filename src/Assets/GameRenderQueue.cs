@@ -59,4 +59,5 @@ public enum GameRenderQueue
     MenuBike = 3999,
     Overlay = 4000,
     DebugOverlay = 4001,
+    BikeDebugLines = 4002,
 }

@@ -1,7 +1,8 @@
 using System;
 using System.IO;
 
-using Drasania.ICSharpCode.SharpZipLib.Core;
+using ICSharpCode.SharpZipLib.Core;
+using ICSharpCode.SharpZipLib.BZip2;
 
 namespace Drasania.ICSharpCode.SharpZipLib.BZip2
 {

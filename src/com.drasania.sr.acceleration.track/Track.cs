@@ -9,7 +9,7 @@ public abstract class Track : MonoBehaviour {
 	[NonSerialized]
 	public IntPtr physicsPtr;
 
-	public Bounds driveAreaBounds { get; protected set; }
+	public Bounds driveAreaBounds;
 	protected Vector3[] driveAreaVertices;
 	protected Vector2[] driveAreaTexCoords;
 	protected Color[] driveAreaColors;

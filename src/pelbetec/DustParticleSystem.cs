@@ -142,7 +142,7 @@ public class DustParticleSystem : MonoBehaviour
 		Vector3			trueVelocity	= velocity * Time.deltaTime;
 		Color32			color;
 		
-		if (Platform.device.wantedQuality <= Platform.Quality.VeryLow)
+		if (Platform.device.wantedQuality <= Platform.Unity_LowQuality)
 		{
 			color						= track.GetLightColorAt(position.x + 10 * trueVelocity.x);
 			color.r						= (byte)(color.r * dustColor.r / 255);

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.AndroidJavaObject / AndroidJavaClass (Unity engine, not available here): on this
+// Stand-in for UnityEngine.AndroidJavaObject / AndroidJavaClass / AndroidJNIHelper (Unity engine, not available here): on this
 // desktop player there is no Java VM; calls are logged and fields read as their type's default.
 namespace UnityEngine
 {
@@ -19,5 +19,10 @@ namespace UnityEngine
     public class AndroidJavaClass : AndroidJavaObject
     {
         public AndroidJavaClass(string className) : base(className) { }
+    }
+
+    public static class AndroidJNIHelper
+    {
+        public static bool debug { get; set; }
     }
 }

@@ -12,8 +12,11 @@ namespace UnityEngine
 
     public class AnimationState
     {
-        internal AnimationState(AnimationClip clip, string name)
+        internal readonly Animation owner;
+
+        internal AnimationState(Animation owner, AnimationClip clip, string name)
         {
+            this.owner = owner;
             this.clip = clip;
             this.name = name;
         }
@@ -34,7 +37,18 @@ namespace UnityEngine
 
     public class Animation : Behaviour
     {
-        readonly List<AnimationState> states = new List<AnimationState>();
+        List<AnimationState> m_states = new List<AnimationState>();
+
+        // A copied Animation starts with the original's states; it gets its own on first use.
+        List<AnimationState> states
+        {
+            get
+            {
+                if (m_states.Count > 0 && m_states[0].owner != this)
+                    m_states = m_states.ConvertAll(s => new AnimationState(this, s.clip, s.name) { speed = s.speed, time = s.time, enabled = s.enabled, weight = s.weight });
+                return m_states;
+            }
+        }
 
         public AnimationClip clip { get; set; }
         public bool playAutomatically { get; set; } = true;
@@ -52,7 +66,7 @@ namespace UnityEngine
         public void AddClip(AnimationClip clip, string newName)
         {
             states.RemoveAll(s => s.name == newName);
-            states.Add(new AnimationState(clip, newName));
+            states.Add(new AnimationState(this, clip, newName));
         }
 
         public AnimationClip GetClip(string name)

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.AudioClip and AudioSource (Unity engine, not available here): no sound is made.
+// Stand-in for UnityEngine.AudioClip, AudioSource and AudioListener (Unity engine, not available here): no sound is made.
 // A clip knows its length (read from WAV data); a source keeps its settings and "plays" its clip for the
 // clip's length (scaled by pitch), or forever when looping.
 using System;
@@ -75,5 +75,10 @@ namespace UnityEngine
             if (loop) time = clip.length > 0f ? Mathf.Repeat(time, clip.length) : 0f;
             else Stop();
         }
+    }
+
+    // The ears of the scene; with no sound made it has nothing more to do.
+    public class AudioListener : Behaviour
+    {
     }
 }

@@ -12,6 +12,7 @@ namespace UnityEngine
         readonly Transform m_transform;
         bool m_active = true;
         internal bool dontDestroyOnLoad;
+        bool dying;
 
         public GameObject() : this("New Game Object") { }
 
@@ -33,8 +34,12 @@ namespace UnityEngine
         public GameObject gameObject { get { return this; } }
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
+        public bool isStatic { get; set; }
         public bool activeSelf { get { return m_active; } }
-        public bool activeInHierarchy { get { return m_active && !destroyed && (m_transform.parent == null || m_transform.parent.gameObject.activeInHierarchy); } }
+        public bool activeInHierarchy { get { return m_active && !dying && (m_transform.parent == null || m_transform.parent.gameObject.activeInHierarchy); } }
+
+        public Animation animation { get { return GetComponent<Animation>(); } }
+        public Renderer renderer { get { return GetComponent<Renderer>(); } }
 
         public bool CompareTag(string tag) { return this.tag == tag; }
 
@@ -133,6 +138,13 @@ namespace UnityEngine
             if (!received && options == SendMessageOptions.RequireReceiver) Debug.LogError("SendMessage " + methodName + " has no receiver!");
         }
 
+        public T GetComponentInParent<T>()
+        {
+            for (Transform t = m_transform; t != null; t = t.parent)
+                if (t.gameObject.activeInHierarchy && t.gameObject.GetComponent(typeof(T)) is Component c) return (T)(object)c;
+            return default(T);
+        }
+
         // Unity's Find: an active object by name, or by path ("a/b/c", "/root/child").
         public static GameObject Find(string name)
         {
@@ -161,7 +173,9 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (destroyed) return;
-            if (activeInHierarchy) Activate(false);
+            bool was = activeInHierarchy;
+            dying = true;
+            if (was) Activate(false);
             DestroyTree();
             if (m_transform.parent != null) m_transform.parent.children.Remove(m_transform);
             m_transform.parentInternal = null;

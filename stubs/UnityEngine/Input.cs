@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.Input (Unity engine, not available here): a device with nothing pressed, whose state
-// the host or a test sets (SetButton, SetKey, SetMouseButton, SetAxis, SetTouches, mousePosition, acceleration).
+// the host or a test sets (SetButton, SetKey, SetMouseButton, SetAxis, SetTouches, mousePosition, acceleration,
+// joystickNames).
 // A change made between frames is seen by the next frame: GetXxxDown/Up answer true during that frame only.
 using System.Collections.Generic;
 
@@ -31,6 +32,9 @@ namespace UnityEngine
 
         public static Vector3 mousePosition { get; set; }
         public static Vector3 acceleration { get; set; }
+        public static string[] joystickNames { get; set; } = new string[0];
+
+        public static string[] GetJoystickNames() { return (string[])joystickNames.Clone(); }
 
         static void Set(string key, bool down)
         {
@@ -44,6 +48,12 @@ namespace UnityEngine
         {
             Switch s;
             return buttons.TryGetValue(key, out s) && s.down;
+        }
+
+        static bool Pressed(string key)
+        {
+            Switch s;
+            return buttons.TryGetValue(key, out s) && s.down && s.frame == Time.frameCount;
         }
 
         static bool Released(string key)
@@ -69,6 +79,7 @@ namespace UnityEngine
         }
 
         public static bool GetButton(string buttonName) { return Held("button:" + buttonName); }
+        public static bool GetButtonDown(string buttonName) { return Pressed("button:" + buttonName); }
         public static bool GetButtonUp(string buttonName) { return Released("button:" + buttonName); }
         public static bool GetKeyUp(KeyCode key) { return Released("key:" + key); }
         public static bool GetMouseButtonUp(int button) { return Released("mouse:" + button); }

@@ -38,6 +38,7 @@ namespace UnityEngine
             map[original.transform] = go.transform;
             go.tag = original.tag;
             go.layer = original.layer;
+            go.isStatic = original.isStatic;
             go.SetActiveSilently(original.activeSelf);
             go.transform.localPosition = original.transform.localPosition;
             go.transform.localRotation = original.transform.localRotation;
@@ -47,6 +48,7 @@ namespace UnityEngine
                 if (!c || c is Transform) continue;
                 Component cc = (Component)Activator.CreateInstance(c.GetType(), true);
                 go.Attach(cc);
+                if (c is Behaviour b) ((Behaviour)cc).enabled = b.enabled;
                 map[c] = cc;
             }
             foreach (Transform child in original.transform.children)

@@ -40,6 +40,7 @@ namespace UnityEngine
         }
 
         public void Clear() { particles.Clear(); }
+        public void Clear(bool withChildren) { particles.Clear(); }
 
         public void Emit(Particle particle) { particles.Add(particle); }
 

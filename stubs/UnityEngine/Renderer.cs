@@ -1,12 +1,12 @@
 // Stand-in for UnityEngine.Renderer, MeshRenderer and MeshFilter (Unity engine, not available here): they keep
 // their material and mesh; nothing is drawn. Reading renderer.material gives this renderer its own copy, as in
-// Unity; isVisible says whether an enabled camera has the object in view.
+// Unity (a filter's mesh likewise); isVisible says whether an enabled camera has the object in view.
 namespace UnityEngine
 {
     public class Renderer : Component
     {
         Material m_shared;
-        bool instanced;
+        Renderer instanceOwner;
 
         public bool enabled { get; set; } = true;
         public bool castShadows { get; set; } = true;
@@ -18,7 +18,7 @@ namespace UnityEngine
             set
             {
                 m_shared = value;
-                instanced = false;
+                instanceOwner = null;
             }
         }
 
@@ -26,17 +26,17 @@ namespace UnityEngine
         {
             get
             {
-                if (!instanced && m_shared != null)
+                if (instanceOwner != this && m_shared != null)
                 {
                     m_shared = new Material(m_shared) { name = m_shared.name + " (Instance)" };
-                    instanced = true;
+                    instanceOwner = this;
                 }
                 return m_shared;
             }
             set
             {
                 m_shared = value;
-                instanced = true;
+                instanceOwner = this;
             }
         }
 
@@ -46,7 +46,7 @@ namespace UnityEngine
             {
                 if (!enabled || !gameObject.activeInHierarchy) return false;
                 MeshFilter filter = GetComponent<MeshFilter>();
-                Vector3 center = filter != null ? transform.TransformPoint(filter.mesh.bounds.center) : transform.position;
+                Vector3 center = filter != null && filter.current != null ? transform.TransformPoint(filter.current.bounds.center) : transform.position;
                 foreach (Camera cam in FindObjectsOfType<Camera>())
                 {
                     Vector3 v = cam.WorldToViewportPoint(center);
@@ -64,11 +64,24 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         Mesh m_mesh;
+        MeshFilter meshOwner;
 
+        internal Mesh current { get { return m_mesh; } }
+
+        // A copied object's filter still points at the original's mesh; it gets its own copy when first used.
         public Mesh mesh
         {
-            get { return m_mesh ?? (m_mesh = new Mesh()); }
-            set { m_mesh = value; }
+            get
+            {
+                if (meshOwner != this) m_mesh = m_mesh == null ? new Mesh() : Instantiate(m_mesh);
+                meshOwner = this;
+                return m_mesh;
+            }
+            set
+            {
+                m_mesh = value;
+                meshOwner = this;
+            }
         }
     }
 }

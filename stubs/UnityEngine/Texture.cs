@@ -60,10 +60,32 @@ namespace UnityEngine
             return true;
         }
 
+        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
+        {
+            Color[] block = new Color[blockWidth * blockHeight];
+            for (int j = 0; j < blockHeight; j++)
+                for (int i = 0; i < blockWidth; i++)
+                    block[j * blockWidth + i] = pixels[(y + j) * width + x + i];
+            return block;
+        }
+
+        public void SetPixels(Color[] colors) { SetPixels(0, 0, width, height, colors); }
+
+        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
+        {
+            if (colors.Length < blockWidth * blockHeight) throw new ArgumentException("Array size must be at least width*height");
+            for (int j = 0; j < blockHeight; j++)
+                for (int i = 0; i < blockWidth; i++)
+                    pixels[(y + j) * width + x + i] = colors[j * blockWidth + i];
+        }
+
+        // Uploads to the graphics card in Unity; pixels here are already in their final place.
+        public void Apply() { }
+
         public byte[] EncodeToPNG() { return PngCodec.Encode(width, height, pixels); }
 
         // Shelf-packs the textures into this one (halving them until they fit in maxSize) and returns their UV rects.
-        public Rect[] PackTextures(Texture2D[] textures, int padding, int maximumAtlasSize, bool makeNoLongerReadable)
+        public Rect[] PackTextures(Texture2D[] textures, int padding, int maximumAtlasSize, bool makeNoLongerReadable = false)
         {
             for (float scale = 1f; ; scale *= 0.5f)
             {

@@ -92,7 +92,7 @@ public abstract class Bike : MonoBehaviour
         }
     }
 
-    public void Setup(Track track, MutableDictionary environmentInfo, int bikeClass, Color? color = null)
+    public void Setup(Track track, MutableDictionary environmentInfo, int bikeClass = 0, Color? color = null)
     {
         DebugSettings debug = DebugSettings.instance;
         

@@ -396,10 +396,10 @@ public class Sprite : MonoBehaviour
             //recalculate the bounds, keeping z present for 3D sprites.
             Bounds meshBounds = this.m_mesh.bounds;
             Vector3 center = meshBounds.center;
-            Vector3 size = meshBounds.size;
-            size.z = this.boundsOffsetZ;
+            Vector3 boundsSize = meshBounds.size;
+            boundsSize.z = this.boundsOffsetZ;
             center.z = this.boundsOffsetZ / 2;
-            meshBounds.size = size;
+            meshBounds.size = boundsSize;
             meshBounds.center = center;
             this.m_mesh.bounds = meshBounds;
         }

@@ -46,7 +46,7 @@ public static class ObjectMapper
     /// <typeparam name="T">Type to convert into.</typeparam>
     /// <param name="dict">The dictionary to use.</param>
     /// <returns>A new instance of T, filled in with information</returns>
-    public static T Map<T> ( IDictionary<string, object> dict, params CustomMapRule[] customRules ) where T : new()
+    public static T Map<T> ( this IDictionary<string, object> dict, params CustomMapRule[] customRules ) where T : new()
     {
         return (T)Map(typeof(T), dict, customRules);
     }

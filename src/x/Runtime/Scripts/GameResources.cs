@@ -59,7 +59,7 @@ public class GameResources {
 	public static void DownloadExtraBundles()
 	{
 		if (extraBundleA != null &&
-		    extraBundleA.status == AssetBundleDownload.Status.Standby) {
+		    extraBundleA.status == AssetBundleDownload.Status.Idle) {
 			extraBundleA.Download();
 		}
 	}

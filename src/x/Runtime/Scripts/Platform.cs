@@ -119,7 +119,7 @@ public static class Platform
 			} 
 		}
 
-		if (DebugSettings.instance.graphicQualityOverride != DebugSettings.OverrideQuality.Default) {
+		if (DebugSettings.instance.graphicQualityOverride != DebugSettings.OverrideQuality.DontOverride) {
 			switch(DebugSettings.instance.graphicQualityOverride) {
 			case DebugSettings.OverrideQuality.High:
 				quality = device.wantedQuality = Unity_HighQuality;

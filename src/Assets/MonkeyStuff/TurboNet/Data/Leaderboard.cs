@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Drasania.Net
 {
-	public class Leaderboard : IEnumerable< Highscore >
+	public partial class Leaderboard : IEnumerable< Highscore >
 	{
 		public Leaderboard( string boardId )
 		{

@@ -1,4 +1,5 @@
 using UnityEngine;
+using StateChanges;
 
 public class UnlockedBike : Menu
 {
