@@ -2,7 +2,7 @@ using UnityEngine;
 using System.Collections.Generic;
 using System;
 
-using Drasania.Analytics;
+using static GameAnalytics;
 
 public class PVPPauseMenu : PauseMenu {
     [SerializeField]

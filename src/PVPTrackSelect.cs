@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-using Drasania.Analytics;
+using static GameAnalytics;
 
 public class PVPTrackSelect : Popup {
     [SerializeField]

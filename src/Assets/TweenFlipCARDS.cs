@@ -159,7 +159,7 @@ public class TweenFlipCARDS : MonoBehaviour
                     Purchases.instance.AddRocket(500);
                     break;
                 case "12":
-                    Unibiller.biller.pursdasdasd("com.example.racinggame.pvpreward.bike_skin.a");
+                    Unibiller.biller.purchase("com.example.racinggame.pvpreward.bike_skin.a");
                     break;
                 default:
                     break;

@@ -9,6 +9,10 @@ public class AdManager : MonoSingleton<AdManager>
 	private readonly List<AdNetwork> networks = new List<AdNetwork>();
 	private DateTime lastAdTime = DateTime.MinValue;
 
+	// False while something else (an alert) has the screen.
+	public bool mayShowAds = true;
+	public int numStartedRaces;
+
 	protected override void Init()
 	{
 		DontDestroyOnLoad(gameObject);
@@ -84,13 +88,16 @@ public class AdManager : MonoSingleton<AdManager>
 		});
 	}
 
-	public bool ShowAd(string location, Action onClosed)
+	// Shows an ad if this location may have one now; onDone runs when it closes, or at once if none was shown.
+	public bool ShowAd(string location, Action onDone = null)
 	{
-		if (!IsAllowedToShowAd(location))
-			return false;
-		AdNetwork network = networks.Find(n => n.hasInterstitial);
+		AdNetwork network = IsAllowedToShowAd(location) ? networks.Find(n => n.hasInterstitial) : null;
 		if (network == null)
+		{
+			if (onDone != null)
+				onDone();
 			return false;
+		}
 
 		int day, numAds;
 		GamePrefs.GetNumAdsDuringDay(out day, out numAds);
@@ -101,8 +108,8 @@ public class AdManager : MonoSingleton<AdManager>
 		MonoSingleton<GameSoundManager>.instance.adIsShowing = true;
 		network.ShowInterstitial(location, () => {
 			MonoSingleton<GameSoundManager>.instance.adIsShowing = false;
-			if (onClosed != null)
-				onClosed();
+			if (onDone != null)
+				onDone();
 		});
 		return true;
 	}
@@ -112,6 +119,8 @@ public class AdManager : MonoSingleton<AdManager>
 		DebugSettings settings = DebugSettings.instance;
 		if (settings.alwaysShowAds)
 			return true;
+		if (!mayShowAds || numStartedRaces < GameABTests.minStartedRacesForAds)
+			return false;
 		if (!settings.activateAllAdLocations && !GameABTests.IsAdLocationEnabled(location))
 			return false;
 		if (!GameABTests.enableAdsForBuyers && MonoSingleton<Purchases>.instance.HasBoughtAnything())

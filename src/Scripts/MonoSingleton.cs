@@ -13,6 +13,12 @@ public abstract class MonoSingleton<T> : FMOOD.Internal.MonoSingleton<T> where T
 		}
 	}
 
+	// The instance if there is one, without making one.
+	public static T weakInstance
+	{
+		get { return hasInstance ? m_instance : null; }
+	}
+
 	public static void EnsureExistance()
 	{
 		if (instance == null)

@@ -40,6 +40,7 @@ namespace UnityEngine
 
         public Animation animation { get { return GetComponent<Animation>(); } }
         public Renderer renderer { get { return GetComponent<Renderer>(); } }
+        public Collider collider { get { return GetComponent<Collider>(); } }
 
         public bool CompareTag(string tag) { return this.tag == tag; }
 

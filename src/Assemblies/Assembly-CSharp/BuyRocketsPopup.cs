@@ -280,7 +280,7 @@ public class BuyRocketsPopup : Popup
 		MonoSingleton<AdManager>.instance.ShowAd("Exit Buy Rockets");
 	}
 
-	public void Initpopup(string titles, string oneProduct, string twoProduct, string threeProduct, string oneprice, string twoprice, string threeprice)
+	public void Initpopup(string titles, string oneProduct, string twoProduct, string threeProduct, string oneprice, string twoprice, string threeprice = null)
 	{
 		title_1.text = titles;
 		Debug.Log("___________packageNumRockets＝" + packageNumRockets.Length);

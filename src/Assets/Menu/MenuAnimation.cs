@@ -65,7 +65,7 @@ public class MenuAnimation : MonoBehaviour
   }
 
   // callback: is called after all animations has been played
-  public static ActiveAnimation PlayAnimations(GameObject objectToAnimate, Direction dir, float delay, EventDelegate onFinished = null)
+  public static ActiveAnimation PlayAnimations(GameObject objectToAnimate, Direction dir, float delay = 0f, EventDelegate onFinished = null)
   {
     return PlayAnimations(new GameObject[] { objectToAnimate }, dir, delay, onFinished);
   }

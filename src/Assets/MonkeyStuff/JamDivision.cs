@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using UnityEngine;
 
 namespace Drasania.Net
 {
@@ -44,7 +45,7 @@ namespace Drasania.Net
 				}
 				catch (Exception e)
 				{
-					UnityEngine.Debug.LogWarning("Could not read the jam division: " + e.Message);
+					Debug.LogWarning("Could not read the jam division: " + e.Message);
 				}
 			}
 		}
@@ -60,7 +61,7 @@ namespace Drasania.Net
 			if (lastGlobalRank.HasValue && lastGlobalNumScores.HasValue && lastGlobalNumScores.Value > 0)
 			{
 				int tenth = (int)(10 * lastGlobalRank.Value / lastGlobalNumScores.Value);
-				division = Math.Max(1, Math.Min(10, 1 + tenth));
+				division = Mathf.Clamp(1 + tenth, 1, 10);
 			}
 			isNewDivision = true;
 		}
@@ -162,7 +163,7 @@ namespace Drasania.Net
 			}
 			catch (Exception e)
 			{
-				UnityEngine.Debug.LogWarning("Could not save the jam division: " + e.Message);
+				Debug.LogWarning("Could not save the jam division: " + e.Message);
 			}
 		}
 

@@ -19,7 +19,7 @@ public class Purchases : MonoSingleton<Purchases>, Synchronizable
 		Apple,
 		Google,
 		Amazon,
-		None
+		None, Gift, NotSpecified
 	}
 	
 	public static Purchases instence;

@@ -2,6 +2,7 @@ using System;
 using Drasania;
 using Drasania.Net;
 using User = Drasania.Net.Challenge.User;
+using Status = Drasania.Net.Challenge.Status;
 using UnityEngine;
 
 public class PVPChooseOpponent : Menu

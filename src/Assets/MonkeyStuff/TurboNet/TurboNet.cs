@@ -396,6 +396,7 @@ public class TurboNet : MonoSingleton<TurboNet>
         AuthenticatedClient.RequestSucceededDelegate onUploaded = () => {
             scoreUploadClient = null;
             score.uploaded = true;
+            leaderboardManager.OnScoreUploaded(score.boardIds);
             SaveScores();
         };
         scoreUploadClient = InstantiateAuthenticatedClient();

@@ -103,7 +103,7 @@ public class PushNotificationListener
 			{
 				return false;
 			}
-			IPopup ipopup = instance2.Peek();
+			Popup ipopup = instance2.Peek();
 			if (ipopup is ActivityPopup)
 			{
 				return false;

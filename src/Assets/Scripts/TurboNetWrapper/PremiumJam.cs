@@ -14,7 +14,7 @@ public class PremiumJam : Pollable {
 		this.cachedJamRound = jamManager.cachedJamRound;
 	}
 	
-	public void SavePurchase(long numRounds, PurchaseReceipt receipt, string giftCode) {
+	public void SavePurchase(long numRounds, PurchaseReceipt receipt, string giftCode = null) {
 		var request = new PurchasePremiumRoundsRequest();
 		Purchases.Store store = (receipt == null ? Purchases.Store.Gift : receipt.store);
 		request.premiumRoundsPurchased = numRounds;

@@ -5,7 +5,8 @@ using UnityEngine;
 // The player's settings (sound, controls, gamepad), kept in PlayerPrefs.
 public class Config
 {
-    public enum JoystickType { Unknown, MFi, PS3 }
+    // None: a controller that is not recognised, so its buttons are bound by the player.
+    public enum JoystickType { None, MFi, PS3, Unknown = None }
 
     private static Config m_instance;
     public static Config instance
@@ -62,7 +63,7 @@ public class Config
             return JoystickType.PS3;
         if (n.Contains("MFI"))
             return JoystickType.MFi;
-        return JoystickType.Unknown;
+        return JoystickType.None;
     }
 
     private static bool Get(string key, bool defaultValue)

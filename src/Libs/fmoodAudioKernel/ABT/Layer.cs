@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using FMOOD.Internal;
+using Range = FMOOD.Internal.Range;
 using UnityEngine;
 
 namespace FMOOD {

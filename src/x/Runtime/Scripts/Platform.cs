@@ -14,6 +14,11 @@ public static class Platform
 		public int maxParticlesOthers;
 		public bool shouldUpdateDustColor;
 		public float doodadSpacingMultiplier;
+
+		public static class Quality
+		{
+			public const int Low = Unity_LowQuality, Medium = Unity_MediumQuality, High = Unity_HighQuality;
+		}
 		
 		public Device()
 		{

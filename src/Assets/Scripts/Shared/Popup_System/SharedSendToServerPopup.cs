@@ -11,11 +11,11 @@ public class SharedSendToServerPopup
 	public bool isShowing { get { return popup != null; } }
 	public bool isFailure { get { return popup != null && popup.isFailure; } }
 
-	public void Show(Action onTryAgain=null, Action onCancel=null, Action onUpdate=null)
+	public void Show(Action retryAction=null, Action onCancel=null, Action closeAction=null)
 	{
-		this.onTryAgain = onTryAgain;
+		this.onTryAgain = retryAction;
 		this.onCancel = onCancel;
-		this.onUpdate = onUpdate;
+		this.onUpdate = closeAction;
 
 		if(popup == null)
 		{

@@ -595,7 +595,7 @@ public class GameSystem : MonoSingleton<GameSystem> {
 
         MemoryStream stream = null;
         using (FileStream fileStream = File.OpenRead(replayFile)) {
-            int contentSize = (int)ZipUtil.GetFileSize("blob", fileStream);
+            int contentSize = (int)ZipUtil.GetFileSize("blob", fileStream, true);
             if (contentSize > 0) {
                 stream = new MemoryStream(contentSize);
                 fileStream.Seek(0, SeekOrigin.Begin);

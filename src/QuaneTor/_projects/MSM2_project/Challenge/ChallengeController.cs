@@ -986,7 +986,7 @@ public partial class ChallengeController : MonoSingleton<ChallengeController> {
 
         sharedSendToServerPopup.Hide();
         var popup = MonoSingleton<PopupSystem>.instance.CreatePopup<PVPTrackSelect>("PVPTrackSelect");
-        popup.Init(selectedLevels.ToArray(), inRootMenu: currentChallenge == null);
+        popup.Init(selectedLevels.ToArray(), canBeClosed: currentChallenge == null);
         popup.onClose = delegate {
             MonoSingleton<PopupSystem>.instance.Pop();
             TransitionBack();
@@ -1220,12 +1220,12 @@ public partial class ChallengeController : MonoSingleton<ChallengeController> {
                     sharedSendToServerPopup.SetText("Downloading opponent...");
                     replayDownloader.DisableFailureAlerts();
                     replayDownloader.DownloadAndPlayReplay(track, currentChallenge.boardId, opponent, settings, GameSystem.GameMode.Challenge, false,
-                        success: () => {
+                        onSuccess: () => {
                             sharedSendToServerPopup.Hide();
                             ClearBestScore();
                             uploadedTimeUsed = 0;
                         },
-                        failure : () => {
+                        onFail : () => {
                             sharedSendToServerPopup.SetFailure();
                             sharedSendToServerPopup.onTryAgain = () => { Race(); };
                             sharedSendToServerPopup.onCancel = () => { TransitionBack(); };

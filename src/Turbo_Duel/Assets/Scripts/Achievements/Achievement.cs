@@ -64,7 +64,7 @@ namespace Achievements {
 				return value as string;
 			}
 		}
-		public void Unlock(DisplayMode displayMode) {
+		public void Unlock(DisplayMode displayMode = DisplayMode.None) {
 			if (unlocked) {
 				return;
 			}

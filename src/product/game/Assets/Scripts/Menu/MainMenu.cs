@@ -171,7 +171,7 @@ public class MainMenu : Menu
 		
 		UpdateJamRoundBadge();
 		
-		if (config.isJoystickConnected && config.joystickType == JoystickType.None)
+		if (config.isJoystickConnected && config.joystickType == Config.JoystickType.None)
 		{
 			if (!profile.HasSeen("hasAskedAboutGamepadConfigure"))
 			{
@@ -292,8 +292,7 @@ public class MainMenu : Menu
 		SetButtonsActive(gameCircle, false);
 		SetButtonsActive(gameCenter, true);
 		
-		var service = GameService.Binding;
-		bool showButtons = service.isPlayerAuthenticated;
+		bool showButtons = GameService.Binding.isPlayerAuthenticated;
 		SetButtonsActive(accountSettings, false);
 		SetButtonsActive(googlePlay, showButtons);
 	}

@@ -107,6 +107,11 @@ public class MenuSystem : MonoSingleton<MenuSystem>
 		Push(menus);
 	}
 
+	public void Push(List<Menu> menus)
+	{
+		Push(menus.ToArray());
+	}
+
 	public void Push(params Menu[] menus)
 	{
 		Push(null, menus);
@@ -141,6 +146,14 @@ public class MenuSystem : MonoSingleton<MenuSystem>
 			menuStack.Remove(menus[i]);
 		Pop(onPopFinished);
 		return true;
+	}
+
+	// Drops every menu below the top one.
+	public void Collapse()
+	{
+		List<Menu> menus = menuStack.GetMenus();
+		for (int i = 0; i < menus.Count - 1; i++)
+			menuStack.Remove(menus[i]);
 	}
 
 	public void Insert(Menu menu, int index)

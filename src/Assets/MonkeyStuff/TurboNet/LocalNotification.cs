@@ -1,0 +1,27 @@
+using System;
+using System.Collections.Generic;
+
+// Notifications the device shows while the game is closed. With no OS here to hand them to, they are kept in a list:
+// scheduling a notification with the same title replaces it, ClearBadge drops the ones already due.
+public static class LocalNotification
+{
+	public class Scheduled
+	{
+		public DateTime time;
+		public string title;
+		public string text;
+	}
+
+	public static readonly List<Scheduled> scheduled = new List<Scheduled>();
+
+	public static void Schedule(DateTime time, string title, string text)
+	{
+		scheduled.RemoveAll(n => n.title == title);
+		scheduled.Add(new Scheduled { time = time, title = title, text = text });
+	}
+
+	public static void ClearBadge()
+	{
+		scheduled.RemoveAll(n => n.time <= DateTime.Now);
+	}
+}
