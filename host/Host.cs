@@ -1,13 +1,11 @@
-using System;
 using System.Reflection;
 using Drasania.Net;
 using GameServer;
 using UnityEngine;
 
-// Does Unity's part for the game's first scene: builds its objects (Startup and its loading screen), with the game
-// server's stand-in started and the game pointed at it,
-// runs the frame loop for a number of frames (argument, default 600) or until the game quits or bails out, then quits.
-// The log goes to stdout; the exit code is 1 when the start-up bailed out.
+// Does Unity's part for the game's first scene: starts the game server's stand-in and points the game at it, builds
+// the scene's objects (Startup and its loading screen) and runs the frame loop for a number of frames (argument,
+// default 600) or until the game quits or bails out, then leaves. The log goes to stdout; exit code 1 on a bail-out.
 public static class Host
 {
 	public static int Main(string[] args)
@@ -34,7 +32,8 @@ public static class Host
 		for (int i = 0; i < frames && !Application.quitRequested && Bailout.exception == null; i++)
 			FrameLoop.RunFrame();
 
-		// Quitting, as a player does: scripts hear OnApplicationQuit, then PlayerPrefs are written.
+		// Leaving, as on the phone the game is made for: the app is paused (scripts save), then quits and PlayerPrefs are written.
+		FrameLoop.SendToAll("OnApplicationPause", true);
 		FrameLoop.SendToAll("OnApplicationQuit");
 		PlayerPrefs.Save();
 		server.Stop();

@@ -40,9 +40,9 @@ public class AvatarManager : Pollable
     {
         get
         {
-            if (Platform.device.wantedQuality == DeviceSpec.Quality.Hi)
+            if (Platform.device.wantedQuality == Platform.Device.Quality.High)
                 return new Size(180, 180);
-            else if (Platform.device.wantedQuality == DeviceSpec.Quality.MidTier)
+            else if (Platform.device.wantedQuality == Platform.Device.Quality.Medium)
                 return new Size(130, 130);
             else
                 return new Size(90, 90);

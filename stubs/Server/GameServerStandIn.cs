@@ -1,6 +1,7 @@
 // Stand-in for the game's TurboNet server (not available here): an HTTP listener on 127.0.0.1 that answers the
 // servlets the game's TNRequestHandler, Client and AuthenticatedClient call, keeping users, user data, follows and
-// highscores (with their replay blobs) in memory. Port: the constructor's, else env GAME_SERVER_PORT, 0/unset = a free one.
+// highscores (with their replay blobs) in memory; Jam rounds, boards' ranks, PvP challenges and the tracks are in
+// the other GameServerStandIn.*.cs files. Port: the constructor's, else env GAME_SERVER_PORT, 0/unset = a free one.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,9 +14,9 @@ using MiniJSON;
 
 namespace GameServer
 {
-    public class GameServerStandIn
+    public partial class GameServerStandIn
     {
-        class UserRecord
+        partial class UserRecord
         {
             public string userId, password, name, username;
             public readonly Dictionary<string, string> ids = new Dictionary<string, string>();   // provider -> id
@@ -45,7 +46,8 @@ namespace GameServer
         class Fail : Exception
         {
             public readonly string result;
-            public Fail(string result, string message) : base(message) { this.result = result; }
+            public readonly Dictionary<string, object> fields;   // answered beside the failure
+            public Fail(string result, string message, Dictionary<string, object> fields = null) : base(message) { this.result = result; this.fields = fields; }
         }
 
         static readonly string[] providers = { "facebook", "twitter", "gamecenter", "googleplay" };
@@ -59,6 +61,7 @@ namespace GameServer
 
         public GameServerStandIn(int port = -1)
         {
+            roundsStart = Now();
             if (port < 0)
             {
                 int.TryParse(Environment.GetEnvironmentVariable("GAME_SERVER_PORT"), out port);
@@ -124,7 +127,8 @@ namespace GameServer
                 var data = request.ContainsKey("data") ? request["data"] as Dictionary<string, object> ?? new Dictionary<string, object>() : new Dictionary<string, object>();
                 if (path == "gethighscoreblob" || path == "downloadlevel")
                 {
-                    byte[] bytes = path == "gethighscoreblob" ? FindBlob(Str(data, "boardId"), Str(data, "userId")) : null;
+                    byte[] bytes = path == "gethighscoreblob" ? FindBlob(Str(data, "boardId"), Str(data, "userId"))
+                        : Tracks().Where(t => t.id == Str(data, "levelId")).Select(t => t.data).FirstOrDefault();
                     if (bytes == null) Reply(context, 404, "text/plain", Encoding.UTF8.GetBytes("Not found"));
                     else Reply(context, 200, "application/octet-stream", bytes);
                     return;
@@ -137,11 +141,11 @@ namespace GameServer
                 }
                 catch (Fail f)
                 {
-                    response.Clear();
+                    response = f.fields ?? new Dictionary<string, object>();
                     response["result"] = f.result;
                     response["errorMessage"] = f.Message;
                 }
-                response["serverTime"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                response["serverTime"] = Now();
                 var json = new StringBuilder();
                 WriteJson(json, response);
                 Reply(context, 200, "application/json", Encoding.UTF8.GetBytes(json.ToString()));
@@ -167,7 +171,11 @@ namespace GameServer
                     response["imageUrl"] = owner != null && owner.avatar != null ? Url + "avatar/" + owner.userId : null;
                     return;
                 case "getcurrentevent":
-                case "getevent": response["exists"] = false; return;
+                case "getevent":   // the server holds no sponsor events: none exists, over an empty period
+                    response["id"] = Str(data, "eventId");
+                    response["exists"] = false;
+                    response["startsInMilli"] = response["endsInMilli"] = 0L;
+                    return;
                 case "getcurrentgameevents": response["events"] = new List<object>(); return;
                 case "app/madskillsmx2/config.json": response["enabled"] = false; return;
                 case "getleaderboardpage": LeaderboardPage(data, response); return;
@@ -176,9 +184,13 @@ namespace GameServer
                     response["highscores"] = Ranked(Str(data, "boardId"), u => u.ids.Values.Any(ids.Contains)).Select(s => Entry(s)).ToList<object>();
                     return;
                 case "sendbugreport": bugReports.Add(Json.Serialize(data)); return;
+                case "poweruserconnected": bugReports.Add(Json.Serialize(data)); return;   // mails the game's makers about a Twitter user with many followers
             }
 
-            UserRecord me = Authenticate(request);
+            UserRecord me = Str(request, "userId") == null ? null : Authenticate(request);
+            if (Jam(path, me, data, response)) return;
+            if (me == null) throw new Fail("INVALID_CREDENTIALS", "Not logged in");
+            if (Pvp(path, me, data, blob, response)) return;
             switch (path)
             {
                 case "login/attach/facebook": Attach(me, data, "facebook", Str(data, "appFacebookId") ?? Required(data, "facebookId"), response); return;
@@ -342,7 +354,7 @@ namespace GameServer
             int.TryParse(Str(data, "cursor"), out start);
             int size = (int)Num(data, "pageSize", 20);
             response[key] = all.Skip(start).Take(size).Select(x => (object)entry(x)).ToList();
-            response["nextPageCursor"] = start + size < all.Count ? (start + size).ToString() : null;
+            if (start + size < all.Count) response["nextPageCursor"] = (start + size).ToString();
         }
 
         List<ScoreRecord> Ranked(string boardId, Func<UserRecord, bool> filter)
@@ -361,7 +373,7 @@ namespace GameServer
                 { "name", u.name }, { "username", u.username }, { "score", s.score }, { "secondaryScore", s.secondaryScore }, { "attempts", s.attempts } };
         }
 
-        static void Describe(UserRecord u, Dictionary<string, object> d)
+        void Describe(UserRecord u, Dictionary<string, object> d)
         {
             d["userId"] = u.userId;
             d["facebookId"] = Id(u, "facebook");
@@ -372,9 +384,11 @@ namespace GameServer
             d["lastName"] = null;
             d["gender"] = null;
             d["username"] = u.username;
-            d["level"] = 1L;
-            d["paragon"] = 0L;
-            d["experienceProgress"] = 0.0;
+            long[] progress = Progress(u.experience);
+            d["level"] = progress[0];
+            d["paragon"] = progress[1];
+            d["experienceProgress"] = (double)progress[2] / (progress[2] + progress[3]);
+            d["jamAttempts"] = u.jamAttempts.Values.Sum();
         }
 
         UserRecord Authenticate(Dictionary<string, object> request)
@@ -400,7 +414,8 @@ namespace GameServer
         byte[] FindBlob(string boardId, string userId)
         {
             ScoreRecord score = userId == null ? null : Score(boardId, userId);
-            return score == null ? null : score.blob;
+            Side side = challenges.Values.Where(c => c.boardId == boardId).Select(c => c.Of(userId)).FirstOrDefault();
+            return score != null ? score.blob : side != null ? side.blob : null;
         }
 
         static string Id(UserRecord u, string provider)
@@ -436,6 +451,23 @@ namespace GameServer
         {
             object value = Get(d, key);
             return value is long ? (long)value : value is double ? (long)(double)value : defaultValue;
+        }
+
+        static double Dbl(Dictionary<string, object> d, string key)
+        {
+            object value = Get(d, key);
+            if (!(value is long || value is double)) throw new Fail("WRONG_PARAMETERS", "Missing " + key);
+            return Convert.ToDouble(value);
+        }
+
+        static void Put(Dictionary<string, object> d, string key, object value)
+        {
+            if (value != null) d[key] = value;   // the game's ObjectMapper takes a missing optional field, not a null one
+        }
+
+        static long Now()
+        {
+            return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         }
 
         static IEnumerable<string> Strings(Dictionary<string, object> d, string key)

@@ -25,12 +25,15 @@ public class Fence : MonoBehaviour
             return;
         }
 
+        Material material = new Material(atlas.spriteMaterial);
+        material.renderQueue = (int)(type == Type.Near ? GameRenderQueue.FenceNear : GameRenderQueue.FenceFar);
         for (float x = track.startLapPosition; x + SectionLength < track.actualLength; x += SectionLength + Random.Range(0f, 1f))
         {
             Sprite section = Sprite.Create(atlas, spriteData);
             section.anchorPoint = Vector2.zero;
             section.size = new Vector2(SectionLength, SectionLength * section.size.y / Mathf.Max(section.size.x, 1f));
             section.ReMesh();
+            section.renderer.sharedMaterial = material;
 
             float y0 = track.GetInterpolatedHeightAt(x);
             float y1 = track.GetInterpolatedHeightAt(x + SectionLength);

@@ -8,6 +8,7 @@ public class FinishLine : MonoBehaviour
     public void Init(MutableDictionary environmentInfo, Shader shader, Track track)
     {
         Material material = new Material(shader);
+        material.renderQueue = (int)GameRenderQueue.LapLines;
         CreateLine("Finish Line", track.finishLinePosition, material, track);
         if (track.hasMiddleLine)
         {

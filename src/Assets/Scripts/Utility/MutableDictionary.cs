@@ -184,7 +184,7 @@ public class MutableDictionary
         {
             if (val == null)
             {
-                throw new InvalidCastException("Missing value, expected " + typeof(T).Name);
+                return default(T);
             }
             return (T)Convert.ChangeType(val, typeof(T), CultureInfo.InvariantCulture);
         }

@@ -20,11 +20,6 @@ public class BikeCamera : MonoBehaviour
 
     public Bike bikeToFollow { get; private set; }
 
-    public Camera camera
-    {
-        get { return GetComponent<Camera>(); }
-    }
-
     public Vector3 position
     {
         get { return transform.position; }

@@ -10,13 +10,14 @@ public static class MadSkillsPhysics
     private const float DriveAcceleration = 16f;
     private const float MaxSpeed = 30f;
     private const float BrakeDeceleration = 30f;
+    private const float RollingDrag = 0.008f;
     private const float AirSpinUp = 80f;
     private const float MaxWheelSpin = 75f;
     private const float AirLeanTorque = 10f;
     private const float GroundLeanTorque = 6f;
     private const float RocketAcceleration = 22f;
     private const float RocketTime = 2.5f;
-    private const float SpringStiffness = 0.15f;
+    private const float SpringStiffness = 0.3f;
     private const float Friction = 0.4f;
     private const int SubSteps = 2;
     private const int Iterations = 6;
@@ -80,7 +81,14 @@ public static class MadSkillsPhysics
         }
         State s = state;
         float[] p = bike.physics.positions;
-        float slope = track != null ? Mathf.Atan2(track.GetInterpolatedHeightAt(x + pose[1].x) - track.GetInterpolatedHeightAt(x), pose[1].x) : 0f;
+        float slope = 0f;
+        if (track != null)
+        {
+            // Never inside the ground: stand on the higher of the two wheels' spots, tilted like the ground between them.
+            float rear = track.GetInterpolatedHeightAt(x), front = track.GetInterpolatedHeightAt(x + pose[1].x);
+            slope = Mathf.Atan2(front - rear, pose[1].x);
+            y = Mathf.Max(y, Mathf.Max(rear, front - pose[1].x * Mathf.Sin(slope)));
+        }
         for (int i = 0; i < poseParts.Length; i++)
         {
             Vector2 at = new Vector2(x, y + 0.02f) + Drasania.Math.Rotate(pose[i], slope);
@@ -222,32 +230,29 @@ public static class MadSkillsPhysics
         }
     }
 
-    // Throttle pushes the rear wheel along the ground, brakes hold both wheels back.
+    // Throttle (through the rear wheel), brakes and rolling drag (through either wheel on the ground) speed up or slow down the whole rig along the ground.
     private static void Drive(State s, float[] p, float h, bool throttle, bool brake)
     {
-        if (throttle && s.rearPenetration > 0f)
-        {
-            Vector2 along = Along(s.rearNormal);
-            float speed = Vector2.Dot(Get(p, RW) - Get(s.prev, RW), along) / h;
-            Move(p, RW, along * (DriveAcceleration * Mathf.Clamp01(1f - speed / MaxSpeed) * h * h));
-        }
-        if (brake)
-        {
-            BrakeWheel(s, p, RW, s.rearPenetration, s.rearNormal, h);
-            BrakeWheel(s, p, FW, s.frontPenetration, s.frontNormal, h);
-        }
-    }
-
-    private static void BrakeWheel(State s, float[] p, int wheel, float penetration, Vector2 normal, float h)
-    {
-        if (penetration <= 0f)
+        bool rearDown = s.rearPenetration > 0f, frontDown = s.frontPenetration > 0f;
+        if (!rearDown && !frontDown)
         {
             return;
         }
-        Vector2 along = Along(normal);
-        float moved = Vector2.Dot(Get(p, wheel) - Get(s.prev, wheel), along);
-        float slow = Mathf.Min(BrakeDeceleration * h * h, Mathf.Abs(moved));
-        Move(p, wheel, along * (-Mathf.Sign(moved) * slow));
+        Vector2 along = Along(rearDown ? s.rearNormal : s.frontNormal);
+        float speed = Vector2.Dot(Get(p, RW) - Get(s.prev, RW), along) / h;
+        float accel = -RollingDrag * speed * Mathf.Abs(speed);
+        if (throttle && rearDown)
+        {
+            accel += DriveAcceleration * Mathf.Clamp01(1f - speed / MaxSpeed);
+        }
+        if (brake)
+        {
+            accel -= Mathf.Sign(speed) * Mathf.Min(BrakeDeceleration, Mathf.Abs(speed) / h);
+        }
+        foreach (int i in poseParts)
+        {
+            Move(p, i, along * (accel * h * h));
+        }
     }
 
     // Leaning turns the whole rig about its centre: positive lean (forward) turns it clockwise.
