@@ -100,6 +100,7 @@ namespace GameServer
                 try { context = await listener.GetContextAsync(); }
                 catch (Exception) { return; }   // stopped
                 try { Handle(context); }
+                catch (ObjectDisposedException) { return; }   // stopped while answering
                 catch (Exception e) { Reply(context, 500, "text/plain", Encoding.UTF8.GetBytes(e.ToString())); }
             }
         }

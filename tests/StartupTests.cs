@@ -1,0 +1,20 @@
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+public class StartupTests : GameTest
+{
+	[Fact]
+	public void HostStartsTheGameWithDivisionsAProfileAndNothingBought()
+	{
+		Assert.Equal(0, Host.Main(new[] { "30" }));
+
+		Assert.True(Startup.initialized);
+		Assert.Equal(new[] { "Novice", "Amateur", "Pro", "Champion" }, Divisions.instance.divisions.ConvertAll(d => d.name));
+		Assert.All(Divisions.instance.divisions, d => Assert.Equal(12, d.tracks.Count));
+		Assert.NotNull(Object.FindObjectOfType(typeof(PrivateProfile)));
+		Assert.Equal(Purchases.PurchaseStatus.Ready, MonoSingleton<Purchases>.instance.purchaseStatus);
+		Assert.False(MonoSingleton<Purchases>.instance.HasBoughtAnything());
+		Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "Progress", "achievements.msm2")));
+	}
+}
