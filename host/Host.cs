@@ -15,6 +15,7 @@ public static class Host
 		GameServerStandIn server = new GameServerStandIn();
 		server.Start();
 		TNRequestHandler.turbonetUrl = server.Url;
+		System.Environment.SetEnvironmentVariable("GAME_DOWNLOADS_URL", server.Url.TrimEnd('/'));
 
 		GameObject loading = new GameObject("LoadingScreen");
 		loading.tag = "LoadingScreen";

@@ -16,6 +16,13 @@ public abstract class GameTest : IDisposable
 	{
 		Environment.SetEnvironmentVariable("GAME_DATA_DIR", Path.Combine(Path.GetTempPath(), "motocross-tests-" + Environment.ProcessId));
 		Environment.SetEnvironmentVariable("GAME_STREAMING_ASSETS", Path.Combine(RepoRoot(), "StreamingAssets"));
+		// One port for every server stand-in of the run, as the game keeps its download server's address once read.
+		var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+		probe.Start();
+		int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+		probe.Stop();
+		Environment.SetEnvironmentVariable("GAME_SERVER_PORT", port.ToString());
+		Environment.SetEnvironmentVariable("GAME_DOWNLOADS_URL", "http://127.0.0.1:" + port);
 	}
 
 	static string RepoRoot([CallerFilePath] string thisFile = "")

@@ -119,6 +119,13 @@ namespace GameServer
                     else Reply(context, 200, "image/png", owner.avatar);
                     return;
                 }
+                if (path.StartsWith("dlc/tracks/"))   // the career tracks' download server (TrackDownloader)
+                {
+                    string zip = Path.Combine(UnityEngine.Application.streamingAssetsPath, "Tracks", Path.GetFileName(path));
+                    if (File.Exists(zip)) Reply(context, 200, "application/zip", File.ReadAllBytes(zip));
+                    else Reply(context, 404, "text/plain", Encoding.UTF8.GetBytes("Not found"));
+                    return;
+                }
                 var request = fields.ContainsKey("json") ? Json.Deserialize(fields["json"] as string) as Dictionary<string, object> : null;
                 if (request == null)
                 {

@@ -5,7 +5,7 @@ using UnityEngine;
 public class AssetBundleDownload
 {
 	const float retrySeconds = 10;
-	const string bundleBaseUri = "https://assetbundles.example";
+	static readonly string bundleBaseUri = System.Environment.GetEnvironmentVariable("GAME_ASSET_BUNDLES_URL") ?? "http://127.0.0.1:1"; // unset: a closed local port
 
 	public enum Status
 	{

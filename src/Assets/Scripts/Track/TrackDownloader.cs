@@ -5,7 +5,7 @@ using System.IO;
 
 public class TrackDownloader : Pollable
 {
-	static readonly string urlBase = "http://downloads.example";
+	static readonly string urlBase = Environment.GetEnvironmentVariable("GAME_DOWNLOADS_URL") ?? "http://127.0.0.1:1"; // the server stand-in (stubs/Server); unset: a closed local port
 	static readonly string urlTracks = urlBase + "/dlc/tracks/";
 
 	private Client client;
