@@ -36,15 +36,21 @@ public static class PurchaseId
 		return purchaseId.StartsWith(prefix + "pvp.timeextenders.");
 	}
 
+	// The keys the customize menus and pits check; a store id is its key without spaces ("custom.procolors").
+	private static readonly string[] customizeKeys = { "pro colors", "bike numbers" };
+
 	public static string GetCustomizeItemPurchaseId(string key)
 	{
-		return customizePrefix + key;
+		return customizePrefix + key.Replace(" ", "");
 	}
 
 	// The customize item's key, or null if it is no customize item.
 	public static string GetCustomizeItemKey(string purchaseId)
 	{
-		return purchaseId.StartsWith(customizePrefix) ? purchaseId.Substring(customizePrefix.Length) : null;
+		if (!purchaseId.StartsWith(customizePrefix))
+			return null;
+		string id = purchaseId.Substring(customizePrefix.Length);
+		return System.Array.Find(customizeKeys, key => key.Replace(" ", "") == id) ?? id;
 	}
 
 	public static bool IsPvpRewardPurchaseId(string purchaseId)
