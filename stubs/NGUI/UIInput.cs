@@ -1,5 +1,5 @@
 // Stand-in for NGUI's UIInput (NGUI UI library, not available here): a text field keeping its value (shown in
-// its label, checked by onValidate, cut at characterLimit); Submit() runs onSubmit as pressing return would.
+// its label, checked by onValidate, cut at characterLimit).
 using System.Collections.Generic;
 using System.Text;
 using UnityEngine;
@@ -44,8 +44,6 @@ public class UIInput : MonoBehaviour
 			Notify(onChange);
 		}
 	}
-
-	public void Submit() { Notify(onSubmit); }
 
 	void Notify(List<EventDelegate> list)
 	{

@@ -88,16 +88,4 @@ public abstract class UITweener : MonoBehaviour
 		mDirection = forward ? 1f : -1f;
 		enabled = true;
 	}
-
-	public void PlayForward() { Play(true); }
-
-	public void PlayReverse() { Play(false); }
-
-	// Back to the start of the current direction, waiting for delay again.
-	public void ResetToBeginning()
-	{
-		mStarted = false;
-		mFactor = mDirection < 0f ? 1f : 0f;
-		Sample(mFactor, false);
-	}
 }

@@ -50,8 +50,6 @@ namespace GameServer
             public Fail(string result, string message, Dictionary<string, object> fields = null) : base(message) { this.result = result; this.fields = fields; }
         }
 
-        static readonly string[] providers = { "facebook", "twitter", "gamecenter", "googleplay" };
-
         readonly HttpListener listener = new HttpListener();
         readonly object gate = new object();
         readonly Dictionary<string, UserRecord> users = new Dictionary<string, UserRecord>();

@@ -1,9 +1,11 @@
 // Stand-in for Unibiller (Unibill billing plug-in, not available here): a biller that sells nothing.
 // Initialise reports ready, every purchase fails, a restore gives back only what a test recorded.
-// The inventory holds each item id the game asks for. TestOnly_MarkPurchased is the only way to a purchase.
+// The inventory is the JSON list of item ids the game ships as Resources/unibillInventory.json; other ids are unknown (null).
+// TestOnly_MarkPurchased is the only way to a purchase.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json;
 using Unibill;
 using Unibill.Impl;
 using UnityEngine;
@@ -19,7 +21,7 @@ public static class Unibiller
 
     public static Biller biller { get; } = new Biller();
 
-    static readonly Dictionary<string, PurchasableItem> inventory = new Dictionary<string, PurchasableItem>();
+    static readonly Dictionary<string, PurchasableItem> inventory = LoadInventory();
     static readonly List<UnibillError> errors = new List<UnibillError>();
 
     public static UnibillError[] Errors
@@ -32,22 +34,31 @@ public static class Unibiller
         get { return inventory.Values.ToArray(); }
     }
 
+    static Dictionary<string, PurchasableItem> LoadInventory()
+    {
+        var items = new Dictionary<string, PurchasableItem>();
+        TextAsset config = Resources.Load<TextAsset>("unibillInventory");
+        if (config == null)
+            Debug.LogError("Unibill: no inventory file Resources/unibillInventory.json.");
+        else
+            foreach (var id in JsonSerializer.Deserialize<string[]>(config.text))
+                items[id] = new PurchasableItem(id);
+        return items;
+    }
+
+    // Items defined at run time join the shipped inventory.
     public static void Initialise(IEnumerable<string> itemIds)
     {
         if (itemIds != null)
-            foreach (var id in itemIds)
-                GetPurchasableItemById(id);
+            foreach (var id in itemIds.Where(id => !string.IsNullOrEmpty(id) && !inventory.ContainsKey(id)))
+                inventory[id] = new PurchasableItem(id);
         onBillerReady?.Invoke(UnibillState.SUCCESS);
     }
 
     public static PurchasableItem GetPurchasableItemById(string id)
     {
-        if (string.IsNullOrEmpty(id))
-            return null;
         PurchasableItem item;
-        if (!inventory.TryGetValue(id, out item))
-            inventory[id] = item = new PurchasableItem(id);
-        return item;
+        return id != null && inventory.TryGetValue(id, out item) ? item : null;
     }
 
     public static void restoreTransactions()
@@ -74,6 +85,8 @@ public static class Unibiller
     public static void TestOnly_MarkPurchased(string id)
     {
         var item = GetPurchasableItemById(id);
+        if (item == null)
+            throw new ArgumentException("'" + id + "' is not in the Unibill inventory.");
         item.receipt = "test receipt for " + id;
         onPurchaseComplete?.Invoke(item);
     }

@@ -57,12 +57,6 @@ namespace UnityEngine
 
         public bool isPlaying { get { return states.Exists(s => s.enabled); } }
 
-        public bool IsPlaying(string name)
-        {
-            AnimationState s = this[name];
-            return s != null && s.enabled;
-        }
-
         public void AddClip(AnimationClip clip, string newName)
         {
             states.RemoveAll(s => s.name == newName);

@@ -50,11 +50,6 @@ namespace UnityEngine
             ProcessDestroys();
         }
 
-        public static void RunFrames(int n)
-        {
-            for (int i = 0; i < n; i++) RunFrame();
-        }
-
         // Runs frames until the condition holds (checked before each frame); false if maxFrames ran out first.
         public static bool RunUntil(Func<bool> condition, int maxFrames)
         {

@@ -4,7 +4,7 @@ using System;
 using Drasania;
 using Drasania.Net;
 using AssetBundles;
-using Drasania.Net; // was P31
+using Drasania.Net;
 
 public class OptionsMenu : Menu
 {

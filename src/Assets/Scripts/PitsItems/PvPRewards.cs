@@ -8,9 +8,10 @@ using Achievements;
  */
 public static class PvPRewards
 {
+	// The rewards won in PvP (the other reward achievements, e.g. the golden frame, are equipped the same way).
 	public static IEnumerable<string> rewards
 	{
-		get { return MonoSingleton<AchievementSystem>.instance.GetAchievements().Where(a => GetParts(a).Count > 0).Select(a => a.id); }
+		get { return MonoSingleton<AchievementSystem>.instance.GetAchievements().Where(a => a.id.StartsWith("pvpreward_") && GetParts(a).Count > 0).Select(a => a.id); }
 	}
 
 	public static string GetSpriteName(Achievement achievement)
