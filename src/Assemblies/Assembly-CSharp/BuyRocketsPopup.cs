@@ -434,7 +434,7 @@ public class BuyRocketsPopup : Popup
 			}
 			break;
 		case 5:
-			if (PlayerPrefs.GetInt(string.Empty) != 1)
+			if (PlayerPrefs.GetInt("Todaygetsuccess") != 1)
 			{
 				PlayerPrefs.SetInt("Todaygetsuccess", 1);
 				PlayerPrefs.SetInt("everydaygetsuccess", whatday);
