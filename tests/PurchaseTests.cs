@@ -5,7 +5,8 @@ using System.Reflection;
 using UnityEngine;
 using Xunit;
 
-// Purchases keeps its save path in a static: each test saves to a file of its own and puts the old path back after.
+// Purchases keeps its save path in a static, and Unibiller's events keep every Purchases that subscribed to them:
+// each test saves to a file of its own, starts with no Purchases listening to the store and puts the old path back after.
 public abstract class PurchasesTest : GameTest
 {
 	static readonly MethodInfo setSaveFilePath = typeof(Purchases).GetMethod("SetSaveFilePath", BindingFlags.NonPublic | BindingFlags.Static);
@@ -14,6 +15,8 @@ public abstract class PurchasesTest : GameTest
 	protected PurchasesTest()
 	{
 		setSaveFilePath.Invoke(null, new object[] { Path.Combine(Application.persistentDataPath, "Progress", Guid.NewGuid() + ".msm2") });
+		foreach (EventInfo e in typeof(Unibiller).GetEvents())
+			typeof(Unibiller).GetField(e.Name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 	}
 
 	// A new Purchases, loaded from the save file.

@@ -10,14 +10,12 @@ namespace Ads
 
         public AdNetwork(string name) { this.name = name; }
 
-        public bool isStarted { get; private set; }
-        public int loadRequests { get; private set; }
         public bool hasInterstitial { get { return false; } }
         public bool hasRewardedVideo { get { return false; } }
 
-        public void Start() { isStarted = true; }
+        public void Start() { }
 
-        public void LoadRewardedVideo() { loadRequests++; }
+        public void LoadRewardedVideo() { }
 
         public void ShowInterstitial(string location, Action onClosed)
         {

@@ -17,7 +17,6 @@ public class UIInput : MonoBehaviour
 	public KeyboardType keyboardType = KeyboardType.Default;
 	// Checks each character put in: returns it, another one, or '\0' to drop it.
 	public OnValidate onValidate;
-	public List<EventDelegate> onSubmit = new List<EventDelegate>();
 	public List<EventDelegate> onChange = new List<EventDelegate>();
 	string mValue = "";
 

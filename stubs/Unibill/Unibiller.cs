@@ -1,5 +1,6 @@
 // Stand-in for Unibiller (Unibill billing plug-in, not available here): a biller that sells nothing.
-// Initialise reports ready, every purchase fails, a restore gives back only what a test recorded.
+// Initialise reports ready, every purchase fails, a restore gives back only the kept items a test recorded:
+// as a store restores no consumable, it leaves out the game's rockets, time extenders, premium rounds and XP boosts.
 // The inventory is the JSON list of item ids the game ships as Resources/unibillInventory.json; other ids are unknown (null).
 // TestOnly_MarkPurchased is the only way to a purchase.
 using System;
@@ -23,6 +24,7 @@ public static class Unibiller
 
     static readonly Dictionary<string, PurchasableItem> inventory = LoadInventory();
     static readonly List<UnibillError> errors = new List<UnibillError>();
+    static readonly string[] consumables = { ".rockets.", ".pvp.timeextenders.", ".premium.", ".pvp.xpboost." };
 
     public static UnibillError[] Errors
     {
@@ -63,7 +65,7 @@ public static class Unibiller
 
     public static void restoreTransactions()
     {
-        foreach (var item in inventory.Values.Where(i => i.receipt != null).ToArray())
+        foreach (var item in inventory.Values.Where(i => i.receipt != null && !consumables.Any(i.Id.Contains)).ToArray())
             onPurchaseComplete?.Invoke(item);
         onTransactionsRestored?.Invoke(true);
     }

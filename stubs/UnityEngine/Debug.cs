@@ -8,7 +8,7 @@ namespace UnityEngine
     {
         public static event Action<string, string, LogType> logged;
 
-        public static bool isDebugBuild { get { return true; } }
+        public static bool isDebugBuild { get { return false; } }
 
         public static void Log(object message) { Write(LogType.Log, message, null); }
         public static void Log(object message, Object context) { Write(LogType.Log, message, null); }

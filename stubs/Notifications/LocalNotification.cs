@@ -1,8 +1,9 @@
+// Stand-in for the device's local notification service (iOS/Android, not available here): notifications the device
+// shows while the game is closed. With no OS here to hand them to, they are kept in a list:
+// scheduling a notification with the same title replaces it, ClearBadge drops the ones already due.
 using System;
 using System.Collections.Generic;
 
-// Notifications the device shows while the game is closed. With no OS here to hand them to, they are kept in a list:
-// scheduling a notification with the same title replaces it, ClearBadge drops the ones already due.
 public static class LocalNotification
 {
 	public class Scheduled
