@@ -91,6 +91,39 @@ public class NetworkJobTests : GameTest
 		return new ChallengeManager(TurboNet.instance.game, TurboNet.instance.platform, "0.7", user);
 	}
 
+	static string FirstTrack(ChallengeManager m)
+	{
+		ChallengeManager.GetLevelsResponse levels = null;
+		Assert.True(Pump(() => levels != null, m.GetLevels(r => levels = r, s => { })));
+		return new ChallengeTrack(levels.levels[0].id, levels.levels[0].name, 1).Serialize();
+	}
+
+	// A race's score and replay, then the finish.
+	static FinishChallengeResult Race(ChallengeManager m, string challengeId, long score, string taunt = null)
+	{
+		FinishChallengeResult finished = null;
+		Request(m, (ok, fail) => m.UpdateChallenge(challengeId, score, 800, new byte[] { 7 }, 40f, 120f, ok, fail.Invoke));
+		Request(m, (ok, fail) => m.FinishChallenge(challengeId, taunt, 2, 11, r => { finished = r; ok(); }, fail.Invoke));
+		return finished;
+	}
+
+	// The challenges that the game's controller, the connected user's, lists as invitations.
+	static Challenge Invited()
+	{
+		bool listed = false;
+		var listener = new RequestMakerListener(() => listed = true, () => { });
+		ChallengeController.instance.RefreshChallenges(listener);
+		Assert.True(Pump(() => listed, listener));
+		return Assert.Single(ChallengeController.instance.GetChallengeList(Challenge.Status.Invited));
+	}
+
+	static ChallengeManager.Reward Claim(ChallengeManager m, string rewardId)
+	{
+		ChallengeManager.Reward reward = null;
+		Request(m, (ok, fail) => m.ClaimReward(rewardId, r => { reward = r; ok(); }, (msg, missing) => fail(ResponseStatus.FAILED, msg)));
+		return reward;
+	}
+
 	[Fact]
 	public void LoginSetsAUsernameThatTheClientReadsBackAndAnotherUserCannotTake()
 	{
@@ -219,33 +252,43 @@ public class NetworkJobTests : GameTest
 	{
 		User erin = LogIn("p-erin", "erin"), frank = LogIn("p-frank", "frank");
 		ChallengeManager e = ChallengeManagerOf(erin), f = ChallengeManagerOf(frank);
-		ChallengeManager.GetLevelsResponse levels = null;
-		Assert.True(Pump(() => levels != null, e.GetLevels(r => levels = r, s => { })));
-		string track = new ChallengeTrack(levels.levels[0].id, levels.levels[0].name, 1).Serialize();
 		Challenge created = null;
-		Request(e, (ok, fail) => e.CreateChallenge(new Challenge.User { userId = frank.userId }, track, 120f, c => { created = c; ok(); }, fail));
-		Request(e, (ok, fail) => e.UpdateChallenge(created.challengeId, 50000, 800, new byte[] { 7 }, 40f, 120f, ok, fail.Invoke));
-		Request(e, (ok, fail) => e.FinishChallenge(created.challengeId, "beat that", 2, 11, r => ok(), fail.Invoke));
+		Request(e, (ok, fail) => e.CreateChallenge(new Challenge.User { userId = frank.userId }, FirstTrack(e), 120f, c => { created = c; ok(); }, fail));
+		Race(e, created.challengeId, 50000, "beat that");
 
-		bool listed = false;   // the game's controller is frank's, the user connected last
-		var listener = new RequestMakerListener(() => listed = true, () => { });
-		ChallengeController.instance.RefreshChallenges(listener);
-		Assert.True(Pump(() => listed, listener));
-		Challenge invited = Assert.Single(ChallengeController.instance.GetChallengeList(Challenge.Status.Invited));
+		Challenge invited = Invited();   // the game's controller is frank's, the user connected last
 		Assert.Equal(created.challengeId, invited.challengeId);
 		Assert.Equal(erin.userId, invited.opponent.userId);
 		Assert.Equal("beat that", invited.opponentTaunt);
+		Assert.False(invited.bonusMultiplier > 1f);
 
-		FinishChallengeResult finished = null;
-		Request(f, (ok, fail) => f.UpdateChallenge(invited.challengeId, 45000, 800, new byte[] { 8 }, 50f, 120f, ok, fail.Invoke));
-		Request(f, (ok, fail) => f.FinishChallenge(invited.challengeId, null, 3, 10, r => { finished = r; ok(); }, fail.Invoke));
-		ChallengeManager.Reward reward = null;
+		FinishChallengeResult finished = Race(f, invited.challengeId, 45000);
+		ChallengeManager.Reward reward = Claim(f, finished.rewardId);
 		bool? missingReward = null;
-		Request(f, (ok, fail) => f.ClaimReward(finished.rewardId, r => { reward = r; ok(); }, (m, missing) => fail(ResponseStatus.FAILED, m)));
 		f.ClaimReward(finished.rewardId, r => missingReward = false, (m, missing) => missingReward = missing);
 		Assert.True(Pump(() => missingReward != null, f));
 		Assert.True(reward.won);
 		Assert.Equal(new[] { 1L, 2L }, new[] { reward.oldLevel, reward.newLevel });
 		Assert.True(missingReward);
+	}
+
+	[Fact]
+	public void RematchIsAMegaShowdownWhoseWinnerGetsTheMultipliedReward()
+	{
+		User gwen = LogIn("p-gwen", "gwen"), hugo = LogIn("p-hugo", "hugo");
+		ChallengeManager g = ChallengeManagerOf(gwen), h = ChallengeManagerOf(hugo);
+		Challenge first = null, rematch = null;
+		Request(g, (ok, fail) => g.CreateChallenge(new Challenge.User { userId = hugo.userId }, FirstTrack(g), 120f, c => { first = c; ok(); }, fail));
+		Race(g, first.challengeId, 50000);
+		Race(h, first.challengeId, 45000);
+		Request(g, (ok, fail) => g.ContinueChallenge(first, first.level, 120f, c => { rematch = c; ok(); }, fail));
+		Race(g, rematch.challengeId, 50000);
+
+		Challenge invited = Invited();
+		Assert.Equal(rematch.challengeId, invited.challengeId);
+		Assert.True(invited.bonusMultiplier > 1f);   // the game's mega-showdown check
+		ChallengeManager.Reward reward = Claim(h, Race(h, rematch.challengeId, 45000).rewardId);
+		Assert.Equal(invited.bonusMultiplier, reward.expMultiplier);
+		Assert.Equal((reward.expScore + reward.expWinBonus + reward.expFinishBonus) * (long)reward.expMultiplier, reward.expTotal);
 	}
 }

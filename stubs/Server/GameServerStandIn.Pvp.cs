@@ -1,7 +1,8 @@
 // Stand-in for the game's TurboNet server, its PvP challenges: the creator races first, then the opponent (named, or
 // found by "findrandomchallenge") races the creator's replay; when both have finished each gets an experience reward
 // to claim. A rematch ("continuechallenge") replaces the finished challenge in both players' lists and carries an
-// unclaimed reward of the previous one. Experience: level L needs 100*L XP, past maxLevel each 100*maxLevel is a paragon.
+// unclaimed reward of the previous one. A rematch is a mega showdown: its "bonusMultiplier" is 2 and its winner's
+// experience is doubled. Experience: level L needs 100*L XP, past maxLevel each 100*maxLevel is a paragon.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -34,6 +35,7 @@ namespace GameServer
             public string id, previousId, level, boardId;
             public long modified;
             public bool random;
+            public double bonusMultiplier { get { return previousId == null ? 1 : 2; } }   // a rematch is a mega showdown
             public Side creator, opponent;   // no opponent: a random challenge nobody has found yet
 
             public Side Of(string userId) { return creator.userId == userId ? creator : opponent != null && opponent.userId == userId ? opponent : null; }
@@ -45,9 +47,9 @@ namespace GameServer
         {
             public string id, userId;
             public long expScore, expWinBonus, expFinishBonus;
-            public double boost;   // 1 + boost multiplies the experience
+            public double multiplier = 1, boost;   // multiplier * (1 + boost) multiplies the experience
             public bool won, claimed;
-            public long total { get { return (long)Math.Round((expScore + expWinBonus + expFinishBonus) * (1 + boost)); } }
+            public long total { get { return (long)Math.Round((expScore + expWinBonus + expFinishBonus) * multiplier * (1 + boost)); } }
         }
 
         readonly Dictionary<string, ChallengeRecord> challenges = new Dictionary<string, ChallengeRecord>();
@@ -169,7 +171,7 @@ namespace GameServer
                     response["expScore"] = reward.expScore;
                     response["expWinBonus"] = reward.expWinBonus;
                     response["expFinishBonus"] = reward.expFinishBonus;
-                    response["expMultiplier"] = 1.0;
+                    response["expMultiplier"] = reward.multiplier;
                     response["expTotal"] = reward.total;
                     response["won"] = reward.won;
                     return true;
@@ -184,7 +186,7 @@ namespace GameServer
                     long before = reward.total;
                     reward.boost = multiplier - 1;
                     Gain(me, reward.total - before, response);
-                    response["expMultiplier"] = 1.0;
+                    response["expMultiplier"] = reward.multiplier;
                     response["expBonusMultiplier"] = reward.boost;
                     response["expTotal"] = reward.total;
                     return true;
@@ -262,7 +264,7 @@ namespace GameServer
             var view = new Dictionary<string, object> {
                 { "challengeId", c.id }, { "isCreator", mine == c.creator }, { "status", Status(c, me.userId) }, { "level", c.level }, { "boardId", c.boardId },
                 { "areMutualFollowers", other != null && other.following.Contains(me.userId) && me.following.Contains(other.userId) },
-                { "modificationDateMilli", c.modified }, { "timeUsed", mine.timeUsed }, { "timeAdded", mine.timeAdded } };
+                { "modificationDateMilli", c.modified }, { "timeUsed", mine.timeUsed }, { "timeAdded", mine.timeAdded }, { "bonusMultiplier", c.bonusMultiplier } };
             Put(view, "previousChallengeId", c.previousId);
             Put(view, "opponent", other == null ? null : Player(other));
             Put(view, "rewardId", Unclaimed(c, me.userId) ?? (c.previousId == null ? null : Unclaimed(challenges[c.previousId], me.userId)));
@@ -308,7 +310,7 @@ namespace GameServer
                 Side other = c.Other(side.userId);
                 int result = Compare(side, other);
                 var reward = new RewardRecord { id = "r" + (rewards.Count + 1), userId = side.userId, won = result < 0,
-                    expScore = side.score.HasValue ? 100 : 20, expWinBonus = result < 0 ? 100 : 0 };
+                    expScore = side.score.HasValue ? 100 : 20, expWinBonus = result < 0 ? 100 : 0, multiplier = result < 0 ? c.bonusMultiplier : 1 };
                 if (side.score.HasValue && other.score.HasValue && (result < 0 ? side.score * 10 <= other.score * 9 : side.score * 20 <= other.score * 21))
                     reward.expFinishBonus = 50;
                 rewards[reward.id] = reward;

@@ -2,6 +2,8 @@
 // servlets the game's TNRequestHandler, Client and AuthenticatedClient call, keeping users, user data, follows and
 // highscores (with their replay blobs) in memory; Jam rounds, boards' ranks, PvP challenges and the tracks are in
 // the other GameServerStandIn.*.cs files. Port: the constructor's, else env GAME_SERVER_PORT, 0/unset = a free one.
+// Facebook and Twitter logins answer INVALID_CREDENTIALS: the real server checks their access token with the provider,
+// which can't be reached here. Game Center and Google Play logins send only the player's id and are kept.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -162,8 +164,8 @@ namespace GameServer
         {
             switch (path)
             {
-                case "login/facebook": Login(response, "facebook", Str(data, "appFacebookId") ?? Required(data, "facebookId"), null); return;
-                case "login/twitter": Login(response, "twitter", Required(data, "twitterId"), null); return;
+                case "login/facebook":
+                case "login/twitter": throw new Fail("INVALID_CREDENTIALS", "The access token can't be checked with " + path.Substring(6));
                 case "login/gamecenter": Login(response, "gamecenter", Required(data, "playerId"), Str(data, "name")); return;
                 case "login/googleplay": Login(response, "googleplay", Required(data, "playerId"), Str(data, "name")); return;
                 case "getuser":
@@ -285,7 +287,6 @@ namespace GameServer
                 user.ids[provider] = id;
                 users[user.userId] = user;
             }
-            if (provider == "twitter") user.twitterHandle = user.twitterHandle ?? id;
             response["userId"] = user.userId;
             response["password"] = user.password;
             response["name"] = user.name;
