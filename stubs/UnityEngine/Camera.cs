@@ -21,7 +21,7 @@ namespace UnityEngine
             get
             {
                 foreach (Camera c in FindObjectsOfType<Camera>())
-                    if (c.CompareTag("MainCamera")) return c;
+                    if (c.gameObject.CompareTag("MainCamera")) return c;
                 return null;
             }
         }
