@@ -4,7 +4,7 @@ using GameServer;
 using UnityEngine;
 
 // Does Unity's part for the game's first scene: starts the game server's stand-in and points the game at it, builds
-// the scene's objects (Startup and its loading screen) and runs the frame loop for a number of frames (argument,
+// the scene's objects (Startup and its loading screen, RecvAndroidMessage) and runs the frame loop for a number of frames (argument,
 // default 600) or until the game quits or bails out, then leaves. The log goes to stdout; exit code 1 on a bail-out.
 public static class Host
 {
@@ -24,6 +24,8 @@ public static class Host
 		SetField(loadingScreen, "loadingLabel", AddChild<UILabel>(loading, "Label"));
 		SetField(loadingScreen, "bikeSprite", AddChild<UISprite>(loading, "Bike"));
 		SetField(loadingScreen, "eventBackground", AddChild<UITexture>(loading, "Background"));
+
+		new GameObject("RecvAndroidMessage").AddComponent<RecvAndroidMessage>();
 
 		GameObject scene = new GameObject("Startup");
 		scene.SetActive(false);

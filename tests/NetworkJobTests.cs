@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Drasania.Net;
 using GameServer;
 using UnityEngine;
@@ -85,6 +86,21 @@ public class NetworkJobTests : GameTest
 		Assert.True(succeeded, failure);
 	}
 
+	// What a menu's prefab holds: each serialized (or public) component or object field of the game's own
+	// classes gets one, on a child named after the field.
+	static T Wire<T>(T target) where T : Component
+	{
+		for (Type type = target.GetType(); type.Assembly == typeof(JamMain).Assembly; type = type.BaseType)
+			foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+				if ((field.IsPublic || field.IsDefined(typeof(SerializeField))) && field.GetValue(target) == null
+					&& (field.FieldType == typeof(GameObject) || field.FieldType.IsSubclassOf(typeof(Component)))) {
+					var child = new GameObject(field.Name);
+					child.transform.parent = target.transform;
+					field.SetValue(target, field.FieldType == typeof(GameObject) ? child : Wire(child.AddComponent(field.FieldType)));
+				}
+		return target;
+	}
+
 	static ChallengeManager ChallengeManagerOf(User user)
 	{
 		TurboNet.instance.ConnectUser(user);
@@ -138,6 +154,27 @@ public class NetworkJobTests : GameTest
 	}
 
 	[Fact]
+	public void EachUserOfTheDeviceKeepsAndUploadsHisOwnBestScore()
+	{
+		string board = "net-test-" + Guid.NewGuid().ToString("N");
+		User gina = LogIn("p-gina", "gina"), hal = LogIn("p-hal", "hal");
+		TurboNet net = TurboNet.instance;
+		net.ConnectUser(gina);
+		net.AddScore(new[] { board }, new[] { "Test" }, null, 4000, null, null, null);   // hal takes the device before it uploads
+		Upload(hal, board, 5000, new byte[] { 1 });
+		LeaderboardPanel friends = new GameObject("Friends").AddComponent<LeaderboardPanel>();
+		Assert.Equal(5000, Assert.Single(friends.InsertMissingSelf(net.GetLocalScores().FindScore(board)).items).score);
+
+		net.ConnectUser(gina);
+		Assert.True(RunUntil(() => net.GetLocalScores().NextToUpload() == null));
+		Leaderboard page = null;
+		LeaderboardManager.CachedLeaderboard cached = net.leaderboardManager.FetchWorldLeaderboard(board);
+		cached.onUpdate = p => page = p;
+		Assert.True(Pump(() => page != null, cached));
+		Assert.Equal(new[] { (gina.userId, 4000L), (hal.userId, 5000L) }, page.GetSortedList().Select(h => (h.userId, h.score)));
+	}
+
+	[Fact]
 	public void JamRoundHasOpenLevelsAndAPremiumPurchaseWithoutASaleIsRefused()
 	{
 		TurboNet.instance.ConnectUser(LogIn("p-carol", "carol"));
@@ -176,9 +213,20 @@ public class NetworkJobTests : GameTest
 
 		TurboNet.instance.ConnectUser(carol);
 		JamManager jam = TurboNet.instance.jamManager;
-		Assert.Equal(FileCacheStatus.Retrying, Refresh(jam.cachedJamRound));
 		Assert.Equal(roundId, jam.jamRound.id);
 		Assert.Equal(3, jam.jamRound.levels.Length);
+
+		jam.cachedJamRound.MarkOutOfDate();   // saved long ago: the Jam menu fetches it again, and can't
+		var menu = MonoSingleton<MenuSystem>.instance.CreateMenu<JamMain>(active: false);
+		menu.addBackButton = false;
+		Wire(menu);
+		Func<string, object> field = name => typeof(JamMain).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu);
+		Wire(((GameObject)field("templateLevelButton")).AddComponent<JamMainLevelButton>()).menuButton.arguments.Add("0");
+		menu.InitWithCurrentRound();
+		menu.gameObject.SetActive(true);
+		var panel = (NoConnection)field("noConnection");
+		Assert.True(RunUntil(() => panel.isVisible));
+		Assert.Equal(roundId, jam.jamRound.id);
 	}
 
 	[Fact]

@@ -4,7 +4,6 @@ using System;
 using Drasania;
 using Drasania.Net;
 using AssetBundles;
-using Drasania.Net;
 
 public class OptionsMenu : Menu
 {

@@ -151,6 +151,7 @@ public class TurboNet : MonoSingleton<TurboNet>
             followings = new Followings(user, followManager, Path.Combine(directory, "followings.json"));
         }
         followManager.user = user;
+        localScores.userId = user.userId;
         user.Save(userFile);
     }
 
@@ -164,6 +165,7 @@ public class TurboNet : MonoSingleton<TurboNet>
         m_jamManager = null;
         followings = null;
         followManager.user = null;
+        localScores.userId = null;
         SetFacebookFriendManager(null, false);
         SetTwitterFriendManager(null, false);
         SetGooglePlayFriendManager(null, false);
@@ -368,7 +370,8 @@ public class TurboNet : MonoSingleton<TurboNet>
             secondaryScore = secondaryScore,
             playedUserIds = playedUserIds == null ? null : new List<string>(playedUserIds),
             properties = properties,
-            uuid = UUID.Generate("score")
+            uuid = UUID.Generate("score"),
+            userId = user == null ? null : user.userId
         };
         if (localScores.Add(localScore, blobPath) && save)
         {

@@ -6,8 +6,8 @@ using System.Linq;
 namespace Drasania.Net
 {
     /// <summary>
-    /// The scores the player made on this device, kept in a file until they are on TurboNet;
-    /// the best one of each board (lowest score) and its replay stay afterwards.
+    /// The scores made on this device, each with its user (null: made logged out), kept in a file until they are on TurboNet;
+    /// the best one of each user and board (lowest score) and its replay stay afterwards.
     /// </summary>
     public class LocalScores
     {
@@ -22,6 +22,7 @@ namespace Drasania.Net
             public Dictionary<string, string> properties;
             public string uuid;
             public bool uploaded;
+            public string userId;
 
             public int CompareTo(Highscore other)
             {
@@ -46,6 +47,7 @@ namespace Drasania.Net
                 d["properties"] = properties == null ? null : properties.ToDictionary(p => p.Key, p => (object)p.Value);
                 d["uuid"] = uuid;
                 d["uploaded"] = uploaded;
+                d["userId"] = userId;
                 return d;
             }
 
@@ -62,13 +64,17 @@ namespace Drasania.Net
                     playedUserIds = playedUserIds == null ? null : playedUserIds.Cast<string>().ToList(),
                     properties = properties == null ? null : properties.ToDictionary(p => p.Key, p => p.Value as string),
                     uuid = d.GetRequiredValue<string>("uuid"),
-                    uploaded = d.GetValue<bool>("uploaded", false)
+                    uploaded = d.GetValue<bool>("uploaded", false),
+                    userId = d.GetValue<string>("userId", null)
                 };
             }
         }
 
         private readonly string directory;
         private readonly List<Score> scores = new List<Score>();
+
+        /// <summary>The user whose scores FindScore and NextToUpload give: the logged in one, null when logged out.</summary>
+        public string userId;
 
         public LocalScores(string directory)
         {
@@ -91,13 +97,18 @@ namespace Drasania.Net
             }
         }
 
-        /// <summary>The best score made on the board, or null.</summary>
+        /// <summary>The user's best score on the board, or null.</summary>
         public Score FindScore(string boardId)
+        {
+            return FindScore(boardId, userId);
+        }
+
+        private Score FindScore(string boardId, string userId)
         {
             Score best = null;
             foreach (Score score in scores)
             {
-                if (score.boardIds.Contains(boardId) && (best == null || score.IsBetterThan(best)))
+                if (score.userId == userId && score.boardIds.Contains(boardId) && (best == null || score.IsBetterThan(best)))
                 {
                     best = score;
                 }
@@ -105,10 +116,10 @@ namespace Drasania.Net
             return best;
         }
 
-        /// <summary>Adds a new score, keeping its replay (blobPath) beside the scores; false if it doesn't beat the best of its first board.</summary>
+        /// <summary>Adds a new score, keeping its replay (blobPath) beside the scores; false if it doesn't beat its user's best of its first board.</summary>
         public bool Add(Score score, string blobPath)
         {
-            Score best = FindScore(score.boardIds[0]);
+            Score best = FindScore(score.boardIds[0], score.userId);
             if (best != null && !score.IsBetterThan(best))
             {
                 return false;
@@ -131,10 +142,10 @@ namespace Drasania.Net
             return true;
         }
 
-        /// <summary>The next score that isn't on TurboNet yet, or null.</summary>
+        /// <summary>The user's next score that isn't on TurboNet yet, or null.</summary>
         public Score NextToUpload()
         {
-            return scores.FirstOrDefault(s => !s.uploaded);
+            return scores.FirstOrDefault(s => !s.uploaded && s.userId == userId);
         }
 
         public void Save()

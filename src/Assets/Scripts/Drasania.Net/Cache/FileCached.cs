@@ -162,7 +162,7 @@ namespace Drasania.Net
 
             lastFailureTime = DateTime.UtcNow;
             FileCacheStatus cacheStatus = status == ResponseStatus.WWW_ERROR ? FileCacheStatus.ConnectionFailed : FileCacheStatus.Failed;
-            if (availableOffline && HasItem())
+            if (cacheStatus == FileCacheStatus.Failed && availableOffline && HasItem())
             {
                 cacheStatus = FileCacheStatus.Retrying;
             }
