@@ -12,6 +12,44 @@ public class PitsTests : GameTest
 			new List<Requirement>(), new List<string>(parts), new Dictionary<string, object>(), true);
 	}
 
+	// The customise menu as its prefab holds it: templates, panels and the bike's node; pushed as Pits.OnClickCustomize does.
+	static CustomizeCharacter PushCustomizeMenu()
+	{
+		var menus = MonoSingleton<MenuSystem>.instance;
+		var menu = menus.CreateMenu<CustomizeCharacter>("CustomizeCharacter", false);
+		menu.addBackButton = false;
+		menu.gameObject.AddComponent<UIPanel>();
+		foreach (string field in new[] { "categoryButtonTemplate", "colorPackButtonTemplate", "colorItemButtonTemplate", "itemButtonTemplate", "bikeNode" })
+		{
+			var template = new GameObject(field);
+			template.transform.parent = menu.transform;
+			new GameObject("Button").AddComponent<MenuButton>().transform.parent = template.transform;
+			typeof(CustomizeCharacter).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(menu, template);
+		}
+		foreach (string field in new[] { "categoryPanel", "pickerPanel", "pickerPlatePanel" })
+			typeof(CustomizeCharacter).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(menu, new GameObject(field).AddComponent<MenuAnimation>());
+		menus.Push(menu);
+		FrameLoop.RunFrame();
+		FrameLoop.RunFrame();
+		return menu;
+	}
+
+	static MenuBike ShownBike(CustomizeCharacter menu)
+	{
+		return menu.GetComponentInChildren<MenuBike>();
+	}
+
+	[Fact]
+	public void CustomizeMenuStartsWithItsCategoriesAndThePlayersBikeInThePitsPose()
+	{
+		var menu = PushCustomizeMenu();
+		Assert.Equal(new[] { "standard colors", "pro colors", "bike numbers" }, menu.categories.ConvertAll(c => c.id));
+		MenuBike bike = ShownBike(menu);
+		Assert.NotNull(bike);
+		Assert.Same(PublicProfile.GetMe().playerSkin.bikeSkin, bike.skin);
+		Assert.True(bike.transform.Find("RearWheel").localPosition.x < bike.transform.Find("FrontWheel").localPosition.x, "standing in the pits pose");
+	}
+
 	[Fact]
 	public void EquippingARewardPutsItsPartsOnTheSkinAndEquippingAgainTakesThemOff()
 	{
