@@ -22,8 +22,8 @@ public class AchievementTests : GameTest
 	{
 		var system = MonoSingleton<AchievementSystem>.instance;
 		system.Wipe();
-		Assert.Equal(12, system.GetAchievements().Count);
-		system.SetVariable("career_tracks_completed", 4);
+		Assert.Equal(19, system.GetAchievements().Count);
+		system.SetVariable("career_tracks_completed", 3);
 		Assert.False(system.GetAchievement("bike1").unlocked);
 
 		system.GetAchievement("all_tracks_aced").Unlock(DisplayMode.None);
@@ -31,7 +31,7 @@ public class AchievementTests : GameTest
 		Assert.True(system.SaveIfDirty());
 
 		system = Reload();
-		Assert.Equal(4, system.GetVariable("career_tracks_completed", 0));
+		Assert.Equal(3, system.GetVariable("career_tracks_completed", 0));
 		Assert.True(system.GetAchievement("golden_bike_frame").unlocked && system.GetAchievement("all_tracks_aced").unlocked);
 		Assert.False(system.GetAchievement("bike1").unlocked);
 

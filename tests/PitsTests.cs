@@ -34,17 +34,12 @@ public class PitsTests : GameTest
 		return menu;
 	}
 
-	static MenuBike ShownBike(CustomizeCharacter menu)
-	{
-		return menu.GetComponentInChildren<MenuBike>();
-	}
-
 	[Fact]
 	public void CustomizeMenuStartsWithItsCategoriesAndThePlayersBikeInThePitsPose()
 	{
 		var menu = PushCustomizeMenu();
 		Assert.Equal(new[] { "standard colors", "pro colors", "bike numbers" }, menu.categories.ConvertAll(c => c.id));
-		MenuBike bike = ShownBike(menu);
+		MenuBike bike = menu.GetComponentInChildren<MenuBike>();
 		Assert.NotNull(bike);
 		Assert.Same(PublicProfile.GetMe().playerSkin.bikeSkin, bike.skin);
 		Assert.True(bike.transform.Find("RearWheel").localPosition.x < bike.transform.Find("FrontWheel").localPosition.x, "standing in the pits pose");
@@ -70,6 +65,47 @@ public class PitsTests : GameTest
 		PvPRewards.ToggleEquip(reward);
 		PvPRewards.ToggleEquip(reward);
 		Assert.Equal((null, null), (skin.GetOverride(BikePart.Bike), skin.GetOverride(BikePart.Head)));
+	}
+
+	[Fact]
+	public void EquippedGoldenFrameAndChosenColorAreOnTheBikeAndSurviveAReload()
+	{
+		var goldenFrame = MonoSingleton<AchievementSystem>.instance.GetAchievement("golden_bike_frame");
+		var red = new Color(1f, 0f, 0f, 1f);
+		PublicProfile me = PublicProfile.GetMe();
+		me.playerSkin.RemoveOverride(BikePart.Bike);
+		PvPRewards.ToggleEquip(goldenFrame);
+		me.playerSkin.SetColor(BikePart.Bike, red, 0);
+		me.UpdateModificationDateAndSave();
+
+		PublicProfile.DestroyMe();
+		PlayerSkin skin = PublicProfile.GetMe().playerSkin;
+		BikeSkinPart frame = skin.bikeSkin.GetSkinPart(BikePart.Bike);
+		Assert.Equal((7, 0), (frame.groupId, skin.bikeId));
+		Assert.Equal(red, frame.colors[0].color);
+		Assert.True(PvPRewards.IsEquipped(goldenFrame));
+		skin.RemoveOverride(BikePart.Bike);
+		skin.RemoveColor(BikePart.Bike, 0);
+		PublicProfile.GetMe().UpdateModificationDateAndSave();
+	}
+
+	[Fact]
+	public void BikeCardShowsTheCareerGoalThatUnlocksItsBike()
+	{
+		var system = MonoSingleton<AchievementSystem>.instance;
+		system.Wipe();
+		var card = new GameObject("B-Bike01").AddComponent<PitsBikeItem>();
+		var cup = new GameObject("Cup").AddComponent<PitsItemCup>();
+		cup.cupEnabled = new GameObject("Enabled").AddComponent<UISprite>();
+		cup.cupDisabled = new GameObject("Disabled").AddComponent<UISprite>();
+		new GameObject("Label").AddComponent<UILabel>().transform.parent = cup.transform;
+		card.templateCup = cup;
+		card.achievementRequirements = new List<PitsItemCup>();
+
+		card.SetAchievements(system.GetAchievement("bike1"));
+		Assert.StartsWith("生涯中完成4个赛道", cup.GetComponentInChildren<UILabel>().text);
+		Assert.True(cup.cupDisabled.gameObject.activeSelf && !cup.cupEnabled.gameObject.activeSelf);
+		Assert.False(system.GetAchievement("bike1").unlocked);
 	}
 
 	[Fact]
