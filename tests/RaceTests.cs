@@ -46,8 +46,15 @@ public class RaceTests : GameTest
 		return go.AddComponent<DustParticleSystem>();
 	}
 
-	// A player bike at the start line, as GameSystem.LoadLevel and ResetLevel leave it, built without its prefab.
-	static PlayerBike BikeAtStart(Track track)
+	static BikeCamera BikeCamera()
+	{
+		var go = new GameObject("BikeCamera");
+		go.AddComponent<Camera>();
+		return go.AddComponent<BikeCamera>();
+	}
+
+	// A bike with its dust emitter, as the bike prefabs hold them.
+	static T BikeWithDust<T>(string name) where T : Bike
 	{
 		var dustGo = new GameObject("Dust");
 		dustGo.SetActive(false);
@@ -55,11 +62,19 @@ public class RaceTests : GameTest
 		SetPrivate(emitter, typeof(DustEmitter), "dustPrefab", Particles("DustPrefab"));
 		SetPrivate(emitter, typeof(DustEmitter), "lumpsPrefab", Particles("LumpsPrefab"));
 		dustGo.SetActive(true);
-		var go = new GameObject("PlayerBike");
+		var go = new GameObject(name);
 		go.SetActive(false);
-		PlayerBike bike = go.AddComponent<PlayerBike>();
+		T bike = go.AddComponent<T>();
 		SetPrivate(bike, typeof(Bike), "dustPrefab", emitter);
 		go.SetActive(true);
+		return bike;
+	}
+
+	// A player bike at the start line, as GameSystem.LoadLevel and ResetLevel leave it, built without its prefab.
+	static PlayerBike BikeAtStart(Track track)
+	{
+		PlayerBike bike = BikeWithDust<PlayerBike>("PlayerBike");
+		GameObject go = bike.gameObject;
 		bike.engine = go.AddComponent<Engine>();
 		typeof(Bike).GetProperty("bikeTransform").SetValue(bike, go.transform);
 		bike.dust.track = track;
@@ -241,6 +256,49 @@ public class RaceTests : GameTest
 		ReplayEvent argh = Assert.Single(events, e => e.type == ReplayEventType.RiderArgh);
 		Assert.Equal(crashTime, argh.time, 0.05f);
 		Assert.Contains(events, e => e.type == ReplayEventType.WheelCrunch && e.time < crashTime && e.strength > 0f);
+	}
+
+	// The career opponent and ace as GameSystem.LoadReplays loads them from the track's zip.
+	[Fact]
+	public void CareerOpponentAndAceRideTheTrackFromItsZip()
+	{
+		TrackDescriptor desc = Divisions.instance.divisions[0].tracks[0];
+		Track track = Novice01();
+		GameSystem game = new GameObject("GameSystem").AddComponent<GameSystem>();
+		game.replayBikePrefab = BikeWithDust<ReplayBike>("ReplayBike");
+		game.bikeCamera = BikeCamera();
+
+		float? aceTime = ReplayBike.LoadFinishTimeFromZipFile(desc.dataPath, desc.filename + "_ace");
+		ReplayBike opponent = ReplayBike.LoadFromZipFile(desc.dataPath, desc.filename);
+		float opponentTime = opponent.replay.opponentFinishTime;
+		Assert.InRange(aceTime.Value, 10f, opponentTime - 1f);
+
+		opponent.LoadFrame(2f);
+		float early = opponent.bikePos.x;
+		opponent.LoadFrame(6f);
+		Assert.InRange(opponent.bikePos.x, early + 20f, track.finishLinePosition);
+		opponent.LoadFrame(opponentTime);
+		Assert.InRange(opponent.riderPos.x, track.finishLinePosition, track.finishLinePosition + 1f);
+	}
+
+	[Fact]
+	public void ShippedEnvironmentSetsUpItsParallaxLayers()
+	{
+		Track track = Novice01();
+		BikeCamera bikeCamera = BikeCamera();
+		ParallaxLayer parallax = new GameObject("Parallax").AddComponent<ParallaxLayer>();
+		parallax.Setup(Mountain(), bikeCamera, track);
+
+		var chunks = new List<string>();
+		for (int i = 0; i < parallax.transform.childCount; i++)
+		{
+			Transform chunk = parallax.transform.GetChild(i);
+			Assert.True(chunk.childCount > 0);
+			chunks.Add(chunk.name);
+		}
+		Assert.Contains("layer0", chunks);
+		Assert.Contains("layer1", chunks);
+		Assert.Equal((Color)ColorUtil.HexToColor("9cc7e6"), bikeCamera.camera.backgroundColor);
 	}
 
 	// Loads the career afresh from StreamingAssets with no saved progress.
