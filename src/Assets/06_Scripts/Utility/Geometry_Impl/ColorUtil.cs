@@ -25,10 +25,14 @@ public static class ColorUtil
         {
             int alpha = overlay[ i ].a;
             int outAlpha = (baseData[ i ].a * (255 - alpha) + alpha * 255) / 255;
+            if(outAlpha == 0)
+            {
+                continue;
+            }
 
-            baseData[ i ].r = (byte)((baseData[ i ].r * (255 - alpha) + overlay[ i ].r * alpha) / outAlpha);
-            baseData[ i ].g = (byte)((baseData[ i ].g * (255 - alpha) + overlay[ i ].g * alpha) / outAlpha);
-            baseData[ i ].b = (byte)((baseData[ i ].b * (255 - alpha) + overlay[ i ].b * alpha) / outAlpha);
+            baseData[ i ].r = (byte)Mathf.Min(255, (baseData[ i ].r * baseData[ i ].a * (255 - alpha) / 255 + overlay[ i ].r * alpha) / outAlpha);
+            baseData[ i ].g = (byte)Mathf.Min(255, (baseData[ i ].g * baseData[ i ].a * (255 - alpha) / 255 + overlay[ i ].g * alpha) / outAlpha);
+            baseData[ i ].b = (byte)Mathf.Min(255, (baseData[ i ].b * baseData[ i ].a * (255 - alpha) / 255 + overlay[ i ].b * alpha) / outAlpha);
             baseData[ i ].a = (byte)outAlpha;
         }
     }
@@ -64,9 +68,9 @@ public static class ColorUtil
 
                 int outAlpha = (dst[ dst_i ].a * (255 - byteAlpha) + byteAlpha * 255) / 255;
 
-                dst[ dst_i ].r = (byte)((dst[ dst_i ].r * (255 - byteAlpha) + overlay[ overlay_i ].r * byteAlpha) / outAlpha);
-                dst[ dst_i ].g = (byte)((dst[ dst_i ].g * (255 - byteAlpha) + overlay[ overlay_i ].g * byteAlpha) / outAlpha);
-                dst[ dst_i ].b = (byte)((dst[ dst_i ].b * (255 - byteAlpha) + overlay[ overlay_i ].b * byteAlpha) / outAlpha);
+                dst[ dst_i ].r = (byte)Mathf.Min(255, (dst[ dst_i ].r * dst[ dst_i ].a * (255 - byteAlpha) / 255 + overlay[ overlay_i ].r * byteAlpha) / outAlpha);
+                dst[ dst_i ].g = (byte)Mathf.Min(255, (dst[ dst_i ].g * dst[ dst_i ].a * (255 - byteAlpha) / 255 + overlay[ overlay_i ].g * byteAlpha) / outAlpha);
+                dst[ dst_i ].b = (byte)Mathf.Min(255, (dst[ dst_i ].b * dst[ dst_i ].a * (255 - byteAlpha) / 255 + overlay[ overlay_i ].b * byteAlpha) / outAlpha);
                 dst[ dst_i ].a = (byte)outAlpha;
             }
         }
