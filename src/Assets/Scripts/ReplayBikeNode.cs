@@ -252,8 +252,8 @@ public class ReplayBikeNode : BikeNode
 			leftCalf.UpdateTransform(frame.leftCalf);
 			
 			// Squash the arms
-			rightUpperArm.sprite.size = new Vector2(rightUpperArm.size.x, rightUpperArm.size.y * frame.arm.upperArmScale);
-			leftUpperArm.sprite.size = new Vector2(leftUpperArm.size.x, leftUpperArm.size.y * frame.arm.upperArmScale);
+			rightUpperArm.sprite.size = new Vector2(rightUpperArm.size.x * frame.arm.upperArmScale, rightUpperArm.size.y);
+			leftUpperArm.sprite.size = new Vector2(leftUpperArm.size.x * frame.arm.upperArmScale, leftUpperArm.size.y);
 			rightUpperArm.sprite.ReMesh();
 			leftUpperArm.sprite.ReMesh();
 		}

@@ -325,8 +325,8 @@ public class PlayerBikeNode : BikeNode {
 		}
 		else
 		{
-			rearLowerLegSprite.sprite.size = new Vector2(rearLowerLegSprite.size.x, rearLowerLegSprite.size.y * this.rightArm.upperArmScale);
-			frontLowerLegSprite.sprite.size = new Vector2(frontLowerLegSprite.size.x, frontLowerLegSprite.size.y * this.leftArm.upperArmScale);
+			rearLowerLegSprite.sprite.size = new Vector2(rearLowerLegSprite.size.x * this.rightArm.upperArmScale, rearLowerLegSprite.size.y);
+			frontLowerLegSprite.sprite.size = new Vector2(frontLowerLegSprite.size.x * this.leftArm.upperArmScale, frontLowerLegSprite.size.y);
 
 			rearLowerLegSprite.sprite.ReMesh();
 			frontLowerLegSprite.sprite.ReMesh();
