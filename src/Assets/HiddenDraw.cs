@@ -9,6 +9,6 @@ public class HiddenDraw : MonoBehaviour {
 	
 	// Update is called once per frame
 	void Update () {
-        gameObject.SetActive(RecvAndroidMessage.twogiftshow);
+        foreach (Transform child in transform) child.gameObject.SetActive(RecvAndroidMessage.twogiftshow);
     }
 }

@@ -1,10 +1,11 @@
 // Stand-in for UnityEngine.Transform (Unity engine, not available here): the hierarchy (parent, ordered children)
 // and local position/rotation/scale, with world values computed through the parent chain.
+using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Transform : Component
+    public class Transform : Component, IEnumerable
     {
         internal Transform parentInternal;
         internal readonly List<Transform> children = new List<Transform>();
@@ -17,6 +18,7 @@ namespace UnityEngine
         public Transform parent { get { return parentInternal; } set { SetParent(value); } }
         public int childCount { get { return children.Count; } }
         public Transform GetChild(int index) { return children[index]; }
+        public IEnumerator GetEnumerator() { return children.ToArray().GetEnumerator(); }
 
         public Transform root
         {
