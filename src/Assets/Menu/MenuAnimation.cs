@@ -84,7 +84,8 @@ public class MenuAnimation : MonoBehaviour
       return null;
     }
 
-    activeAnim.onFinished.Add(onFinished);
+    if (onFinished != null)
+      activeAnim.onFinished.Add(onFinished);
 
     return activeAnim;
   }
@@ -104,7 +105,13 @@ public class MenuAnimation : MonoBehaviour
       MenuAnimation anim = obj.GetComponent<MenuAnimation>();
       if (anim != null && anim.enabled)
       {
-        longestAnim = anim.Play(dir, delay, out longestAnimLength);
+        float objAnimLength;
+        ActiveAnimation objAnim = anim.Play(dir, delay, out objAnimLength);
+        if (objAnim != null && objAnimLength > longestAnimLength)
+        {
+          longestAnimLength = objAnimLength;
+          longestAnim = objAnim;
+        }
       }
       Transform objTrans = obj.transform;
       for (int c = 0; c < objTrans.childCount; c++)
@@ -152,6 +159,11 @@ public class MenuAnimation : MonoBehaviour
         break;
     }
 
+    if (clip == null)
+    {
+      animLength = 0f;
+      return null;
+    }
     AddClip(clip);
     AnimationOrTween.Direction aotDir = shouldReverse ? AnimationOrTween.Direction.Reverse : AnimationOrTween.Direction.Forward;
     float delay = startDelay + addedDelay;
