@@ -50,6 +50,23 @@ public class RocketTests : PurchasesTest
 	}
 
 	[Fact]
+	public void ASpinOfTheTurntableCostsThreeRocketsAndATapWhileTheNeedleTurnsCostsNothing()
+	{
+		var turntable = new GameObject("Turntable").AddComponent<SceneTurntable>();
+		turntable.needle = new GameObject("Needle");
+		turntable.needle.AddComponent<TweenRotation>().enabled = false;
+		turntable.btnStart = new GameObject("Spin");
+		turntable.btnStart1 = new GameObject("TenSpins");
+		MonoSingleton<Purchases>.instance.AddFreeRockets(40, "test");
+		FrameLoop.RunFrame();
+
+		UICamera.Click(turntable.btnStart);
+		UICamera.Click(turntable.btnStart);
+		UICamera.Click(turntable.btnStart1);
+		Assert.Equal(37, MonoSingleton<Purchases>.instance.GetNumberOfAvailableRockets());
+	}
+
+	[Fact]
 	public void BuyTimePopupShowsTheMinutesLeftAndOnlyAPaidPackAddsItsMinutes()
 	{
 		var popup = new GameObject("BuyTime").AddComponent<BuyTimePopup>();

@@ -24,6 +24,10 @@ public class SceneTurntable : MonoBehaviour
     }
     void ClickUIButton(GameObject click)
     {
+        if (mNowTween != null)
+        {
+            return;
+        }
 
         if (Purchases.instance.GetNumberOfAvailableRockets() < 3)
         {
@@ -133,6 +137,10 @@ public class SceneTurntable : MonoBehaviour
 
     void ClickUIButton1(GameObject click)
     {
+        if (mNowTween != null)
+        {
+            return;
+        }
 
         if (Purchases.instance.GetNumberOfAvailableRockets() < 30)
         {
