@@ -137,6 +137,10 @@ public class Controls
 
       accelerometerController.lean.x = -l;
     }
+    else
+    {
+      accelerometerController.lean.x = 0.0f;
+    }
 
 
     }
