@@ -74,6 +74,9 @@ public class StaminaTests : GameTest
 		Assert.Equal((1, 1, track.filename, true), ClickTrack(menu));
 		SetStamina(1, unlimited: 1);
 		Assert.Equal((1, 0, track.filename, true), ClickTrack(menu));
+		SetStamina(2);
+		var lockedBonus = new TrackDescriptor(track) { bonusTrack = true, status = TrackDescriptor.Status.Locked };
+		Assert.Equal((2, 0, "", false), ClickTrack(TrackSelectWith(lockedBonus)));
 
 		SetStamina(0);
 		var log = new List<string>();

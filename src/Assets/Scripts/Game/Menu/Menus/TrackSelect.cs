@@ -129,6 +129,12 @@ public class TrackSelect : Menu
 	
 	void OnClickTrack(MenuButton.ClickEvent e)
 	{
+		TrackDescriptor clickedDesc = trackButtons[int.Parse(e.arguments[0])].trackDesc;
+		if (clickedDesc.bonusTrack && !clickedDesc.unlocked)
+		{
+			ClickTrack(int.Parse(e.arguments[0]));
+			return;
+		}
 		if (PlayerPrefs.GetInt("wuxiantili") == 1)
 		{
 			ClickTrack(int.Parse(e.arguments[0]));
