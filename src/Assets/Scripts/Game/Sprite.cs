@@ -65,6 +65,8 @@ public class Sprite : MonoBehaviour
 			if (value == null)
 			{
 				customMesh = false;
+				this.vertices = null;
+				this.gameObject.GetComponent<MeshFilter>().mesh = new Mesh();
 				ReMesh();
 			}
 			else
@@ -108,9 +110,13 @@ public class Sprite : MonoBehaviour
 		GameObject go = new GameObject(sprite.name);
 		
 		Sprite output;
-		if(sprite.atlas != null && sprite.nguiSprite != null)
+		if(sprite.atlas != null && sprite.nguiSprite != null && !sprite.customMesh)
 		{
-			return CreateComponent(go, sprite.atlas, sprite.nguiSprite);
+			output = CreateComponent(go, sprite.atlas, sprite.nguiSprite);
+			output.renderer.sharedMaterial = sprite.renderer.sharedMaterial;
+			output.renderer.castShadows = sprite.renderer.castShadows;
+			output.renderer.receiveShadows = sprite.renderer.receiveShadows;
+			return output;
 		}
 		else
 		{
@@ -495,6 +501,10 @@ public class Sprite : MonoBehaviour
 				//Automatically calling ReMesh simulates this sprite.
 				sprites[spriteIndex].ReMesh();
 				spriteUVS = sprites[spriteIndex].uv;
+				if (spriteUVS == null)
+				{
+					spriteUVS = sprites[spriteIndex].m_mesh.uv;
+				}
 			}
 			
 			for (int k = 0; k < spriteUVS.Length; ++k)
