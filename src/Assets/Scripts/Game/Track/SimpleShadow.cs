@@ -108,7 +108,7 @@ public class SimpleShadow : MonoBehaviour
 		m_invWidthSlices = 1.0f / widthSlices;
 		
 		int nVertices = (m_lengthSlices + 1) * (m_widthSlices + 1);
-		int nIndices = 3 * m_lengthSlices * (m_widthSlices + 1);
+		int nIndices = 6 * m_lengthSlices * m_widthSlices;
 		
 		m_uv = new Vector2[nVertices];
 		m_vertices = new Vector3[nVertices];
