@@ -621,7 +621,7 @@ public class RaceResultVS : Menu
             string localizedTweet = GetTweetTemplate(tweetKey);
             string trackName = gameSystem.currentTrackDescriptor.name;
             string playerLapTime = RaceTimeUtil.FormatTime(logicSystem.playerTime, "N/A");
-            float trackTimeDifference = Mathf.Abs(logicSystem.playerTime.Value - (logicSystem.winTime ?? 0));
+            float trackTimeDifference = Mathf.Abs((logicSystem.playerTime ?? 0) - (logicSystem.winTime ?? 0));
 
             string nameString = localizedTweet;
             nameString = nameString.Replace("[wonagainstnames]",wonAgainstNameString);
