@@ -86,6 +86,7 @@ public class TrackLayer : MonoBehaviour
                         TrackData data = TrackLoader.LoadStream(unpacked, ext);
                         result = CreateTrack(environmentInfo, trackDesc, data, seed, false, evnt);
                     }
+                    break;
                 }
             }
         }
