@@ -49,7 +49,7 @@ public class TrackMesh : Track
         if (changed)
         {
             int vertsPerStrip = 2;
-            int stripsInView = numberOfStripsForCamera + sideBufferSize;
+            int stripsInView = Mathf.Min(numberOfStripsForCamera + sideBufferSize, driveAreaIndices.Length / (vertsPerStrip * 2 * 3));
             int indicesPerStrip = vertsPerStrip * 2 * 3;
             int triangleCount = stripsInView * indicesPerStrip;
             int driveIndicesLength = driveAreaIndices.Length;
