@@ -99,6 +99,7 @@ public class TrackDescriptor
 		status = original.status;
 		boardId = original.boardId;
 		isDownloadableTrack = original.isDownloadableTrack;
+		division = original.division;
 	}
 
 	public TrackDescriptor(string filename, MutableDictionary trackDesc, int trackNumber, DivisionDescriptor division)
@@ -165,9 +166,9 @@ public class TrackDescriptor
 		var divisionIndex = index / 12;
 		var trackIndex = index % 12;
 
-		var track = Divisions.instance.divisions[divisionIndex].tracks[trackIndex];
+		var track = new TrackDescriptor( Divisions.instance.divisions[divisionIndex].tracks[trackIndex]);
 		track.allowRockets = false;  // disallow rockets for endless mode.
 
-		return Divisions.instance.divisions[divisionIndex].tracks[trackIndex];
+		return track;
 	}
 }
