@@ -147,8 +147,22 @@ public class TrackDoodadLayer : MonoBehaviour
 				TrackDoodad from = doodads[ numDoodads - endlessMirrorFirstIndex];
 				TrackDoodad to = doodads[ numDoodads++];
 
-				to = from;
+				to.sprite = from.sprite;
+				to.pos = from.pos;
+				to.color = from.color;
+				to.scale = from.scale;
+				to.type = from.type;
 				to.pos.x += lapLength;
+
+				TrackDoodadDescriptor toType = desc.doodadDescriptors[ to.type];
+				float toRatio = (float) to.sprite.height / to.sprite.width;
+				Sprite toSpr = Sprite.Create( desc.atlas, to.sprite);
+				toSpr.renderer.sharedMaterial = nearMaterial;
+				toSpr.anchorPoint = Vector2.zero;
+				toSpr.transform.parent = transform;
+				toSpr.transform.position = to.pos;
+				toSpr.size = new Vector2( to.scale * toType.size, to.scale * toType.size * toRatio);
+				toSpr.ReMesh();
 
 				if (numDoodads % endlessMirrorFirstIndex == 0)
 				{
@@ -222,7 +236,7 @@ public class TrackDoodadLayer : MonoBehaviour
 
 				if (endlessMode && endlessLap == 0 && mirroredX > endlessLapPosition)
 				{
-					endlessMirrored = true;
+					endlessMirrored = numDoodads > 0;
 					endlessMirrorFirstIndex = numDoodads;
 					++endlessLap;
 				}
