@@ -78,7 +78,7 @@ public static class ObjectMapper
             }
             
             object fieldData;
-            if (!dict.TryGetValue(field.Name, out fieldData))
+            if (!dict.TryGetValue(field.Name, out fieldData) || fieldData == null)
             {
                 if ( field.GetCustomAttributes(typeof(OptionalFieldAttribute), true).Length == 0)
                 {
@@ -115,7 +115,7 @@ public static class ObjectMapper
             }
 
             fieldDataType = fieldData.GetType();
-            if (fieldDataType.IsAssignableFrom(fieldType))
+            if (fieldType.IsAssignableFrom(fieldDataType))
             {
                 field.SetValue(structItem, fieldData);
             }
