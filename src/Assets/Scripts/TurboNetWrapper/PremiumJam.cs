@@ -41,6 +41,7 @@ public class PremiumJam : Pollable {
 			return;
 		}
 		p.lastRequestTime = DateTime.MinValue;
+		p.error = null;
 	}
 	
 	public void Poll() {
