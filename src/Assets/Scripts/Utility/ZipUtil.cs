@@ -25,7 +25,7 @@ public static class ZipUtil
 	{
 		try {
 			using(var input = File.OpenRead(inputFilePath))
-			using(var output = File.Open(outputFilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
+			using(var output = File.Open(outputFilePath, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite))
 			{
 				return PackFile( Path.GetFileName(inputFilePath), input, output);
 			}
@@ -180,7 +180,7 @@ public static class ZipUtil
 	{
 		try {
 			using(var input = File.OpenRead(inputFilePath))
-			using(var output = File.OpenWrite(outputFilePath))
+			using(var output = File.Create(outputFilePath))
 			{
 				return UnpackFile(packedFileName, input, output);
 			}
