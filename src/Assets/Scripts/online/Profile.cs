@@ -449,6 +449,19 @@ public class PublicProfile : Profile, Synchronizable
 		try
 		{
 			System.IO.File.Delete (GetSaveFilePath ());
+			userId = realName = twitterId = twitterHandle = facebookId = null;
+			name = "You";
+			nation = null;
+			region = null;
+			isFriend = false;
+			division = following = followers = bikeClass = 0;
+			level = 1;
+			paragon = 0;
+			levelProgress = 0;
+			playerSkin = new PlayerSkin ();
+			voice = BikeSound.RiderVoice.Male;
+			pvpStats = new PvPStats ();
+			unknownData.Clear ();
 			Load ();
 		}
 		catch {}
