@@ -197,7 +197,7 @@ public class FollowManager : Pollable
 			client.Poll();
 		}
 		else if (lastRequestFailed) {
-			if (TimeUtil.IsUpToDate(DateTime.UtcNow, lastUpdateTime, RetrySeconds)) {
+			if (!TimeUtil.IsUpToDate(DateTime.UtcNow, lastUpdateTime, RetrySeconds)) {
 				UpdateFollowingNow();
 			}
 		}
