@@ -419,12 +419,15 @@ public class AccountSettingsMenu : Menu
 	{
 		forcedSync = null;
 
-		TurboNet.instance.DisconnectUser();
+		MonoSingleton<PopupSystem>.instance.Pop(null);
+		SwapUser();
 	}
 
 	private void OnLogoutSyncFailure(ResponseStatus status, string errorMessage)
 	{
 		forcedSync = null;
+		if (MonoSingleton<PopupSystem>.instance.Peek() is ActivityPopup)
+			MonoSingleton<PopupSystem>.instance.Pop(null);
 
 		Alert.Callback callback = (popup, action) => 
 		{
