@@ -79,7 +79,7 @@ public class HUDHelperAccelerate : MonoBehaviour
                 && !input.brake
                 && !(playerBike && playerBike.hasCrashed)
                 && !MonoSingleton<LogicSystem>.instance.isLevelFinished
-                && !playerBike.bikeNode.rocketEnabled;
+                && !(playerBike && playerBike.bikeNode.rocketEnabled);
 
         float fadeInTime = this.fadeInAfterTime;
         if (instance.isPaused)
