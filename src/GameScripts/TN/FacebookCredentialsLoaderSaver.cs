@@ -184,7 +184,7 @@ public class FacebookLoginFlow : MonoBehaviour {
                     if (action == "是") {
                         MoveCredentials();
                     } else {
-                        AbortLogin();
+                        LoginCanceled("User didn't want to move the Facebook user.");
                     }
                 });
                 break;

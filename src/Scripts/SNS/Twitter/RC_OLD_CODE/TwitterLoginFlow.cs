@@ -201,7 +201,7 @@ public class TwitterLoginFlow : MonoBehaviour
 				if (action == "是") {
 					MoveCredentials ();
 				} else {
-					AbortLogin ();
+					LoginCanceled ("User didn't want to move the Twitter user.");
 				}
 			});
 			break;
