@@ -6,9 +6,8 @@ namespace Drasania.Net {
 
     public class FacebookLogin : AbstractLogin<FacebookCredentials, FacebookUser> {
 
-        protected static readonly IDictionary<string, object> parameters = new Dictionary<string, object>();
-
         public FacebookLogin(string game, string gameVersion, string platform, FacebookCredentials credentials, LoginFinishedDelegate onFinish, LoginFailedDelegate onFail) : base(game, gameVersion, platform, credentials, onFinish, onFail) {
+            var parameters = new Dictionary<string, object>();
             if (credentials.appFacebookId == null) {
                 parameters["facebookId"] = credentials.globalFacebookId;
             } else {
