@@ -30,14 +30,15 @@ namespace FMOOD {
             o.controlParameterName = controlParameterName;
             o.evnt = evnt;
             o.sounds = sounds;
-            o.envelope = envelope.Clone();
+            o.envelope = envelope != null ? envelope.Clone() : null;
             o.project = project;
             return o;
         }
 
         public void Start(GameObject go = null) {
             controlParameter = evnt.GetParameter(controlParameterName);
-            envelope.Setup(evnt);
+            if (envelope != null)
+                envelope.Setup(evnt);
 
             //sort
             sortedSounds = new Sound[sounds.Count];
@@ -108,8 +109,7 @@ namespace FMOOD {
             Sound sound = sortedSounds[sortedSoundIndex];
 
             //colculate loop
-            if (sound.loopMode == Sound.LoopMode.LoopAndCutoff || sound.loopMode == Sound.LoopMode.LoopAndPlayToEnd)
-                source.loop = true;
+            source.loop = sound.loopMode == Sound.LoopMode.LoopAndCutoff || sound.loopMode == Sound.LoopMode.LoopAndPlayToEnd;
 
             if (sound.autoPitchEnabled) {
                 if (sound.autopitchReference != 0) {
@@ -147,7 +147,7 @@ namespace FMOOD {
             source.pan = pan;
 
             //#LayerChangeClipBugFix: При смене клипа сразу же происходит playback.
-            if ((sound.audioClip != source.clip) || !source.isPlaying) {
+            if ((sound.audioClip != source.clip) || (!source.isPlaying && source.loop)) {
                 source.clip = sound.audioClip;
                 if (sound.startTimeMode == Sound.StartTimeMode.StartAtRandomTime)
                     source.time = UnityEngine.Random.Range(0, sound.audioClip.length);
@@ -181,6 +181,10 @@ namespace FMOOD {
             if (visibleSources < 2 && _AudioSourcesHolder.Count > 1) {
                 _AudioSourcesHolder[otherSourceIndex].Stop();
                 _AudioSourcesHolder[otherSourceIndex].clip = null;
+            }
+            if (visibleSources == 0) {
+                source.Stop();
+                source.clip = null;
             }
         }
 
