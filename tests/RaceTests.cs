@@ -391,4 +391,16 @@ public class RaceTests : GameTest
 		Assert.Equal((3400f - 1800f) / (12500f - 1800f), sound.GetParameters()["rpm"].value, 0.001f);
 		Assert.Null(FMOOD.Internal.MonoSingleton<FMOOD_EventSystem>.instance.LoadProject(project).GetEvent("engines"));
 	}
+
+	[Fact]
+	public void SoundProjectWithNoWhitespaceBetweenElementsKeepsEveryElement()
+	{
+		string project = Path.Combine(Application.persistentDataPath, "compact.fdp");
+		File.WriteAllText(project, "<project><name>bike</name><eventgroup><name>engines</name>"
+			+ "<event><name>engine_4stroke</name><parameter><name>rpm</name><notes/><rangemin>1800</rangemin></parameter></event>"
+			+ "<event><name>engine_2stroke</name></event></eventgroup></project>");
+		FMOOD.EventProject loaded = FMOOD.Internal.MonoSingleton<FMOOD_EventSystem>.instance.LoadProject(project);
+		Assert.Equal(1800f, loaded.GetEvent("engine_4stroke").parameters["rpm"].rangeMin);
+		Assert.NotNull(loaded.GetEvent("engine_2stroke"));
+	}
 }

@@ -28,18 +28,12 @@ namespace FMOOD {
                 events[evnt.name] = evnt;
                 return;
             }
-            while (reader.Read()) {
-                if (reader.NodeType == XmlNodeType.Element) {
-                    if (reader.Name == "event" || reader.Name == "eventgroup")
-                        ReadEventOrGroup(reader);
-                    else
-                        reader.Skip();
-                }
-                else if (reader.NodeType == XmlNodeType.EndElement) {
-                    reader.Read();
-                    break;
-                }
-            }
+            ReadChildren(reader, this, delegate (XmlReader childReader, EventProject project) {
+                if (childReader.Name == "event" || childReader.Name == "eventgroup")
+                    ReadEventOrGroup(childReader);
+                else
+                    childReader.Skip();
+            });
         }
 
         internal override ReadElementBody xmlElementParser {

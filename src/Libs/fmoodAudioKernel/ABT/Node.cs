@@ -7,16 +7,28 @@ namespace FMOOD {
 
         internal static Target ReadElement<Target>(XmlReader reader, EventProject project) where Target : Node<Target>, new() {
             var target = new Target();
-            while (reader.Read()) {
+            ReadChildren(reader, project, target.xmlElementParser.Invoke);
+            return target;
+        }
+
+        // Hands each child element of the reader's element to readChild, and ends past the element.
+        internal static void ReadChildren(XmlReader reader, EventProject project, ReadElementBody readChild) {
+            reader.Read();
+            while (!reader.EOF) {
                 if (reader.NodeType == XmlNodeType.Element) {
-                    target.xmlElementParser(reader, project);
+                    int depth = reader.Depth;
+                    readChild(reader, project);
+                    if (reader.NodeType == XmlNodeType.EndElement && reader.Depth == depth)
+                        reader.Read(); //a leaf's own EndElement
                 }
                 else if (reader.NodeType == XmlNodeType.EndElement) {
                     reader.Read(); //skip EndElement
                     break;
                 }
+                else {
+                    reader.Read();
+                }
             }
-            return target;
         }
 
         internal abstract ReadElementBody xmlElementParser { get; }

@@ -19,22 +19,16 @@ namespace FMOOD {
                             project.RegisterSoundDef(this);
                             break;
                         case "waveform":
-                            while (reader.Read()) {
-                                if (reader.NodeType == XmlNodeType.Element) {
-                                    switch (reader.Name) {
-                                        case "filename":
-                                            waveformFilename = ExtractXMLStringContent(reader);
-                                            break;
-                                        default:
-                                            reader.Skip();
-                                            break;
-                                    }
+                            ReadChildren(reader, project, delegate (XmlReader waveformReader, EventProject waveformProject) {
+                                switch (waveformReader.Name) {
+                                    case "filename":
+                                        waveformFilename = ExtractXMLStringContent(waveformReader);
+                                        break;
+                                    default:
+                                        waveformReader.Skip();
+                                        break;
                                 }
-                                else if (reader.NodeType == XmlNodeType.EndElement) {
-                                    reader.Read();
-                                    break;
-                                }
-                            }
+                            });
                             break;
                         default:
                             reader.Skip();
