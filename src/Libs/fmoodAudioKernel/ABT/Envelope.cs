@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Xml;
 using UnityEngine;
 
@@ -44,20 +45,14 @@ namespace FMOOD {
                             break;
                         case "point":
                             Vector2 point = Vector2.zero;
-                            while (reader.Read()) {
-                                if (reader.NodeType == XmlNodeType.Element) {
-                                    if (reader.Name == "x")
-                                        float.TryParse(ExtractXMLStringContent(reader), out point.x);
-                                    else if (reader.Name == "y")
-                                        float.TryParse(ExtractXMLStringContent(reader), out point.y);
-                                    else
-                                        reader.Skip();
-                                }
-                                else if (reader.NodeType == XmlNodeType.EndElement) {
-                                    reader.Read();
-                                    break;
-                                }
-                            }
+                            ReadChildren(reader, project, delegate (XmlReader pointReader, EventProject pointProject) {
+                                if (pointReader.Name == "x")
+                                    float.TryParse(ExtractXMLStringContent(pointReader), NumberStyles.Float, CultureInfo.InvariantCulture, out point.x);
+                                else if (pointReader.Name == "y")
+                                    float.TryParse(ExtractXMLStringContent(pointReader), NumberStyles.Float, CultureInfo.InvariantCulture, out point.y);
+                                else
+                                    pointReader.Skip();
+                            });
                             points.Add(point);
                             break;
                         default:

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Xml;
 
 namespace FMOOD {
@@ -20,10 +21,10 @@ namespace FMOOD {
                             name = ExtractXMLStringContent(reader);
                             break;
                         case "rangemin":
-                            float.TryParse(ExtractXMLStringContent(reader), out rangeMin);
+                            float.TryParse(ExtractXMLStringContent(reader), NumberStyles.Float, CultureInfo.InvariantCulture, out rangeMin);
                             break;
                         case "rangemax":
-                            float.TryParse(ExtractXMLStringContent(reader), out rangeMax);
+                            float.TryParse(ExtractXMLStringContent(reader), NumberStyles.Float, CultureInfo.InvariantCulture, out rangeMax);
                             break;
                         default:
                             reader.Skip();

@@ -1,5 +1,6 @@
 using System;
 using System.Xml;
+using System.Globalization;
 using UnityEngine;
 
 namespace FMOOD {
@@ -56,10 +57,10 @@ namespace FMOOD {
                             name = ExtractXMLStringContent(reader);
                             break;
                         case "x":
-                            float.TryParse(ExtractXMLStringContent(reader), out startPosition);
+                            float.TryParse(ExtractXMLStringContent(reader), NumberStyles.Float, CultureInfo.InvariantCulture, out startPosition);
                             break;
                         case "width":
-                            float.TryParse(ExtractXMLStringContent(reader), out length);
+                            float.TryParse(ExtractXMLStringContent(reader), NumberStyles.Float, CultureInfo.InvariantCulture, out length);
                             break;
                         case "loopmode":
                             int loopMode;
@@ -75,13 +76,13 @@ namespace FMOOD {
                             autoPitchEnabled = enabled == 0 ? false : true;
                             break;
                         case "autopitchreference":
-                            float.TryParse(ExtractXMLStringContent(reader), out autopitchReference);
+                            float.TryParse(ExtractXMLStringContent(reader), NumberStyles.Float, CultureInfo.InvariantCulture, out autopitchReference);
                             break;
                         case "autopitchatzero":
-                            float.TryParse(ExtractXMLStringContent(reader), out autopitchAtMin);
+                            float.TryParse(ExtractXMLStringContent(reader), NumberStyles.Float, CultureInfo.InvariantCulture, out autopitchAtMin);
                             break;
                         case "volume":
-                            float.TryParse(ExtractXMLStringContent(reader), out volume);
+                            float.TryParse(ExtractXMLStringContent(reader), NumberStyles.Float, CultureInfo.InvariantCulture, out volume);
                             break;
                         default:
                             reader.Skip();
