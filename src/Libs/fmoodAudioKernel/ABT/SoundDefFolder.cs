@@ -21,6 +21,10 @@ namespace FMOOD {
                             var soundDef = Node<SoundDefFolder>.ReadElement<SoundDef>(reader, project);
                             soundDefs.Add(soundDef.name, soundDef);
                             break;
+                        case "sounddeffolder":
+                            var soundDefFolder = Node<SoundDefFolder>.ReadElement<SoundDefFolder>(reader, project);
+                            soundDefFolders.Add(soundDefFolder.name, soundDefFolder);
+                            break;
                         default:
                             reader.Skip();
                             break;
