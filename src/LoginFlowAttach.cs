@@ -189,7 +189,7 @@ public class LoginFlowAttach : Popup
                         updated = true;
                     }
                 }
-                else if( user.IsLoggedIn<TwitterCredentials>() )
+                if( user.IsLoggedIn<TwitterCredentials>() )
                 {
                     if( !pp.gotTwitterRockets )
                     {
@@ -202,7 +202,7 @@ public class LoginFlowAttach : Popup
                         updated = true;
                     }                    
                 }
-                else if( user.IsLoggedIn<GameCenterCredentials>() )
+                if( user.IsLoggedIn<GameCenterCredentials>() )
                 {
                     if( !pp.gotGameCenterRockets )
                     {
@@ -215,7 +215,7 @@ public class LoginFlowAttach : Popup
                         updated = true;
                     }
                 }
-                else if( user.IsLoggedIn<GooglePlayCredentials>() )
+                if( user.IsLoggedIn<GooglePlayCredentials>() )
                 {
                     if( !pp.gotGooglePlayRockets )
                     {
@@ -228,7 +228,7 @@ public class LoginFlowAttach : Popup
                         updated = true;
                     }
                 }
-                else if ( user.IsLoggedIn<GameCircleCredentials>() )
+                if ( user.IsLoggedIn<GameCircleCredentials>() )
                 {
                     if ( !MonoSingleton<PrivateProfile>.instance.gotGameCircleRockets )
                     {

@@ -357,7 +357,7 @@ public class TurboNetLoginFlow : Drasania.Net.Pollable
 					flag = true;
 				}
 			}
-			else if (user.IsLoggedIn<TwitterCredentials>())
+			if (user.IsLoggedIn<TwitterCredentials>())
 			{
 				if (!instance3.gotTwitterRockets)
 				{
@@ -368,7 +368,7 @@ public class TurboNetLoginFlow : Drasania.Net.Pollable
 					flag = true;
 				}
 			}
-			else if (user.IsLoggedIn<GameCenterCredentials>())
+			if (user.IsLoggedIn<GameCenterCredentials>())
 			{
 				if (!instance3.gotGameCenterRockets)
 				{
@@ -379,7 +379,7 @@ public class TurboNetLoginFlow : Drasania.Net.Pollable
 					flag = true;
 				}
 			}
-			else if (user.IsLoggedIn<GooglePlayCredentials>())
+			if (user.IsLoggedIn<GooglePlayCredentials>())
 			{
 				if (!instance3.gotGooglePlayRockets)
 				{
@@ -390,7 +390,7 @@ public class TurboNetLoginFlow : Drasania.Net.Pollable
 					flag = true;
 				}
 			}
-			else if (user.IsLoggedIn<GameCircleCredentials>() && !MonoSingleton<PrivateProfile>.instance.gotGameCircleRockets)
+			if (user.IsLoggedIn<GameCircleCredentials>() && !MonoSingleton<PrivateProfile>.instance.gotGameCircleRockets)
 			{
 				MonoSingleton<PrivateProfile>.instance.gotGameCircleRockets = true;
 				MonoSingleton<PrivateProfile>.instance.UpdateModificationDateAndSave();
