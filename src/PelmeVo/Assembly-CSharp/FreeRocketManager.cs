@@ -68,7 +68,7 @@ public static class FreeRocketManager
                 streamWriter.Write(s);
                 streamWriter.Flush();
                 memoryStream.Seek(0L, SeekOrigin.Begin);
-                using (Stream outputStream = File.OpenWrite(zipPath))
+                using (Stream outputStream = File.Create(zipPath))
                 {
                     if (!ZipUtil.PackFile(fileName, memoryStream, outputStream))
                     {
