@@ -370,7 +370,10 @@ public class AvatarManager : Pollable
             if (listener.isAvatar)
             {
                 var avatar = listener.avatar;
-                if (avatar.state == AvatarDownload.State.Idle)
+                var evicted = avatar.positionInCache.List == null;
+                if (evicted)
+                    avatar.Poll();
+                if (avatar.state == AvatarDownload.State.Idle || (evicted && avatar.state == AvatarDownload.State.Error))
                 {
                     listener.callback(avatar.GetAvatar());
                     listeners.RemoveAt(i--);
