@@ -255,6 +255,11 @@ public class InstallAssets : MonoBehaviour
 						if(!string.IsNullOrEmpty(www.error))
 						{
 							Debug.LogError("Error installing asset: " + www.error);
+							dotifyString = false;
+							label.text = "Failed to install assets";
+							errorLabel.text = string.Empty + www.error;
+							progressBar.fill = 0;
+							yield break;
 						}
 						
 						try
