@@ -7,15 +7,17 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace UnityEngine
 {
-    public class WWW : YieldInstruction
+    public class WWW : YieldInstruction, IDisposable
     {
         static readonly HttpClient client = new HttpClient();
 
         readonly Task task;
+        readonly CancellationTokenSource cancel = new CancellationTokenSource();
         byte[] m_bytes = new byte[0];
         string m_error;
         Dictionary<string, string> m_headers = new Dictionary<string, string>();
@@ -39,7 +41,7 @@ namespace UnityEngine
                 Uri uri = new Uri(url);
                 if (uri.IsFile)
                 {
-                    m_bytes = await File.ReadAllBytesAsync(uri.LocalPath);
+                    m_bytes = await File.ReadAllBytesAsync(uri.LocalPath, cancel.Token);
                     return;
                 }
                 if (uri.Scheme != "http" && uri.Scheme != "https") throw new NotSupportedException("unsupported URL");
@@ -49,7 +51,7 @@ namespace UnityEngine
                     foreach (KeyValuePair<string, string> h in headers)
                         if (!request.Headers.TryAddWithoutValidation(h.Key, h.Value) && request.Content != null)
                             request.Content.Headers.TryAddWithoutValidation(h.Key, h.Value);
-                using (HttpResponseMessage response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead))
+                using (HttpResponseMessage response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancel.Token))
                 {
                     Dictionary<string, string> found = new Dictionary<string, string>();
                     found["STATUS"] = "HTTP/" + response.Version.ToString(2) + " " + (int)response.StatusCode + " " + response.ReasonPhrase;
@@ -57,10 +59,10 @@ namespace UnityEngine
                     foreach (var h in response.Content.Headers) found[h.Key.ToUpperInvariant()] = string.Join(", ", h.Value);
                     expected = response.Content.Headers.ContentLength ?? -1;
                     MemoryStream body = new MemoryStream();
-                    using (Stream s = await response.Content.ReadAsStreamAsync())
+                    using (Stream s = await response.Content.ReadAsStreamAsync(cancel.Token))
                     {
                         byte[] buffer = new byte[16384];
-                        for (int n; (n = await s.ReadAsync(buffer, 0, buffer.Length)) > 0;)
+                        for (int n; (n = await s.ReadAsync(buffer, 0, buffer.Length, cancel.Token)) > 0;)
                         {
                             body.Write(buffer, 0, n);
                             received += n;
@@ -111,6 +113,9 @@ namespace UnityEngine
         {
             return AudioClip.FromWav(System.IO.Path.GetFileNameWithoutExtension(new Uri(url).LocalPath), bytes);
         }
+
+        // Stops the request; what it had not fetched yet is not fetched.
+        public void Dispose() { cancel.Cancel(); }
 
         public static string EscapeURL(string s) { return WebUtility.UrlEncode(s); }
 

@@ -413,11 +413,15 @@ public partial class JamEventManager : Pollable
 					else {
 						Debug.LogError("Failed to load image " + path);
 						Paths.DeleteSafely(path);
+						UnityEngine.Object.Destroy(tex);
 						loadFail = true;
 					}
 				}
 			}
-			if(loadFail) return false;
+			if(loadFail) {
+				foreach(var t in atlasTexArray) UnityEngine.Object.Destroy(t);
+				return false;
+			}
 
 			var atlasTex = new Texture2D(1, 1, TextureFormat.ARGB32, false);
 			var uvArray = atlasTex.PackTextures(atlasTexArray.ToArray(), marginPx, maxTextureSize, false);
@@ -431,6 +435,8 @@ public partial class JamEventManager : Pollable
 			}
 
 			File.WriteAllBytes(atlasPath, atlasTex.EncodeToPNG());
+			UnityEngine.Object.Destroy(atlasTex);
+			foreach(var t in atlasTexArray) UnityEngine.Object.Destroy(t);
 
 			var dict = new MutableDictionary();
 			dict["sprites"] = atlasSpriteDicts;

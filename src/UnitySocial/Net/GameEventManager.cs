@@ -197,6 +197,11 @@ namespace Drasania.Net
 						this.eventDataDict.Clear();
 						this.downloadQueue.Clear();
 						this.failedDownloadsQueue.Clear();
+						if (this.www != null)
+						{
+							this.www.Dispose();
+							this.www = null;
+						}
 						foreach (GameEvent evnt in events.events)
 						{
 							this.UpdateEvent(evnt);
@@ -459,12 +464,17 @@ namespace Drasania.Net
 								// Invalid image!
 								Debug.LogError("Failed to load image " + path);
 								Paths.DeleteSafely(path);
+								UnityEngine.Object.Destroy(texture);
 								loadError = true;
 							}
 						}
 					}
 					if (loadError)
 					{
+						foreach (Texture2D loadedTexture in textures)
+						{
+							UnityEngine.Object.Destroy(loadedTexture);
+						}
 						return false;
 					}
 					// Load into an atlas and write to disk
@@ -480,6 +490,11 @@ namespace Drasania.Net
 						spriteDescription["h"] = rect.height;
 					}
 					File.WriteAllBytes(pngPath, atlasTexture.EncodeToPNG());
+					UnityEngine.Object.Destroy(atlasTexture);
+					foreach (Texture2D packedTexture in textures)
+					{
+						UnityEngine.Object.Destroy(packedTexture);
+					}
 
 					// Write atlas data
 					MutableDictionary rootDictionary = new MutableDictionary();
