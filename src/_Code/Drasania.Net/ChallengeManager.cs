@@ -640,7 +640,7 @@ namespace Drasania.Net
 		{
 			bool isDebug = false;
 			bool isBeta = false;
-			isDebug = true;
+			isDebug = UnityEngine.Debug.isDebugBuild;
 			Dictionary<string, object> input = new Dictionary<string, object>();
 			input["isDebug"] = isDebug;
 			input["isBeta"] = isBeta;
