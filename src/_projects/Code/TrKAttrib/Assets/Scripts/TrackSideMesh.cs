@@ -153,7 +153,7 @@ public class TrackSideMesh : MonoBehaviour
 		float atX = 0;
 		float allowedHeightDiff = (float)environmentInfo["allowedTrackSideHightDiff"] * scaleFactor.y;
 		int stripIndex = 0;
-		while (atX < track.actualLength && (isSkirt || spriteData.Length > 0))
+		while (atX < track.actualLength && spriteData.Length > 0)
 		{
 			UISpriteData sprite = spriteData[UnityEngine.Random.Range(0, spriteData.Length)];
 			Vector2 textureSize = new Vector2(Platform.GetOriginalTextureSize(sprite.width) * scaleFactor.x, Platform.GetOriginalTextureSize(sprite.height) * scaleFactor.y);
