@@ -247,8 +247,8 @@ public class DustParticleSystem : MonoBehaviour
 
                 if (high < 0)
                 {
-                    posX					= plane.normal.x * high;
-                    posY					= plane.normal.y * high;
+                    posX					-= plane.normal.x * high;
+                    posY					-= plane.normal.y * high;
 
                     oneMinusTimeScaled		= oneMinusFrictionTimeScaled;
                 }
