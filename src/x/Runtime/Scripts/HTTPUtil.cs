@@ -51,6 +51,6 @@ public class HTTPUtil
 		}
 
 		if (key != null)
-			dict.Add(key, valueStr);
+			dict[key] = valueStr;
 	}
 }
