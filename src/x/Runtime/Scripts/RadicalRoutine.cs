@@ -11,10 +11,8 @@ public class RadicalRoutine {
 		cancel = true;
 	}
 	
-	private static RadicalRoutine own = new RadicalRoutine();
-	
 	public static IEnumerator Run(IEnumerator extendedCoRoutine) {
-		return own.Execute(extendedCoRoutine);
+		return new RadicalRoutine().Execute(extendedCoRoutine);
 	}
 	
 	public IEnumerator enumerator;
