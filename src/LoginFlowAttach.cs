@@ -165,9 +165,9 @@ public class LoginFlowAttach : Popup
     private void GiveBonusRockets()
     {
         activityPopup.Show( "Synchronizing...", null );
-        var reupload = true;
+        var saveToDisk = true;
         forcedSync = MonoSingleton<Synchronizer>.instance.ForceSynchronization(
-            reupload,
+            saveToDisk,
             () => {
                 var pp = MonoSingleton<PrivateProfile>.instance;
                 var purchases = MonoSingleton<Purchases>.instance;

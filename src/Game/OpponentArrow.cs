@@ -95,7 +95,7 @@ public class OpponentArrow : MonoBehaviour
 		                         unclampedPos.y + 100 < responseHalfArea.y || unclampedPos.y - 100 > responseFullArea.y);
 
 		int distance = Convert.ToInt32((bike.bikePos - player.bikePos).magnitude / magicScale);
-		int bikeLapLength = Convert.ToInt32(player.bikePos.magnitude / magicScale);
+		int playerDistance = Convert.ToInt32(player.bikePos.magnitude / magicScale);
 		bool showDistance = distance > 5; // a litle bit hide "0" that is near player
 		bool show = isInResponseArea && (showDistance);
 
@@ -141,11 +141,11 @@ public class OpponentArrow : MonoBehaviour
 
 		if(RecvAndroidMessage.trackname == "track1" && PlayerPrefs.GetInt("Tutorialisover")!=1)
 		{
-			NoviceTutorial(bikeLapLength);
+			NoviceTutorial(playerDistance);
 		}
 		if(RecvAndroidMessage.trackname == "track2" && PlayerPrefs.GetInt("ShowBikeclassisover")!=1 && PlayerPrefs.GetInt("buybike#5")!=1)
 		{
-			ShowBikeclass(bikeLapLength);
+			ShowBikeclass(playerDistance);
 		}
 	}
 

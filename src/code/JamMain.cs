@@ -240,10 +240,10 @@ public class JamMain : JamMenu
 			JamRound.Level level = jamRound.levels[0];
 			TrackDescriptor track = level.CreateTrackDescriptor();
 			CachedJamEvent @event = GetEvent(jamRound, isCurrentRound);
-			bool isPractice = false;
-			bool isGhostEnabled = flag;
+			bool isRaceResults = false;
+			bool enablePlay = flag;
 			TrackLeaderboard trackLeaderboard2 = MonoSingleton<MenuSystem>.instance.CreateMenu<TrackLeaderboard>();
-			trackLeaderboard2.Init(track, isPractice, isGhostEnabled, @event);
+			trackLeaderboard2.Init(track, isRaceResults, enablePlay, @event);
 			instance.Push(trackLeaderboard2);
 		}
 	}

@@ -340,7 +340,7 @@ public class TurboNetLoginFlow : Drasania.Net.Pollable
 		MonoSingleton<TurboNet>.instance.EnsureJamManagerExists();
 		MonoSingleton<Purchases>.EnsureExistance();
 		Synchronizer instance2 = MonoSingleton<Synchronizer>.instance;
-		bool ignoreProfile = true;
+		bool saveToDisk = true;
 		Synchronizer.OnSyncSuccess onSuccess = delegate
 		{
 			PrivateProfile instance3 = MonoSingleton<PrivateProfile>.instance;
@@ -420,7 +420,7 @@ public class TurboNetLoginFlow : Drasania.Net.Pollable
 			activityPopup.Hide();
 			AlertRetry(status, "Failed to synchronize your progress.", message, SynchronizeProgress, FinishLoginFlow);
 		};
-		forcedSync = instance2.ForceSynchronization(ignoreProfile, onSuccess, onFailure, null);
+		forcedSync = instance2.ForceSynchronization(saveToDisk, onSuccess, onFailure, null);
 	}
 
 	private void FinishLoginFlow()

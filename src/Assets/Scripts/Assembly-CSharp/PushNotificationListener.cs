@@ -131,8 +131,8 @@ public class PushNotificationListener
             return;
         }
 
-        bool isVersusCurrentlyViewed = !MonoSingleton<GameSystem>.hasInstance && MonoSingleton<ChallengeController>.instance.currentChallenge == null;
-        if ((notification.startedFromNotification || wasInBackground) && isVersusCurrentlyViewed)
+        bool canOpenChallenge = !MonoSingleton<GameSystem>.hasInstance && MonoSingleton<ChallengeController>.instance.currentChallenge == null;
+        if ((notification.startedFromNotification || wasInBackground) && canOpenChallenge)
         {
             MonoSingleton<ChallengeController>.instance.OpenPushNotificationChallenge(challengeId);
         }
@@ -141,7 +141,7 @@ public class PushNotificationListener
             if (MonoSingleton<NotificationDisplay>.hasInstance)
             {
                 Action<PushNotification> onClick = null;
-                if (isVersusCurrentlyViewed)
+                if (canOpenChallenge)
                 {
                     onClick = delegate (PushNotification pushNotification)
                     {

@@ -29,8 +29,8 @@ public static class RaceResults
                     Divisions divisions = Divisions.instance;
                     List<StashedMenu> stashedMenus = MonoSingleton<MenuSystem>.instance.GetStashedMenus();
 
-                    int tracksCompleted = 0, totalCompletableTracks = 0;
-                    divisions.CountCompletedTracks(out tracksCompleted, out totalCompletableTracks);
+                    int tracksCompleted = 0, tracksAced = 0;
+                    divisions.CountCompletedTracks(out tracksCompleted, out tracksAced);
 
                     if (tracksCompleted > 0)
                     {

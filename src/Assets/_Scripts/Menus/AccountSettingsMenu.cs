@@ -469,8 +469,8 @@ public class AccountSettingsMenu : Menu
 			case "logout":
 				ActivityPopup.Show("Logout progress", CancelPopup);
 				
-				bool useAutomaticRetriest = false;
-				Synchronizer.instance.ForceSynchronization(useAutomaticRetriest, OnLogoutSyncSuccess, OnLogoutSyncFailure);
+				bool saveToDisk = false;
+				Synchronizer.instance.ForceSynchronization(saveToDisk, OnLogoutSyncSuccess, OnLogoutSyncFailure);
 				
 				break;
 			case "cancel":

@@ -76,12 +76,12 @@ public class DivisionSelect : Menu
 			divisions.CheckDivisionUnlocked(null, false, false, false, false, d);
 
 			int divisionCompleted;
-			int divisionTotal;
-			d.CountCompletedTracks(out divisionCompleted, out divisionTotal);
+			int divisionAced;
+			d.CountCompletedTracks(out divisionCompleted, out divisionAced);
 
-			completed += divisionCompleted + divisionTotal;
+			completed += divisionCompleted + divisionAced;
 
-			db.UpdateStatus(d, divisionCompleted, divisionTotal);
+			db.UpdateStatus(d, divisionCompleted, divisionAced);
 
 			total += d.tracks.Count * 2;
 

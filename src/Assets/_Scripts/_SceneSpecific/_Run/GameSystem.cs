@@ -1290,15 +1290,15 @@ public class GameSystem : MonoSingleton<GameSystem> {
         TurboNet.instance.useLowResources = false;
         
         if (gameMode == GameMode.Career || gameMode == GameMode.ReplayAttack) {
-            bool? didSetRocketBtn = null;
+            bool? useRockets = null;
             if (logicSystem.usedRocket) {
-                didSetRocketBtn = true;
+                useRockets = true;
             }
             if (TurboNet.instance.IsAuthenticationIntact()) {
-                preloadedTrackLeaderboard.OpenPreviousLeaderboard(didSetRocketBtn);
+                preloadedTrackLeaderboard.OpenPreviousLeaderboard(useRockets);
             } else {
                 preloadedTrackLeaderboard.ShowLogin(true, false);
-                preloadedTrackLeaderboard.OpenLeaderboard(4, didSetRocketBtn);
+                preloadedTrackLeaderboard.OpenLeaderboard(4, useRockets);
             }
             
             preloadedTrackLeaderboard = null;

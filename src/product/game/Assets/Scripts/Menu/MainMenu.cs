@@ -318,8 +318,8 @@ public class MainMenu : Menu
 	private void OnClickPlay()
 	{
 		int completeTracks;
-		int totalTracks;
-		Divisions.instance.CountCompletedTracks(out completeTracks, out totalTracks);
+		int acedTracks;
+		Divisions.instance.CountCompletedTracks(out completeTracks, out acedTracks);
 		if (completeTracks >= 1 || DebugSettings.instance.unlockAllTracks)
 		{
 			MenuSystem.instance.Push("GameMode");
