@@ -486,8 +486,8 @@ public class LogicSystem : MonoSingleton<LogicSystem>
         GameSystem gameSystem = MonoSingleton<GameSystem>.instance;
         TrackMesh track = gameSystem.track;
         ReplayBike bike = (ReplayBike)gameSystem.bikeCamera.bikeToFollow;
-        Replay w = bike.replay;
-        float x = w.riderPos.x;
+        Replay replay = bike.replay;
+        float x = replay.riderPos.x;
 
         TickCountdown(dt);
 
@@ -497,7 +497,7 @@ public class LogicSystem : MonoSingleton<LogicSystem>
         }
 
         // If the replay has finished, exit to menu
-        if (isLevelFinished == false && raceClock > w.opponentFinishTime + 3.0f) {
+        if (isLevelFinished == false && raceClock > replay.opponentFinishTime + 3.0f) {
             isLevelFinished = true;
 
             if (SceneLoader.isLoading == false) {

@@ -152,8 +152,7 @@ public abstract class Track : MonoBehaviour {
 				break;
 		}
 		
-		int idk = result - cols;
-		return idk;
+		return result - cols;
 	}
 	
 	private int FindGoodSpotBackwards(Vector3 stepScale, int curColumn, int maxColumn, int minColumn, int cols, float maxHeightDiffPerColumn, out float startHeight)

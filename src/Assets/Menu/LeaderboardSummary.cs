@@ -272,12 +272,12 @@ public class LeaderboardSummary : MonoBehaviour
     }
 
     // Social
-    var levelbHandle = TurboNet.instance.leaderboardManager.FetchFriendLeaderboard(this.board.id);
+    var friendLeaderboard = TurboNet.instance.leaderboardManager.FetchFriendLeaderboard(this.board.id);
 
-    DisplaySocialRankAndLeader(levelbHandle.Get());
+    DisplaySocialRankAndLeader(friendLeaderboard.Get());
 
-    levelbHandle.onUpdate = DisplaySocialRankAndLeader;
-    this.leaderboardUpdater = levelbHandle;
+    friendLeaderboard.onUpdate = DisplaySocialRankAndLeader;
+    this.leaderboardUpdater = friendLeaderboard;
   }
 
   private void DisplayBoardLeaders()

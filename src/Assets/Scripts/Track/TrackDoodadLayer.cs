@@ -226,13 +226,13 @@ public class TrackDoodadLayer : MonoBehaviour
 
 			if (!endlessMirrored)
 			{
-				float itrv = Random.Range(-desc.xVariation, desc.xVariation);
+				float xVariation = Random.Range(-desc.xVariation, desc.xVariation);
 
 				// accumulate slight correlation to previous doodad's relative offset
-				itrv += Random.Range(0, totalXVariation * 0.25f);
-				totalXVariation -= itrv;
+				xVariation += Random.Range(0, totalXVariation * 0.25f);
+				totalXVariation -= xVariation;
 
-				mirroredX += (desc.xSpacing + itrv) * Platform.device.doodadSpacingMultiplier;
+				mirroredX += (desc.xSpacing + xVariation) * Platform.device.doodadSpacingMultiplier;
 
 				if (endlessMode && endlessLap == 0 && mirroredX > endlessLapPosition)
 				{

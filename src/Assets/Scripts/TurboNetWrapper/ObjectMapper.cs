@@ -259,12 +259,12 @@ public static class ObjectMapper
                     {
                         try
                         {
-                            object bleh = kvp.Value;
+                            object value = kvp.Value;
                             if (typeof(object) != destValueType)
                             {
-                                bleh = Convert.ChangeType(kvp.Value, destValueType);
+                                value = Convert.ChangeType(kvp.Value, destValueType);
                             }
-                            destDict.Add(kvp.Key, bleh);
+                            destDict.Add(kvp.Key, value);
                         }
                         catch (Exception)
                         {
