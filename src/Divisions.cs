@@ -90,8 +90,7 @@ public class Divisions
 
 	public Unlocks CheckDivisionUnlocked(TrackDescriptor track = null, bool wonCurrentTrack = false, bool acedCurrentTrack = false, bool isRacing = false, bool isRacingAce = false)
 	{
-        DivisionDescriptor player = currentDivision;
-		return CheckDivisionUnlocked(track, wonCurrentTrack, acedCurrentTrack, isRacing, isRacingAce, player);
+		return CheckDivisionUnlocked(track, wonCurrentTrack, acedCurrentTrack, isRacing, isRacingAce, currentDivision);
 	}
 
 	public Unlocks CheckDivisionUnlocked(TrackDescriptor track, bool wonCurrentTrack, bool acedCurrentTrack, bool isRacing, bool isRacingAce, DivisionDescriptor div)

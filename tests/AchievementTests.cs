@@ -35,7 +35,7 @@ public class AchievementTests : GameTest
 		Assert.True(system.GetAchievement("golden_bike_frame").unlocked && system.GetAchievement("all_tracks_aced").unlocked);
 		Assert.False(system.GetAchievement("bike1").unlocked);
 
-		var server = (Dictionary<string, object>)JSON.DeserializeString(@"{""achievements"":{""level5"":true,""from_a_newer_version"":true},""variables"":{""career_tracks_completed"":11}}");
+		var server = JSON.DeserializeString(@"{""achievements"":{""level5"":true,""from_a_newer_version"":true},""variables"":{""career_tracks_completed"":11}}");
 		system.Merge(server);
 		system.FullUnlockCheck(DisplayMode.None);
 		Assert.Equal(11, system.GetVariable("career_tracks_completed", 0));

@@ -79,7 +79,7 @@ public class PurchaseTests : PurchasesTest
 		var purchases = MonoSingleton<Purchases>.instance;
 		purchases.AddFreeTimeExtenders(3, "test");
 		purchases.PurchaseBike(5);
-		var server = (Dictionary<string, object>)JSON.DeserializeString(
+		var server = JSON.DeserializeString(
 			@"{""Bought TimeExtenders"":4, ""Free TimeExtenders"":1, ""Used TimeExtenders"":2, ""Bikes"":{""5"":false,""6"":true}, ""Customize Items"":{}}");
 
 		Assert.True(purchases.Merge(server), "the server lacks the local free extenders and bike 5");

@@ -10,12 +10,12 @@ using System.IO;
 			var trackData = new TrackData();
 			using (var reader = new LittleEndianBinaryReader(inputStream))
 			{
-                var sampleCount = (int)reader.ReadInt32();
+                var sampleCount = reader.ReadInt32();
 				trackData.heights = new int[sampleCount];
 
                 for (var i = 0; i < sampleCount; i++)
 				{
-                    trackData.heights[i] = (int)reader.ReadInt32();
+                    trackData.heights[i] = reader.ReadInt32();
 				}
 			}
 

@@ -13,7 +13,7 @@ public class DebugPrint : MonoBehaviour
     void Start()
     {
         style                =  new GUIStyle();
-        style.font           =  (UnityEngine.Font)GameResources.LoadFont("Fonts/DebugFont");
+        style.font           =  GameResources.LoadFont("Fonts/DebugFont");
         style.normal.textColor   =  Color.white;
 
         styleShadow          =  new GUIStyle(style);

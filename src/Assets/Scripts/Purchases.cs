@@ -415,8 +415,7 @@ public class Purchases : MonoSingleton<Purchases>, Synchronizable
 		{
 			return null;
 		}
-		string text = ArrayUtil.ToString(Unibiller.Errors);
-		return text;
+		return ArrayUtil.ToString(errors);
 	}
 	
 	private bool FinishPurchase(PurchasableItem item)

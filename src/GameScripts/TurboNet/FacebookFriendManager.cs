@@ -156,7 +156,7 @@ namespace Drasania.Net {
             this.retryCount = 0;
 
             try {
-                IList<object> dataArray = (IList<object>)responseData.GetValue<IList<object>>("data", null);
+                IList<object> dataArray = responseData.GetValue<IList<object>>("data", null);
 
                 bool dataArrayIsEmptyOrUndefined = dataArray == null || dataArray.Count == 0;
 

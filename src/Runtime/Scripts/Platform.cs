@@ -194,8 +194,7 @@ public static class Platform
 
 	public static int CalcMenuHeight()
 	{
-		int result = CalcMenuHeight(Screen.width, Screen.height);
-		return result;
+		return CalcMenuHeight(Screen.width, Screen.height);
 	}
 
 	public static int CalcMenuHeight(int screenWidth, int screenHeight) {

@@ -49,7 +49,7 @@ public class BikeSkin
 		{
 			bikeId = PlayerSkin.GuestimateBikeId(composite);
 		}
-		riderId = new int?((riderId == null) ? ((int)composite["riderId"].WithDefault<int>(0)) : riderId.Value);
+		riderId = new int?((riderId == null) ? (composite["riderId"].WithDefault<int>(0)) : riderId.Value);
 		this.SetupSkin(composite, bikeId.Value, riderId.Value);
 	}
 

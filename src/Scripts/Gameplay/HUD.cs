@@ -669,7 +669,7 @@ public class HUD : MonoBehaviour
             if (gameSystem.playerBike.hasCrashed)
             {
                 restartAnimator.SetBool("crashed", true);
-                this.crashTime = (float)logicSystem.raceClock;
+                this.crashTime = logicSystem.raceClock;
             }
             if (this.crashTime > 0.0f && logicSystem.raceClock - this.crashTime > 4.0f)
             {

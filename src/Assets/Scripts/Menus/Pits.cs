@@ -618,8 +618,7 @@ public class Pits : Menu
 			{
 				BikeSkin bikeSkin = new BikeSkin(pitsBikeItem.bikeNumber, null, playerSkin.bikeSkin.partOverrideGroups, playerSkin.bikeSkin.numberPlateText);
 				bikeSkin.CopyColorsFromSkin(playerSkin.bikeSkin);
-				BikePart[] array = parts;
-				foreach (BikePart item in array)
+				foreach (BikePart item in parts)
 				{
 					int? num = playerSkin.GetOverride(item);
 					if (num.HasValue)

@@ -104,8 +104,8 @@ public partial class ChallengeController : MonoSingleton<ChallengeController> {
                     modificationDate = Math.Max(modificationDate, challenge.modificationDate.Ticks);
 
                     if (storedTimes.ContainsKey(challenge.challengeId)) {
-                        challenge.timeUsed = Mathf.Max(challenge.timeUsed, (float) storedTimes[challenge.challengeId].timeUsed);
-                        challenge.timeAdded = Mathf.Max(challenge.timeAdded, (float)storedTimes[challenge.challengeId].timeAdded);
+                        challenge.timeUsed = Mathf.Max(challenge.timeUsed, storedTimes[challenge.challengeId].timeUsed);
+                        challenge.timeAdded = Mathf.Max(challenge.timeAdded, storedTimes[challenge.challengeId].timeAdded);
                     }
                 }
 
@@ -319,7 +319,7 @@ public partial class ChallengeController : MonoSingleton<ChallengeController> {
         Debug.Log("LoadLevelUserSettings");
         try {
             if (File.Exists(levelUserSettingsPath)) {
-                var dictionary = (Dictionary<string, object>)ZipUtil.LoadJSONEncrypted(levelUserSettingsPath);
+                var dictionary = ZipUtil.LoadJSONEncrypted(levelUserSettingsPath);
                 var favourites = dictionary.GetValue<List<object>>("favouriteLevels");
                 favouriteLevels.Clear();
                 if (favourites != null) {

@@ -55,7 +55,7 @@ public class Purchases_Test : SU.TestCase
 	public void TestMergeEmptyLocalPurchases() {
 		Purchases purchases = MonoSingleton<Purchases>.instance;
 		SU.Assert.True(!purchases.HasBoughtAnything(), "The local purchases must be empty.");
-		Dictionary<string, object> serverPurchasesDict = (Dictionary<string, object>)JSON.DeserializeString(purchasesJson);
+		Dictionary<string, object> serverPurchasesDict = JSON.DeserializeString(purchasesJson);
 
 		bool hasMore = purchases.Merge(serverPurchasesDict);
 		SU.Assert.True(!hasMore, "The local purchases shouldn't have anything that the server doesn't.");
@@ -71,10 +71,10 @@ public class Purchases_Test : SU.TestCase
 	public void TestMergeEmptyServerPurchases() {
 		Purchases purchases = MonoSingleton<Purchases>.instance;
 		SU.Assert.True(!purchases.HasBoughtAnything(), "The local purchases must be empty.");
-		Dictionary<string, object> localPurchasesDict = (Dictionary<string, object>)JSON.DeserializeString(purchasesJson);
+		Dictionary<string, object> localPurchasesDict = JSON.DeserializeString(purchasesJson);
 		purchases.Merge(localPurchasesDict);
 
-		Dictionary<string, object> serverPurchasesDict = (Dictionary<string, object>)JSON.DeserializeString(emptyPurchasesJson);
+		Dictionary<string, object> serverPurchasesDict = JSON.DeserializeString(emptyPurchasesJson);
 		bool hasMore = purchases.Merge(serverPurchasesDict);
 		SU.Assert.True(hasMore, "The local purchases should contain items that the server doesn't have.");
 
@@ -89,7 +89,7 @@ public class Purchases_Test : SU.TestCase
 	public void TestMergeEqualPurchases() {
 		Purchases purchases = MonoSingleton<Purchases>.instance;
 		SU.Assert.True(!purchases.HasBoughtAnything(), "The local purchases must be empty.");
-		Dictionary<string, object> localPurchasesDict = (Dictionary<string, object>)JSON.DeserializeString(purchasesJson);
+		Dictionary<string, object> localPurchasesDict = JSON.DeserializeString(purchasesJson);
 		purchases.Merge(localPurchasesDict);
 
 		Dictionary<string, object> serverPurchasesDict = localPurchasesDict;
@@ -107,10 +107,10 @@ public class Purchases_Test : SU.TestCase
 	public void TestMergeMoreServerPurchases() {
 		Purchases purchases = MonoSingleton<Purchases>.instance;
 		SU.Assert.True(!purchases.HasBoughtAnything(), "The local purchases must be empty.");
-		Dictionary<string, object> localPurchasesDict = (Dictionary<string, object>)JSON.DeserializeString(purchasesJson);
+		Dictionary<string, object> localPurchasesDict = JSON.DeserializeString(purchasesJson);
 		purchases.Merge(localPurchasesDict);
 
-		Dictionary<string, object> serverPurchasesDict = (Dictionary<string, object>)JSON.DeserializeString(morePurchasesJson);
+		Dictionary<string, object> serverPurchasesDict = JSON.DeserializeString(morePurchasesJson);
 		bool hasMore = purchases.Merge(serverPurchasesDict);
 		SU.Assert.True(!hasMore, "The local purchases shouldn't have anything that the server doesn't.");
 
@@ -128,10 +128,10 @@ public class Purchases_Test : SU.TestCase
 	public void TestMergeMoreLocalPurchases() {
 		Purchases purchases = MonoSingleton<Purchases>.instance;
 		SU.Assert.True(!purchases.HasBoughtAnything(), "The local purchases must be empty.");
-		Dictionary<string, object> localPurchasesDict = (Dictionary<string, object>)JSON.DeserializeString(morePurchasesJson);
+		Dictionary<string, object> localPurchasesDict = JSON.DeserializeString(morePurchasesJson);
 		purchases.Merge(localPurchasesDict);
 
-		Dictionary<string, object> serverPurchasesDict = (Dictionary<string, object>)JSON.DeserializeString(purchasesJson);
+		Dictionary<string, object> serverPurchasesDict = JSON.DeserializeString(purchasesJson);
 		bool hasMore = purchases.Merge(serverPurchasesDict);
 		SU.Assert.True(hasMore, "The local purchases should contain items that the server doesn't have.");
 
@@ -160,7 +160,7 @@ public class Purchases_Test : SU.TestCase
 		SU.Assert.True(purchases.GetNumberOfAvailableRockets() == 7);
 
 		// Don't count bought rockets, don't sync and don't take away used rockets
-		Dictionary<string, object> n1 = (Dictionary<string, object>)JSON.DeserializeString(rocketJson1);
+		Dictionary<string, object> n1 = JSON.DeserializeString(rocketJson1);
 		purchases.Merge(n1);
 
 		SU.Assert.True(purchases.GetNumberOfBoughtRockets() == 5);
@@ -169,7 +169,7 @@ public class Purchases_Test : SU.TestCase
 		SU.Assert.True(purchases.GetNumberOfAvailableRockets() == 7);
 
 		// Count bought rockets and don't sync and take away used rockets
-		Dictionary<string, object> n2 = (Dictionary<string, object>)JSON.DeserializeString(rocketJson2);
+		Dictionary<string, object> n2 = JSON.DeserializeString(rocketJson2);
 		purchases.Merge(n2);
 
 		SU.Assert.True(purchases.GetNumberOfBoughtRockets() == 10);

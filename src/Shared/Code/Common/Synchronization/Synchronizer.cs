@@ -107,7 +107,7 @@ public class Synchronizer : MonoSingleton<Synchronizer> {
 				if (data.ContainsKey(identifier)) {
 					Dictionary<string, object> remoteAsDictionary = null;
 					try {
-						remoteAsDictionary = (Dictionary<string, object>) JSON.DeserializeString(data[identifier]);
+						remoteAsDictionary = JSON.DeserializeString(data[identifier]);
 					} catch (Exception ex) {
 						string errMsg = "Failed to deserialize json for synchronizable " + identifier;
 						Debug.LogError(errMsg);

@@ -124,7 +124,7 @@ public class MainMenu : Menu
 		var config = Config.instance;
 
 		int? jamAttemptsRequirement = GameABTests.rateUsJamAttemptsRequirement;
-		int jamAttempts = (int)AchievementSystem.instance.GetVariable ("jam_attempts", 0);
+		int jamAttempts = AchievementSystem.instance.GetVariable ("jam_attempts", 0);
 		bool hasReachedJamRequirement = jamAttemptsRequirement.HasValue &&
 			jamAttempts >= jamAttemptsRequirement.Value;
 
