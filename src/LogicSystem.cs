@@ -589,7 +589,7 @@ public class LogicSystem : MonoSingleton<LogicSystem>
 
         if (Mathf.Abs(angleCheckpoint - frontflipCheckpoint) == 1) {
             if (angleCheckpoint == 0) {
-                frontflipCheckpoint = 4;
+                frontflipCheckpoint = flipCheckpointsSize;
                 pendingFrontflips++;
 
                 if (nocrashFrontflipTimer.HasValue && nocrashFrontflipTimer.Value > 0) {

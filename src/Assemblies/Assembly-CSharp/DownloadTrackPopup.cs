@@ -75,7 +75,7 @@ public class DownloadTrackPopup : Popup
 				downloading = false;
 				waitTime = 1f;
 				errors++;
-				if (errors >= 10)
+				if (errors >= errorsUntilPopup)
 				{
 					DoBack();
 					Alert.Show("下载地图失败", Alert.Type.Ok);

@@ -161,13 +161,13 @@ namespace Drasania.Net
 				if (errorCode == 88)
 				{
 					Debug.LogWarning("Rate limit exceeded in Twitter auto login.\n" + error);
-					ScheduleRetry(300f, error);
+					ScheduleRetry(RetryRateLimitExceededSeconds, error);
 					return;
 				}
 				MonoSingleton<TurboNet>.instance.HandleTwitterFailure(error, errorCode);
 				if (MonoSingleton<TurboNet>.instance.IsLoggedIn<global::Drasania.Net.TwitterCredentials>())
 				{
-					ScheduleRetry(5f, error);
+					ScheduleRetry(RetrySeconds, error);
 				}
 				else
 				{
@@ -207,7 +207,7 @@ namespace Drasania.Net
 			instance.HandleTwitterFailure(status);
 			if (instance.IsLoggedIn<global::Drasania.Net.TwitterCredentials>())
 			{
-				ScheduleRetry(5f, errorMessage);
+				ScheduleRetry(RetrySeconds, errorMessage);
 			}
 			else
 			{

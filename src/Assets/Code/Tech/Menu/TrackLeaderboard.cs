@@ -149,7 +149,7 @@ public class TrackLeaderboard : Menu
             {
                 leaderboards[i].Init();
             }
-            friendLeaderboardPanel = leaderboards[4];
+            friendLeaderboardPanel = leaderboards[LeaderboardIndex.Friend];
             
             updatedLeaderboards = new Boolean[leaderboards.Length];
 
@@ -293,30 +293,30 @@ public class TrackLeaderboard : Menu
         {
             if (lastUsedLeaderboardIndex < 0)
             {
-                return (isJam ? 0 : 4);
+                return (isJam ? LeaderboardIndex.World : LeaderboardIndex.Friend);
             }
             
             PublicProfile me       = PublicProfile.GetMe();
             Nation        nation   = me.nation;
             Region        region   = me.region;
             
-            if (lastUsedLeaderboardIndex == 1 && !this.isJam)
+            if (lastUsedLeaderboardIndex == LeaderboardIndex.Division && !this.isJam)
             {
-                return 4;
+                return LeaderboardIndex.Friend;
             }
-            else if (lastUsedLeaderboardIndex == 2 && nation == null)
+            else if (lastUsedLeaderboardIndex == LeaderboardIndex.National && nation == null)
             {
-                return 0;
+                return LeaderboardIndex.World;
             }
-            else if (lastUsedLeaderboardIndex == 3 && region == null)
+            else if (lastUsedLeaderboardIndex == LeaderboardIndex.Regional && region == null)
             {
-                return 0;
+                return LeaderboardIndex.World;
             }
             
             return lastUsedLeaderboardIndex;
         }
         
-        return 4;
+        return LeaderboardIndex.Friend;
     }
 #endregion
 
@@ -604,7 +604,7 @@ public class TrackLeaderboard : Menu
         
         lastUsedRocketFilter = this.useRockets;
         settings.isPlayingOnLeaderboard  = true;
-        settings.isPlayingNationOrRegion = currentLeaderboardIndex == 2 || currentLeaderboardIndex == 3;
+        settings.isPlayingNationOrRegion = currentLeaderboardIndex == LeaderboardIndex.National || currentLeaderboardIndex == LeaderboardIndex.Regional;
         settings.leaderboardName = GetLeaderboardName(currentLeaderboardIndex);
         StartDownloadWatchOrPlay(track, profile, type, score, settings);
     }

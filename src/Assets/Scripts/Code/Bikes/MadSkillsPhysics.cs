@@ -34,7 +34,7 @@ public static class MadSkillsPhysics
     // Rest pose, relative to where the rear wheel touches the ground, bike facing +x.
     private static readonly int[] poseParts = { RW, FW, RD, FK, HB, ASS, SH, HEAD, RK, RF, LK, LF, RE, RH, LE, LH };
     private static readonly Vector2[] pose = {
-        new Vector2(0f, 0.42f), new Vector2(1.55f, 0.42f), new Vector2(0.45f, 1.05f), new Vector2(1.25f, 1.2f), new Vector2(1.1f, 1.45f),
+        new Vector2(0f, WheelRadius), new Vector2(1.55f, WheelRadius), new Vector2(0.45f, 1.05f), new Vector2(1.25f, 1.2f), new Vector2(1.1f, 1.45f),
         new Vector2(0.5f, 1.35f), new Vector2(0.9f, 2.05f), new Vector2(1.0f, 2.4f),
         new Vector2(1.0f, 1.25f), new Vector2(0.7f, 0.75f), new Vector2(1.0f, 1.25f), new Vector2(0.7f, 0.75f),
         new Vector2(0.95f, 1.65f), new Vector2(1.1f, 1.45f), new Vector2(0.95f, 1.65f), new Vector2(1.1f, 1.45f),
