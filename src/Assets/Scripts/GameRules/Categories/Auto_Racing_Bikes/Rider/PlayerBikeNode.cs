@@ -187,40 +187,40 @@ public class PlayerBikeNode : BikeNode {
 	public void UpdateParticles(PlayerBike bike)
 	{
 		const int bikeIndex = 7;
-		const int pedal1Index = 10;
-		const int pedal2Index = 11;
+		const int rearWheelIndex = 10;
+		const int frontWheelIndex = 11;
 		const int shocksIndex = 8;
 		const int forkIndex = 9;
-		const int rimsIndex = 6;
-		const int rearUpperArmIndex = 4;
-		const int rearLowerArmIndex = 5;
-		const int rearLowerLegIndex = 1;
-		const int rearFootIndex = 0;
-		const int frontLowerArmIndex = 3;
-		const int frontUpperArmIndex = 2;
-		const int frontLowerLegIndex = 13;
-		const int frontUpperLegIndex = 12;
-		const int frontFootIndex = 15;
-		const int frontHandIndex = 14;
+		const int frontSuspensionCoverIndex = 6;
+		const int headIndex = 4;
+		const int bodyIndex = 5;
+		const int rightShoulderIndex = 1;
+		const int rightHandIndex = 0;
+		const int rightLegIndex = 3;
+		const int rightFootIndex = 2;
+		const int leftShoulderIndex = 13;
+		const int leftHandIndex = 12;
+		const int leftLegIndex = 15;
+		const int leftFootIndex = 14;
 
 		BikePhysics physics = bike.physics;
 		
 		PhysicsBikeSprite bikeSprite = this.bikeSprites[bikeIndex];
-		PhysicsBikeSprite pedal1Sprite = this.bikeSprites[pedal1Index];
-		PhysicsBikeSprite pedal2Sprite = this.bikeSprites[pedal2Index];
+		PhysicsBikeSprite rearWheelSprite = this.bikeSprites[rearWheelIndex];
+		PhysicsBikeSprite frontWheelSprite = this.bikeSprites[frontWheelIndex];
 		PhysicsBikeSprite shocksSprite = this.bikeSprites[shocksIndex];
 		PhysicsBikeSprite forkSprite = this.bikeSprites[forkIndex];
-		PhysicsBikeSprite rimsSprite = this.bikeSprites[rimsIndex];
-		PhysicsBikeSprite rearUpperArmSprite = this.bikeSprites[rearUpperArmIndex];
-		PhysicsBikeSprite rearLowerArmSprite = this.bikeSprites[rearLowerArmIndex];
-		PhysicsBikeSprite rearLowerLegSprite = this.bikeSprites[rearLowerLegIndex];
-		PhysicsBikeSprite rearFootSprite = this.bikeSprites[rearFootIndex];
-		PhysicsBikeSprite frontLowerArmSprite = this.bikeSprites[frontLowerArmIndex];
-		PhysicsBikeSprite frontUpperArmSprite = this.bikeSprites[frontUpperArmIndex];
-		PhysicsBikeSprite frontLowerLegSprite = this.bikeSprites[frontLowerLegIndex];
-		PhysicsBikeSprite frontUpperLegSprite = this.bikeSprites[frontUpperLegIndex];
-		PhysicsBikeSprite frontFootSprite = this.bikeSprites[frontFootIndex];
-		PhysicsBikeSprite frontHandSprite = this.bikeSprites[frontHandIndex];
+		PhysicsBikeSprite frontSuspensionCoverSprite = this.bikeSprites[frontSuspensionCoverIndex];
+		PhysicsBikeSprite headSprite = this.bikeSprites[headIndex];
+		PhysicsBikeSprite bodySprite = this.bikeSprites[bodyIndex];
+		PhysicsBikeSprite rightShoulderSprite = this.bikeSprites[rightShoulderIndex];
+		PhysicsBikeSprite rightHandSprite = this.bikeSprites[rightHandIndex];
+		PhysicsBikeSprite rightLegSprite = this.bikeSprites[rightLegIndex];
+		PhysicsBikeSprite rightFootSprite = this.bikeSprites[rightFootIndex];
+		PhysicsBikeSprite leftShoulderSprite = this.bikeSprites[leftShoulderIndex];
+		PhysicsBikeSprite leftHandSprite = this.bikeSprites[leftHandIndex];
+		PhysicsBikeSprite leftLegSprite = this.bikeSprites[leftLegIndex];
+		PhysicsBikeSprite leftFootSprite = this.bikeSprites[leftFootIndex];
 
 		// cache arm positions
 		if (bike.hasCrashed) {
@@ -236,8 +236,8 @@ public class PlayerBikeNode : BikeNode {
 
 		bikeSprite.UpdatePhysicsTransformFromMiddle(physics.GetPosition(PhysicsPart.RearDamperAttachment), physics.GetPosition(PhysicsPart.Fork));
 
-		pedal1Sprite.UpdatePhysicsTransformFromStart(physics.GetPosition(PhysicsPart.RearWheelCenter), physics.GetPosition(PhysicsPart.RearWheelEdge));
-		pedal2Sprite.UpdatePhysicsTransformFromStart(physics.GetPosition(PhysicsPart.FrontWheelCenter), physics.GetPosition(PhysicsPart.FrontWheelEdge));
+		rearWheelSprite.UpdatePhysicsTransformFromStart(physics.GetPosition(PhysicsPart.RearWheelCenter), physics.GetPosition(PhysicsPart.RearWheelEdge));
+		frontWheelSprite.UpdatePhysicsTransformFromStart(physics.GetPosition(PhysicsPart.FrontWheelCenter), physics.GetPosition(PhysicsPart.FrontWheelEdge));
 		shocksSprite.UpdatePhysicsTransformFromStart(physics.GetPosition(PhysicsPart.RearWheelCenter), physics.GetPosition(PhysicsPart.RearDamperAttachment));
 
 		if (forkSprite != null)
@@ -245,91 +245,91 @@ public class PlayerBikeNode : BikeNode {
 			forkSprite.UpdatePhysicsTransformFromStart(physics.GetPosition(PhysicsPart.FrontWheelCenter), physics.GetPosition(PhysicsPart.HandleBar));
 		}
 
-		if (rimsSprite != null)
+		if (frontSuspensionCoverSprite != null)
 		{
-			rimsSprite.UpdatePhysicsTransformFromStart(physics.GetPosition(PhysicsPart.FrontWheelCenter), physics.GetPosition(PhysicsPart.HandleBar));
+			frontSuspensionCoverSprite.UpdatePhysicsTransformFromStart(physics.GetPosition(PhysicsPart.FrontWheelCenter), physics.GetPosition(PhysicsPart.HandleBar));
 		}
 
-		rearUpperArmSprite.UpdatePhysicsTransformFromStart(physics.GetPosition(PhysicsPart.Ass), this.rightArm.shoulder);
-		rearLowerArmSprite.UpdatePhysicsTransformFromStart(physics.GetPosition(PhysicsPart.Ass), this.rightArm.shoulder);
-		rearLowerLegSprite.UpdatePhysicsTransformFromEnd(this.rightArm.upperArmElbow, this.rightArm.shoulder);
-		rearFootSprite.UpdatePhysicsTransformFromMiddle(this.rightArm.hand, this.rightArm.lowerArmElbow);
-		frontLowerArmSprite.UpdatePhysicsTransformFromMiddle(physics.GetPosition(PhysicsPart.RightKnee), physics.GetPosition(PhysicsPart.Ass));
-		frontUpperArmSprite.UpdatePhysicsTransformFromMiddle(physics.GetPosition(PhysicsPart.RightFoot), physics.GetPosition(PhysicsPart.RightKnee));
+		headSprite.UpdatePhysicsTransformFromStart(physics.GetPosition(PhysicsPart.Ass), this.rightArm.shoulder);
+		bodySprite.UpdatePhysicsTransformFromStart(physics.GetPosition(PhysicsPart.Ass), this.rightArm.shoulder);
+		rightShoulderSprite.UpdatePhysicsTransformFromEnd(this.rightArm.upperArmElbow, this.rightArm.shoulder);
+		rightHandSprite.UpdatePhysicsTransformFromMiddle(this.rightArm.hand, this.rightArm.lowerArmElbow);
+		rightLegSprite.UpdatePhysicsTransformFromMiddle(physics.GetPosition(PhysicsPart.RightKnee), physics.GetPosition(PhysicsPart.Ass));
+		rightFootSprite.UpdatePhysicsTransformFromMiddle(physics.GetPosition(PhysicsPart.RightFoot), physics.GetPosition(PhysicsPart.RightKnee));
 
 		
-		frontLowerLegSprite.UpdatePhysicsTransformFromEnd(this.leftArm.upperArmElbow, this.leftArm.shoulder);
-		frontUpperLegSprite.UpdatePhysicsTransformFromMiddle(this.leftArm.hand, this.leftArm.lowerArmElbow);
-		frontFootSprite.UpdatePhysicsTransformFromMiddle(physics.GetPosition(PhysicsPart.LeftKnee), physics.GetPosition(PhysicsPart.Ass));
-		frontHandSprite.UpdatePhysicsTransformFromMiddle(physics.GetPosition(PhysicsPart.LeftFoot), physics.GetPosition(PhysicsPart.LeftKnee));
+		leftShoulderSprite.UpdatePhysicsTransformFromEnd(this.leftArm.upperArmElbow, this.leftArm.shoulder);
+		leftHandSprite.UpdatePhysicsTransformFromMiddle(this.leftArm.hand, this.leftArm.lowerArmElbow);
+		leftLegSprite.UpdatePhysicsTransformFromMiddle(physics.GetPosition(PhysicsPart.LeftKnee), physics.GetPosition(PhysicsPart.Ass));
+		leftFootSprite.UpdatePhysicsTransformFromMiddle(physics.GetPosition(PhysicsPart.LeftFoot), physics.GetPosition(PhysicsPart.LeftKnee));
 	}
 
 	public void UpdateGraphics()
 	{
 		const int bikeIndex = 7;
-		const int pedal1Index = 10;
-		const int pedal2Index = 11;
+		const int rearWheelIndex = 10;
+		const int frontWheelIndex = 11;
 		const int shocksIndex = 8;
 		const int forkIndex = 9;
-		const int rimsIndex = 6;
-		const int rearUpperArmIndex = 4;
-		const int rearLowerArmIndex = 5;
-		const int rearLowerLegIndex = 1;
-		const int rearFootIndex = 0;
-		const int frontLowerArmIndex = 3;
-		const int frontUpperArmIndex = 2;
-		const int frontLowerLegIndex = 13;
-		const int frontUpperLegIndex = 12;
-		const int frontFootIndex = 15;
-		const int frontHandIndex = 14;
+		const int frontSuspensionCoverIndex = 6;
+		const int headIndex = 4;
+		const int bodyIndex = 5;
+		const int rightShoulderIndex = 1;
+		const int rightHandIndex = 0;
+		const int rightLegIndex = 3;
+		const int rightFootIndex = 2;
+		const int leftShoulderIndex = 13;
+		const int leftHandIndex = 12;
+		const int leftLegIndex = 15;
+		const int leftFootIndex = 14;
 
 		PhysicsBikeSprite bikeSprite = this.bikeSprites[bikeIndex];
-		PhysicsBikeSprite pedal1Sprite = this.bikeSprites[pedal1Index];
-		PhysicsBikeSprite pedal2Sprite = this.bikeSprites[pedal2Index];
+		PhysicsBikeSprite rearWheelSprite = this.bikeSprites[rearWheelIndex];
+		PhysicsBikeSprite frontWheelSprite = this.bikeSprites[frontWheelIndex];
 		PhysicsBikeSprite shocksSprite = this.bikeSprites[shocksIndex];
 		PhysicsBikeSprite forkSprite = this.bikeSprites[forkIndex];
-		PhysicsBikeSprite rimsSprite = this.bikeSprites[rimsIndex];
-		PhysicsBikeSprite rearUpperArmSprite = this.bikeSprites[rearUpperArmIndex];
-		PhysicsBikeSprite rearLowerArmSprite = this.bikeSprites[rearLowerArmIndex];
-		PhysicsBikeSprite rearLowerLegSprite = this.bikeSprites[rearLowerLegIndex];
-		PhysicsBikeSprite rearFootSprite = this.bikeSprites[rearFootIndex];
-		PhysicsBikeSprite frontLowerArmSprite = this.bikeSprites[frontLowerArmIndex];
-		PhysicsBikeSprite frontUpperArmSprite = this.bikeSprites[frontUpperArmIndex];
-		PhysicsBikeSprite frontLowerLegSprite = this.bikeSprites[frontLowerLegIndex];
-		PhysicsBikeSprite frontUpperLegSprite = this.bikeSprites[frontUpperLegIndex];
-		PhysicsBikeSprite frontFootSprite = this.bikeSprites[frontFootIndex];
-		PhysicsBikeSprite frontHandSprite = this.bikeSprites[frontHandIndex];
+		PhysicsBikeSprite frontSuspensionCoverSprite = this.bikeSprites[frontSuspensionCoverIndex];
+		PhysicsBikeSprite headSprite = this.bikeSprites[headIndex];
+		PhysicsBikeSprite bodySprite = this.bikeSprites[bodyIndex];
+		PhysicsBikeSprite rightShoulderSprite = this.bikeSprites[rightShoulderIndex];
+		PhysicsBikeSprite rightHandSprite = this.bikeSprites[rightHandIndex];
+		PhysicsBikeSprite rightLegSprite = this.bikeSprites[rightLegIndex];
+		PhysicsBikeSprite rightFootSprite = this.bikeSprites[rightFootIndex];
+		PhysicsBikeSprite leftShoulderSprite = this.bikeSprites[leftShoulderIndex];
+		PhysicsBikeSprite leftHandSprite = this.bikeSprites[leftHandIndex];
+		PhysicsBikeSprite leftLegSprite = this.bikeSprites[leftLegIndex];
+		PhysicsBikeSprite leftFootSprite = this.bikeSprites[leftFootIndex];
 		
 		// update sprite transforms
 		bikeSprite.UpdateSpriteTransform();
-		pedal1Sprite.UpdateSpriteTransform();
-		pedal2Sprite.UpdateSpriteTransform();
+		rearWheelSprite.UpdateSpriteTransform();
+		frontWheelSprite.UpdateSpriteTransform();
 		shocksSprite.UpdateSpriteTransform();
 		if (forkSprite != null) forkSprite.UpdateSpriteTransform();
-		if (rimsSprite != null) rimsSprite.UpdateSpriteTransform();
-		rearUpperArmSprite.UpdateSpriteHeadTransform(this.headAnimation);
-		rearLowerArmSprite.UpdateSpriteTransform();
-		rearLowerLegSprite.UpdateSpriteTransform();
-		rearFootSprite.UpdateSpriteTransform();
-		frontLowerArmSprite.UpdateSpriteTransform();
-		frontUpperArmSprite.UpdateSpriteTransform();
-		frontLowerLegSprite.UpdateSpriteTransform();
-		frontUpperLegSprite.UpdateSpriteTransform();
-		frontFootSprite.UpdateSpriteTransform();
-		frontHandSprite.UpdateSpriteTransform();
+		if (frontSuspensionCoverSprite != null) frontSuspensionCoverSprite.UpdateSpriteTransform();
+		headSprite.UpdateSpriteHeadTransform(this.headAnimation);
+		bodySprite.UpdateSpriteTransform();
+		rightShoulderSprite.UpdateSpriteTransform();
+		rightHandSprite.UpdateSpriteTransform();
+		rightLegSprite.UpdateSpriteTransform();
+		rightFootSprite.UpdateSpriteTransform();
+		leftShoulderSprite.UpdateSpriteTransform();
+		leftHandSprite.UpdateSpriteTransform();
+		leftLegSprite.UpdateSpriteTransform();
+		leftFootSprite.UpdateSpriteTransform();
 
 		if (this.editableBikeSkins)
 		{
-			rearLowerLegSprite.spriteTransform.localScale = new Vector3(rearLowerLegSprite.size.x * this.rightArm.upperArmScale, rearLowerLegSprite.size.y, 1f);
-			frontLowerLegSprite.spriteTransform.localScale = new Vector3(frontLowerLegSprite.size.x * this.leftArm.upperArmScale, frontLowerLegSprite.size.y, 1f);
+			rightShoulderSprite.spriteTransform.localScale = new Vector3(rightShoulderSprite.size.x * this.rightArm.upperArmScale, rightShoulderSprite.size.y, 1f);
+			leftShoulderSprite.spriteTransform.localScale = new Vector3(leftShoulderSprite.size.x * this.leftArm.upperArmScale, leftShoulderSprite.size.y, 1f);
 		}
 		else
 		{
-			rearLowerLegSprite.sprite.size = new Vector2(rearLowerLegSprite.size.x * this.rightArm.upperArmScale, rearLowerLegSprite.size.y);
-			frontLowerLegSprite.sprite.size = new Vector2(frontLowerLegSprite.size.x * this.leftArm.upperArmScale, frontLowerLegSprite.size.y);
+			rightShoulderSprite.sprite.size = new Vector2(rightShoulderSprite.size.x * this.rightArm.upperArmScale, rightShoulderSprite.size.y);
+			leftShoulderSprite.sprite.size = new Vector2(leftShoulderSprite.size.x * this.leftArm.upperArmScale, leftShoulderSprite.size.y);
 
-			rearLowerLegSprite.sprite.ReMesh();
-			frontLowerLegSprite.sprite.ReMesh();
+			rightShoulderSprite.sprite.ReMesh();
+			leftShoulderSprite.sprite.ReMesh();
 		}
 	}
 
